@@ -1,0 +1,7 @@
+namespace CodeModel.Blockly.Models
+{
+  public interface IBlockVariable
+  {
+    string Name { get; set; }
+  }
+}

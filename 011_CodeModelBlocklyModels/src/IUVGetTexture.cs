@@ -1,0 +1,8 @@
+namespace CodeModel.Blockly.Models
+{
+  public interface IUVGetTexture
+  {
+    BakeTextureInfo Get();
+  }
+
+}

@@ -1,0 +1,10 @@
+using Microsoft.Xna.Framework;
+
+namespace CodeModel.Blockly.Models
+{
+  public interface IUVGetTint
+  {
+    Color Get();
+  }
+
+}

@@ -1,0 +1,12 @@
+namespace Contracts
+{
+    /// <summary>
+    /// Severity of a notification.
+    /// </summary>
+    public enum NotificationType
+    {
+        Info,
+        Warning,
+        Error,
+    }
+}

@@ -1,0 +1,11 @@
+using Contracts;
+
+namespace JobDeliverer
+{
+    public interface IJobPrinter
+    {
+        PrinterActionResult Initialize(PrintRequest request);
+        void PrintBuffer(byte[] buffer);
+        PrinterActionResult Finish();
+    }
+}

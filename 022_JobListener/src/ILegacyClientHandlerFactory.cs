@@ -1,0 +1,8 @@
+namespace JobListener
+{
+    public interface ILegacyClientHandlerFactory
+    {
+        LegacyClientHandler Create();
+        void Release(IHandler component);
+    }
+}

@@ -1,0 +1,8 @@
+namespace JobListener
+{
+    public interface ILprHandlerFactory
+    {
+        LprHandler Create();
+        void Release(IHandler component);
+    }
+}

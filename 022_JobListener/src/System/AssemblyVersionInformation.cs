@@ -1,0 +1,11 @@
+using System.Reflection;
+
+[assembly: AssemblyInformationalVersion("6.0.16.1")]
+
+namespace System
+{
+    internal static class AssemblyVersionInformation
+    {
+        internal const string Version = "6.0.16.1";
+    }
+}

@@ -1,0 +1,10 @@
+using System.Threading.Tasks;
+using Contracts;
+
+namespace RemoteProxies
+{
+  public interface IJobTransferSender
+  {
+    Task<bool> TransferJob(JobInfo jobInfo);
+  }
+}

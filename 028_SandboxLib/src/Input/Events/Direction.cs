@@ -1,0 +1,12 @@
+namespace SandboxLib.Input.Events
+{
+    /// <summary>
+    /// TunnelDown passes an event from root towards leaves, while BubbleUp passes it from leaves
+    /// back up.
+    /// </summary>
+    public enum Direction
+    {
+        TunnelDown,
+        BubbleUp
+    }
+}

@@ -1,0 +1,105 @@
+using System;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+
+namespace SandboxLib.Render
+{
+    /// <summary>
+    /// Receives the object that a stage passes with SendDataForCurrentStage.
+    /// </summary>
+    public delegate void DataStageEventHandler(object data);
+
+    /// <summary>
+    /// Values shared by every shader; the ShaderGlobal_ prefix marks each parameter in the effect.
+    /// </summary>
+    public interface IEffectGlobalType
+    {
+        Matrix ShaderGlobal_World { get; set; }
+        Matrix ShaderGlobal_View { get; set; }
+        Matrix ShaderGlobal_Projection { get; set; }
+        Matrix ShaderGlobal_InverseTransposeWorld { get; set; }
+        Matrix ShaderGlobal_ViewProjection { get; set; }
+        Matrix ShaderGlobal_InverseViewProjection { get; set; }
+        Matrix[] ShaderGlobal_BonesArray { get; set; }
+
+        /// <summary>
+        /// The ref setters take matrices by reference so large structs are not copied on each call.
+        /// </summary>
+        void Set_ShaderGlobal_World(ref Matrix value);
+        void Set_ShaderGlobal_View(ref Matrix value);
+        void Set_ShaderGlobal_Projection(ref Matrix value);
+        void Set_ShaderGlobal_InverseTransposeWorld(ref Matrix value);
+        void Set_ShaderGlobal_ViewProjection(ref Matrix value);
+        void Set_ShaderGlobal_InverseViewProjection(ref Matrix value);
+        /// <summary>
+        /// Takes the absolute bone transforms, one matrix per bone.
+        /// </summary>
+        void Set_ShaderGlobal_BonesArray(ref Matrix[] boneAbsTransforms);
+        Texture2D ShaderGlobal_Texture { get; set; }
+        Texture2D ShaderGlobal_NormalMap { get; set; }
+        Texture2D ShaderGlobal_SpecularMap { get; set; }
+        Vector3 ShaderGlobal_CameraWorldPosition { get; set; }
+        Vector4 ShaderGlobal_Specular { get; set; }
+        float ShaderGlobal_SpecularIntensity { get; set; }
+        float ShaderGlobal_SpecularPower { get; set; }
+        float ShaderGlobal_Alpha { get; set; }
+    }
+
+    /// <summary>
+    /// Pairs a compiled Effect with the shared values so one variant can be chosen per draw.
+    /// </summary>
+    public interface IEffectWrapper : IEffectGlobalType
+    {
+        Effect Effect { get; }
+        void SetShaderVariant(ShaderVariants variantsFlags);
+    }
+
+    public interface IMessageRenderer : IEffectGlobalType
+    {
+        /// <summary>
+        /// The wrapper whose effect GetShaderEffectToDrawWith hands out for the draw.
+        /// </summary>
+        IEffectWrapper activeEffect { get; }
+        GraphicsDevice Device { get; set; }
+        int UserStagesCount { get; }
+        /// <summary>
+        /// Sets blend, depth and raster states around renderAction.
+        /// </summary>
+        void WithStates(BlendState blend, DepthStencilState depth, RasterizerState raster, Action renderAction);
+        void SetShaderVariant(ShaderVariants variantsFlags);
+        void EachShaderPassApply(Action renderAction);
+        /// <summary>
+        /// Stage is an index; UserStagesCount gives how many user stages there are.
+        /// </summary>
+        bool Render(int stage, Action<IMessageRenderer> renderAction);
+        void SendDataForCurrentStage(object value);
+        Effect GetShaderEffectToDrawWith();
+    }
+
+    /// <summary>
+    /// Flags can be combined, so each value needs its own bit: Vertex_Colour | Vertex_Normal is 3.
+    /// </summary>
+    [System.Flags]
+    public enum ShaderVariants
+    {
+        None = 0,
+
+        Vertex_Colour = 1 << 0,
+        Vertex_Normal = 1 << 1,
+        Vertex_TexCoords = 1 << 2,
+        Vertex_Skinned = 1 << 3,
+        Vertex_Colour_LineBias = 1 << 4,
+
+
+        Colour_FromTexture = 1 << 5,
+        Normal_FromNormalMap = 1 << 6,
+
+        PassInstanceBuffer = 1 << 7,
+
+        /// <summary>
+        /// Any new variant has to take the next free bit, after 1 &lt;&lt; 9.
+        /// </summary>
+        Deferred_CurveXY = 1 << 8,
+        Spec_FromSpecularMap = 1 << 9
+    }
+}

@@ -1,0 +1,10 @@
+namespace SandboxLib.Shapes._2D
+{
+    public enum RectangleFSideOptions
+    {
+        TopSide,
+        RightSide,
+        BottomSide,
+        LeftSide
+    }
+}
