@@ -71,7 +71,8 @@ namespace Configuration
 
 			configuration[spoolerIdKey] = generatedGuid;
 			var serializedConfiguration = JsonConvert.SerializeObject(configuration, Formatting.Indented);
-			File.WriteAllText(configurationPath, serializedConfiguration);
+			// Written back in the raw form that reading expects: each backslash is doubled again on read.
+			File.WriteAllText(configurationPath, serializedConfiguration.Replace(@"\\", @"\"));
 		}
 
 		public async Task InitializeRemoteConfiguration(IRemoteConfigurationProvider remoteConfigurationProvider)
@@ -274,7 +275,7 @@ namespace Configuration
 		{
 			configurationUpdater?.Dispose(1000);
 			configurationUpdater = null;
-			remoteConfigurationProvider.Stop();
+			remoteConfigurationProvider?.Stop();
 		}
     }
 }

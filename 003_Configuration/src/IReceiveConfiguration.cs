@@ -32,7 +32,7 @@ namespace Configuration
         [ConfigurationKey(DefaultValue = 256000L, IsOverridable = true)]
         long HeaderAnalysisBufferSize { get; }
 
-        [ConfigurationKey(DefaultValue = JobLanguage.AUTODETECT, IsOverridable = true)]
+        [ConfigurationKey(DefaultValue = JobLanguage.Autodetect, IsOverridable = true)]
         JobLanguage DefaultJobLanguage { get; }
 
         [ConfigurationKey(Key = "billing-codes-enabled")]

@@ -33,6 +33,11 @@ namespace Contracts
         Jdf,
         Spl,
         Ejl,
-        Other
+        Other,
+        PsLevel3,
+        Por,
+        PsPs3,
+        Autodetect,
+        OpenXps
     }
 }

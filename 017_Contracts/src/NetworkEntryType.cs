@@ -7,5 +7,8 @@ namespace Contracts
     {
         NrgGroup,
         DefaultFlexiSpooler,
+        Subnet,
+        Controller,
+        Discovery
     }
 }

@@ -21,15 +21,15 @@ namespace Contracts
 
 		static PositionExtension()
 		{
-			positions[(int) Position.NorthWest] = "1,1";
-			positions[(int) Position.North] = "1,2";
-			positions[(int) Position.NorthEast] = "1,3";
-			positions[(int) Position.West] = "2,1";
-			positions[(int) Position.Center] = "2,2";
-			positions[(int) Position.East] = "2,3";
-			positions[(int) Position.SouthWest] = "3,1";
-			positions[(int) Position.South] = "3,2";
-			positions[(int) Position.SouthEast] = "3,3";
+			positions[(int) Position.TopLeft] = "1,1";
+			positions[(int) Position.TopCenter] = "1,2";
+			positions[(int) Position.TopRight] = "1,3";
+			positions[(int) Position.MiddleLeft] = "2,1";
+			positions[(int) Position.MiddleCenter] = "2,2";
+			positions[(int) Position.MiddleRight] = "2,3";
+			positions[(int) Position.BottomLeft] = "3,1";
+			positions[(int) Position.BottomCenter] = "3,2";
+			positions[(int) Position.BottomRight] = "3,3";
 		}
 	}
 }

@@ -116,6 +116,7 @@ namespace Contracts
         TelvaTo,
         OkiSxp,
         HP,
-        Epson
+        Epson,
+        XeroxVersalink
     }
 }

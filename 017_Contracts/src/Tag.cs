@@ -41,6 +41,9 @@ namespace Contracts
         
         Xps,
 
-        Print3D
+        Print3D,
+
+        PwgRasterWrapPdf,
+        SchemaCpPrintV2
     }
 }

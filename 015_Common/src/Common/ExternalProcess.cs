@@ -58,6 +58,8 @@ namespace Common
 
 			process.Exited += ( sender, args ) =>
 			{
+				// Exited can come before the last output lines; this waits for both streams to end.
+				process.WaitForExit();
 				// Success means exit code zero; TrySetResult tolerates a repeated Exited event.
 				processExecution.TrySetResult( new ProcessResult( process.ExitCode == 0, standardOutput, errorOutput, null ) );
 			};

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -11,7 +12,7 @@ namespace Common
 {
     public static class ModificationExtensions
     {
-        private static readonly JobLanguage[] wrappableLanguages = { JobLanguage.Pdf, JobLanguage.Ps, JobLanguage.PsLevel3, JobLanguage.Por, JobLanguage.Tiff, JobLanguage.PsPs3 };
+        private static readonly JobLanguage[] wrappableLanguages = { JobLanguage.Pdf, JobLanguage.PostScript, JobLanguage.PsLevel3, JobLanguage.Por, JobLanguage.Tiff, JobLanguage.PsPs3 };
 
         public static bool NeedAddPjl(this PrintRequest request)
         {
@@ -21,7 +22,7 @@ namespace Common
 
             // PJL is added only when the job has none, the printer has the wrap tag, the job has
             // exactly one language and it is wrappable, and the vendor is not Default.
-            bool needXcpt = notPjl && wrapEnabled && wrappableLanguage && request.Printer.Vendor != PrinterVendor.Default;
+            bool needXcpt = notPjl && wrapEnabled && wrappableLanguage && request.Printer.Vendor != PrinterVendor.Unknown;
             return needXcpt;
         }
 
