@@ -165,7 +165,7 @@ namespace JobStores
 
 		private void CreateRemoteDocumentStore()
 		{
-			if (this.jobStoreConfiguration.JobReplication == JobReplication.On)
+			if (this.jobStoreConfiguration.JobReplication == JobReplication.SharedFolder)
 			{
 				this.replicationStore = this.factory.CreateRemote();
 				this.replicationStore?.Initialize();
