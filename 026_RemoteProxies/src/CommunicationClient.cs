@@ -114,7 +114,7 @@ namespace RemoteProxies
             Address = new Uri(address);
             GetControllerId();
 
-            if (locationConfiguration.DiscoveryMode != DiscoveryMode.AutoDiscovery || !configuration.UpdateLocations)
+            if (locationConfiguration.DiscoveryMode != DiscoveryMode.DhcpOption9 || !configuration.UpdateLocations)
                 return;
             logger.Debug("Getting newest Server IPs.");
 
@@ -145,7 +145,7 @@ namespace RemoteProxies
         {
             Address = address;
 
-            if (locationConfiguration.DiscoveryMode != DiscoveryMode.AutoDiscovery || !configuration.UpdateLocations)
+            if (locationConfiguration.DiscoveryMode != DiscoveryMode.DhcpOption9 || !configuration.UpdateLocations)
                 return;
             logger.Debug("Getting newest Controller IPs.");
             var response =
@@ -241,9 +241,9 @@ namespace RemoteProxies
                     var reply = await ymqCluster.TryRequest<TRequest, TReply>(service,
                         data, TimeSpan.FromTicks(configuration.ConnectionLostTimeout.Ticks * (long)Math.Pow(2, retry))).ConfigureAwait(false);
 
-                    // A definite failure or timeout is final. Other non-success results repeat
-                    // only when shouldRetry is set.
-                    if (reply.Result == RequestResult.Failed || reply.Result == RequestResult.TimeoutExpired || !shouldRetry)
+                    // A reply, a definite failure or a timeout is final. Other results repeat only
+                    // when shouldRetry is set.
+                    if (reply.Result == RequestResult.Success || reply.Result == RequestResult.Failed || reply.Result == RequestResult.TimeoutExpired || !shouldRetry)
                         return new Response<TReply>(reply);
                 }
                 else

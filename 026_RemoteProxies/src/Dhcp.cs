@@ -168,8 +168,16 @@ namespace RemoteProxies
         {
             logger.Debug("Initializing DHCP API.");
             uint version;
-            DhcpNative.DhcpCApiInitialize(out version);
-            logger.Trace($"Initialized DHCP API with version [{version}].");
+            try
+            {
+                DhcpNative.DhcpCApiInitialize(out version);
+                logger.Trace($"Initialized DHCP API with version [{version}].");
+            }
+            catch (Exception e)
+            {
+                // The DHCP client API is Windows-only; elsewhere the later calls fail and are caught.
+                logger.Warn(e, "DHCP API is not available.");
+            }
         }
 
         public bool ListenForDhcpChanges(string interfaceId)

@@ -110,6 +110,9 @@ namespace RemoteProxies
 
         public async Task<Response> TrySend<TRequest>(string service, TRequest requestData, Dictionary<string, string> headers = null)
         {
+            // Not connected yet, or disconnected: nothing to send through.
+            if (CurrentClient == null)
+                return new Response(ResponseStatus.CouldNotSend);
             var response = await CurrentClient.TrySend(service, requestData, headers).ConfigureAwait(false);
             if (response.Status == ResponseStatus.CouldNotSend)
             {
@@ -120,6 +123,8 @@ namespace RemoteProxies
 
         public async Task<Response<TReply>> SendRequest<TRequest, TReply>(string service, TRequest requestData, Dictionary<string, string> headers = null)
         {
+            if (CurrentClient == null)
+                return Response<TReply>.CouldNotSend;
             var response = await CurrentClient.SendRequest<TRequest, TReply>(service, requestData, headers).ConfigureAwait(false);
             if (response.Status == ResponseStatus.CouldNotSend)
             {

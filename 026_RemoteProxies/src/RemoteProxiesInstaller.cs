@@ -28,7 +28,7 @@ namespace RemoteProxies
             // This keeps it above the first per-request timeout computed in CommunicationClient.
             var connectionSettings = new ConnectionSettings(configuration.SpoolerId.ToString(), identity, securitySettings, TimeSpan.FromTicks(2 * configuration.ConnectionLostTimeout.Ticks));
             // One serializer instance is shared by YMQ and by the serializer registrations below.
-            container.Register(Component.For<IYmq>().ImplementedBy<Ymq.Ymq>()
+            container.Register(Component.For<IYmq>().ImplementedBy<global::Ymq.Ymq>()
                 .DependsOn(Dependency.OnValue<ConnectionSettings>(connectionSettings),
                     Dependency.OnValue<IDataSerializer>(serializer)));
 

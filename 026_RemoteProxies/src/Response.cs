@@ -34,9 +34,11 @@ namespace RemoteProxies
 
         public Response(Request<TReply> request) : base(ResponseStatus.Succeeded)
         {
-            // The YMQ result name is mapped to ResponseStatus case-insensitively. A name with no
-            // matching status throws.
-            Status = (ResponseStatus)Enum.Parse(typeof (ResponseStatus), request.Result.ToString(), true);
+            // Success and an expired timeout have their own names on the YMQ side; the other YMQ
+            // result names are mapped to ResponseStatus case-insensitively.
+            Status = request.Result == RequestResult.Success ? ResponseStatus.Succeeded
+                : request.Result == RequestResult.TimeoutExpired ? ResponseStatus.CouldNotReply
+                : (ResponseStatus)Enum.Parse(typeof (ResponseStatus), request.Result.ToString(), true);
             Data = request.Reply;
         }
     }

@@ -16,7 +16,7 @@ namespace RemoteProxies
     /// Talks to the controller through ICommunicationClient and tracks offline mode from connection
     /// state.
     /// </summary>
-    internal class ServerProxy : UserServer, IServerProxy
+    internal class ServerProxy : UserServer, IServerProxy, IJobListProvider, IPrintNotifier, IRemoteConfigurationProvider
     {
         private readonly IConfiguration configuration;
         private bool offlineMode;
