@@ -38,6 +38,7 @@ namespace Contracts
         Por,
         PsPs3,
         Autodetect,
-        OpenXps
+        OpenXps,
+        PclXlRoamDocuments
     }
 }

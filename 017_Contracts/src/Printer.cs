@@ -117,6 +117,8 @@ namespace Contracts
         OkiSxp,
         HP,
         Epson,
-        XeroxVersalink
+        XeroxVersalink,
+        TriumphAdler,
+        NakaKodex
     }
 }

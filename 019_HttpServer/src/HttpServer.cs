@@ -152,7 +152,7 @@ namespace HttpServer
 
             // Non-store certificates are installed into the My store, so the binding uses that
             // store value here.
-            var storeName = (StoreName)(this.securityConfiguration.CertificateSource == CertificateSource.WindowsStore ? (int)this.securityConfiguration.CertificateStore : 5);
+            var storeName = (StoreName)(this.securityConfiguration.CertificateSource == CertificateSource.WindowsCertificationStore ? (int)this.securityConfiguration.CertificateStore : 5);
             certificateBindingConfiguration.Bind(new CertificateBinding(thumbprint, storeName, ip, guid));
         }
 

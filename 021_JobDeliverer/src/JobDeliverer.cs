@@ -41,7 +41,7 @@ namespace JobDeliverer
                 return new PrintAttempt(true, Print(request, job, jobPrinter));
 
             return new PrintAttempt(false, 
-                Task.FromResult(new PrintResult(request.RequestId, request.PrintJob.JobGuid, ResultCode.Retry, $"Printer was not initiated correctly. {printerInitialized.ErrorMessage}", PrintReport.FromRequest(request))));
+                Task.FromResult(new PrintResult(request.RequestId, request.PrintJob.JobGuid, ResultCode.PrinterNotAvailable, $"Printer was not initiated correctly. {printerInitialized.ErrorMessage}", PrintReport.FromRequest(request))));
         }
 
         private void SaveRequest(PrintRequest request, Job job)
@@ -77,8 +77,8 @@ namespace JobDeliverer
                 var printerCompleted = jobPrinter.Finish();
                 return new PrintResult(request.RequestId, jobId,
                     printerCompleted.Success
-                        ? ResultCode.Succeed
-                        : ResultCode.Failed,
+                        ? ResultCode.Success
+                        : ResultCode.Failure,
                     printerCompleted.ErrorMessage,
                     PrintReport.FromRequest(request));
             }
@@ -86,7 +86,7 @@ namespace JobDeliverer
             {
                 logger.ErrorWithDump(ex, $"Failed to print job [{jobId}].", deliveryConfiguration.DumpMemoryOnCrash);
                 jobPrinter.Finish();
-                return new PrintResult(request.RequestId, jobId, ResultCode.Failed, ex.Message, PrintReport.FromRequest(request));
+                return new PrintResult(request.RequestId, jobId, ResultCode.Failure, ex.Message, PrintReport.FromRequest(request));
             }
             finally
             {

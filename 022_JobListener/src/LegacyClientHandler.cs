@@ -114,7 +114,7 @@ namespace JobListener
 					if (message == null)
 						break;
 
-					messageParts = message.Split(':');
+					messageParts = message.Split(new[] { ':' }, 2);
 					var method = messageParts[0];
 					var parameter = messageParts[1];
 
@@ -164,8 +164,8 @@ namespace JobListener
 			}
 			finally
 			{
-				job?.Data?.Dispose();
 				zip?.Dispose();
+				job?.Data?.Dispose();
 
 				saving.TrySetResult(null);
 			}
@@ -233,7 +233,10 @@ namespace JobListener
 			{
 				await jobStore.Save(jobInfo.Id, jobInfo).ConfigureAwait(false);
 				logger.Debug($"Saving data file to job store finished successfully, jobId=[{jobInfo.Id}], senderAddress=[{jobInfo.SenderAddress}], size=[{jobInfo.Size}], jobStatus=[saved].");
-				job.Data.Dispose();
+				// The inflater writes into the job data, so it is closed first.
+				zip?.Dispose();
+				zip = null;
+				job?.Data.Dispose();
 				job = null;
 				return;
 			}

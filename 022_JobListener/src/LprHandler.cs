@@ -80,7 +80,7 @@ namespace JobListener
                 byte lprByte = await ReadByte().ConfigureAwait(false);
                 switch (lprByte)
                 {
-                    case (byte)LprCommandCode.JobSpooling:
+                    case LprSpecialChar.ReceiveJobCommand:
                         logger.Info($"Receive job command obtained, jobId=[{jobId}], senderAddress=[{senderAddress}].");
                         await GetQueueName().ConfigureAwait(false);
                         await ReadAndSaveJobFiles().ConfigureAwait(false);
@@ -119,7 +119,7 @@ namespace JobListener
 
         private async Task GetQueueName()
         {
-            LprCommand command = new LprCommand { Code = (byte)LprCommandCode.JobSpooling };
+            LprCommand command = new LprCommand { Code = LprSpecialChar.ReceiveJobCommand };
             await ReadCommandOperands(command).ConfigureAwait(false);
             await SendOkToContinue().ConfigureAwait(false);
             queueName = command.Operands[0];
@@ -131,14 +131,14 @@ namespace JobListener
         {
             var bytes = new List<byte>();
             byte lprByte = 0;
-            while (lprByte != (byte)LprSeparators.LineFeed)
+            while (lprByte != LprSpecialChar.LF)
             {
                 lprByte = await ReadByte().ConfigureAwait(false);
                 switch (lprByte)
                 {
-                    case (byte)LprSeparators.Space:
-                    case (byte)LprSeparators.HorizontalTab:
-                    case (byte)LprSeparators.LineFeed:
+                    case LprSpecialChar.Space:
+                    case LprSpecialChar.Tab:
+                    case LprSpecialChar.LF:
                         command.Operands.Add(receiveConfiguration.LprEncoding.GetString(bytes.ToArray()).Trim());
                         bytes.Clear();
                         break;
@@ -156,7 +156,7 @@ namespace JobListener
 
         private async Task RejectLprCommunication()
         {
-            byte[] rejecting = { (byte)LprResult.Error };
+            byte[] rejecting = { LprSpecialChar.BadAcknowledge };
 
             try
             {
@@ -178,17 +178,17 @@ namespace JobListener
                 LprCommand command = new LprCommand { Code = await ReadByte().ConfigureAwait(false) };
                 await ReadCommandOperands(command).ConfigureAwait(false);
                 await SendOkToContinue().ConfigureAwait(false);
-                if (command.Code == (byte)LprCommandCode.ReceiveControlFile)
+                if (command.Code == LprSpecialChar.ReceiveControlFileCommand)
                 {
                     await ReadControlFile(realJobLength).ConfigureAwait(false);
                 }
-                else if (command.Code == (byte)LprCommandCode.ReceiveDataFile)
+                else if (command.Code == LprSpecialChar.ReceiveDataFileCommand)
                 {
                     realJobLength = await SaveDataFile(command).ConfigureAwait(false);
                 }
             }
             jobInfo.Size = realJobLength;
-            jobStore.Save(jobInfo.Id, jobInfo);
+            await jobStore.Save(jobInfo.Id, jobInfo).ConfigureAwait(false);
             saving.SetResult(realJobLength);
         }
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Common;
 using Contracts;
 
 namespace JobModifier
@@ -14,7 +15,7 @@ namespace JobModifier
             Modifications = new List<HeaderModification>();
 
             var finishingOptions = printRequest.PrintJob.FinishingOptions;
-            if (finishingOptions.Side != SideFinishingOption.NotSet)
+            if (finishingOptions.Side != SideFinishingOption.Unset)
             {
                 ApplySide(finishingOptions.Side);
             }
@@ -42,7 +43,7 @@ namespace JobModifier
                 {
                     Modifications.ReplaceValue("BINDING", "LONGEDGE");
                 }
-                else if (sideModification == SideFinishingOption.DuplexTumble)
+                else if (sideModification == SideFinishingOption.DuplexShortEdge)
                 {
                     Modifications.ReplaceValue("BINDING", "SHORTEDGE");
                 }

@@ -13,8 +13,8 @@ namespace JobModifier
         {
             Modifications = new List<HeaderModification>();
 
-            Modifications.ReplaceQuotedValue(variableName: "JOBNAME", printRequest.PrintJob.GetTruncatedJobTitleToMaxByteCount(maxChars: 64, jobLanguageEncoding: printRequest.Printer.JobEncoding));
-            Modifications.ReplaceValue(@"JOBATTR=""@ACNA", newValue: $@"{printRequest.PrintJob.GetTruncatedJobTitleToMaxByteCount(maxChars: 32, jobLanguageEncoding: printRequest.Printer.JobEncoding)}""");
+            Modifications.ReplaceQuotedValue(variableName: "JOBNAME", printRequest.PrintJob.GetTruncatedJobTitleToMaxByteCount(maxJobTitleByteCount: 64, encoding: printRequest.Printer.JobEncoding));
+            Modifications.ReplaceValue(@"JOBATTR=""@ACNA", newValue: $@"{printRequest.PrintJob.GetTruncatedJobTitleToMaxByteCount(maxJobTitleByteCount: 32, encoding: printRequest.Printer.JobEncoding)}""");
             Modifications.ReplaceValue(@"JOBATTR=""@JOAU", $@"{printRequest.User.UserName}""");
             Modifications.ReplaceValue(@"JOBATTR=""@DAID", $@"{printRequest.PrintJob.JobId}""");
             Modifications.Replace(@"^@PJL\s+COMMENT\s+DNAME", $@"@PJL COMMENT DNAME=""{printRequest.PrintJob.JobTitle}""");

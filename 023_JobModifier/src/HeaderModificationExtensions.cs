@@ -29,13 +29,13 @@ namespace JobModifier
         public static void ReplaceQuotedValue(this List<HeaderModification> modifications, string variableName, string newValue,
             bool addWhenNotFoundBeforeInsertionLine = true)
         {
-            modifications.Replace(@".*@PJL\s+SET\s+" + variableName, "@PJL SET " + variableName + "=\"" + newValue?.Replace("\"", string.Empty) + "\"", addWhenNotFoundBeforeInsertionLine);
+            modifications.Replace(@".*@PJL\s+SET\s+" + variableName + @"\s*=", "@PJL SET " + variableName + "=\"" + newValue?.Replace("\"", string.Empty) + "\"", addWhenNotFoundBeforeInsertionLine);
         }
 
         public static void ReplaceValue(this List<HeaderModification> modifications, string variableName, string newValue,
             bool addWhenNotFoundBeforeInsertionLine = true)
         {
-            modifications.Replace(@".*@PJL\s+SET\s+" + variableName, "@PJL SET " + variableName + "=" + newValue, addWhenNotFoundBeforeInsertionLine);
+            modifications.Replace(@".*@PJL\s+SET\s+" + variableName + @"\s*=", "@PJL SET " + variableName + "=" + newValue, addWhenNotFoundBeforeInsertionLine);
         }
 
         public static void Add(this List<HeaderModification> modifications, string substitution)
@@ -45,7 +45,7 @@ namespace JobModifier
 
         public static void Remove(this List<HeaderModification> modifications, string headerName)
         {
-            modifications.Replace(@".*@PJL\s+SET\s+" + headerName, string.Empty, false);
+            modifications.Replace(@".*@PJL\s+SET\s+" + headerName + @"\s*=", string.Empty, false);
         }
 
         public static void AddPjlModification(this List<IHeaderModificationGroup> modifications, PrintRequest request, IHeaderModificationGroup modificationGroup)

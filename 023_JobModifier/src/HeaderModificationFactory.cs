@@ -21,8 +21,7 @@ namespace JobModifier
             List<IHeaderModificationGroup> modifications = new List<IHeaderModificationGroup>();
             switch (request.Printer.Vendor)
             {
-                case PrinterVendor.Konica:
-                case PrinterVendor.Minolta:
+                case PrinterVendor.KonicaMinolta:
                 case PrinterVendor.TriumphAdler:
                     modifications.AddPjlModification(request, new KonicaPjlModifications(request));
                     break;
@@ -40,7 +39,9 @@ namespace JobModifier
                 case PrinterVendor.Toshiba:
                 case PrinterVendor.Olivetti:
                 case PrinterVendor.NakaKodex:
-                    modifications.AddPjlModification(request, new ToshibaPjlModifications(deliveryConfiguration, request));
+                    var toshibaModifications = new ToshibaPjlModifications(deliveryConfiguration, request);
+                    modifications.AddPjlModification(request, toshibaModifications);
+                    modifications.AddPostScriptModification(request, toshibaModifications.PsModifications);
                     break;
 
                 case PrinterVendor.Sharp:
@@ -68,7 +69,7 @@ namespace JobModifier
                     modifications.AddPjlModification(request, new EpsonPjlModifications(request));
                     break;
 
-                case PrinterVendor.Generic:
+                case PrinterVendor.Unknown:
                 default:
                     logger.Info("Printer vendor [{0}] - no vendor specific PJL modifications will be applied.", request.Printer.Vendor);
                     break;

@@ -130,7 +130,8 @@ namespace JobModifier
                 return false;
             }
 
-            var result = Regex.Replace(line, modificaton.Pattern, modificaton.Substitution, HeaderModifier.regexOptions);
+            // "$" is escaped so that user names, titles and values are written as they are.
+            var result = Regex.Replace(line, modificaton.Pattern, modificaton.Substitution.Replace("$", "$$"), HeaderModifier.regexOptions);
             var resultBuffer = this.request.Printer.JobEncoding.GetBytes(result);
 
             outputBuffers.Add(resultBuffer);
@@ -155,7 +156,8 @@ namespace JobModifier
             // emitted now and nothing is carried over.
             if (this.headerModificationGroups.Any() || restOfLineToSkip == 0)
             {
-                this.previousBuffer = restOfLineToSkip > 0 ? buffer.SubArray(position, restOfLineToSkip) : new byte[0];
+                // A copy: the input may be the caller's read buffer, which is refilled before the next call.
+                this.previousBuffer = restOfLineToSkip > 0 ? (byte[])buffer.SubArray(position, restOfLineToSkip).Clone() : new byte[0];
             }
             else
             {

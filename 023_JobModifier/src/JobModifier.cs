@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -110,11 +111,16 @@ namespace JobModifier
         private void WriteFirstModifiedBuffer(byte[] buffer, int readBytes)
         {
             var xcptRange = new XcptRange(0, 0);
-            if (request.PrintJob.JobLanguages.Contains(JobLanguage.XCPT))
+            if (request.PrintJob.JobLanguages.Contains(JobLanguage.Xpif))
             {
                 // When no XCPT is found, the range stays at 0–0, so the whole buffer is treated as
                 // the rest of the job.
                 xcptRange = buffer.FindXcpt();
+            }
+            else if (!request.NeedAddPjl() && request.NeedAddXcpt())
+            {
+                // The first PJL line goes ahead of the new XCPT, so the rest starts after it.
+                xcptRange = new XcptRange(0, buffer.PositionOfSecondPjlLine());
             }
             WriteModifiedPjlBeforeXcpt(buffer, xcptRange);
             WriteModifiedXcpt(buffer, xcptRange);
@@ -138,7 +144,7 @@ namespace JobModifier
             {
                 return request.Printer.JobEncoding.GetBytes("\x1B%-12345X@PJL JOB\n");
             }
-            if (request.PrintJob.JobLanguages.Contains(JobLanguage.XCPT))
+            if (request.PrintJob.JobLanguages.Contains(JobLanguage.Xpif))
             {
                 return buffer.SubArray(0, xcptRange.StartPosition);
             }
@@ -160,7 +166,7 @@ namespace JobModifier
         {
             var xcpt = new XcptInJob(string.Empty, false);
 
-            if (request.PrintJob.JobLanguages.Contains(JobLanguage.XCPT))
+            if (request.PrintJob.JobLanguages.Contains(JobLanguage.Xpif))
             {
                 xcpt = buffer.GetXcptFromBuffer(xcptRange);
             }

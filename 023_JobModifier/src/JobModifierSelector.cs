@@ -10,7 +10,7 @@ namespace JobModifier
 {
     public class JobModifierSelector: DefaultTypedFactoryComponentSelector
     {
-        private readonly List<JobLanguage> parserSupportedLanguagesForModification = new List<JobLanguage> {JobLanguage.PCLXL, JobLanguage.XPS, JobLanguage.PS, JobLanguage.PCLXLRoamDocuments, JobLanguage.SPL};
+        private readonly List<JobLanguage> parserSupportedLanguagesForModification = new List<JobLanguage> {JobLanguage.PclXl, JobLanguage.Xps, JobLanguage.PostScript, JobLanguage.PclXlRoamDocuments, JobLanguage.Spl};
 
         protected override Type GetComponentType(MethodInfo method, object[] arguments)
         {
@@ -29,7 +29,7 @@ namespace JobModifier
                     var jobLanguages = job?.Info.JobLanguages;
 
                     // If the job argument is not a Job, jobLanguages is null and this call throws.
-                    if (jobLanguages.Contains(JobLanguage.PDF))
+                    if (jobLanguages.Contains(JobLanguage.Pdf))
                     {
                         return typeof(PdfJobModifier);
                     }
@@ -54,7 +54,7 @@ namespace JobModifier
             // True when any of greyscale, non-OneSided sides, a watermark or a copies count is
             // set.
             return !(!finishingOptions.ForceBw &&
-                finishingOptions.Side == SideFinishingOption.OneSided &&
+                finishingOptions.Side == SideFinishingOption.Unset &&
                 finishingOptions.Watermark == null &&
                 finishingOptions.CopiesCount == null);
         }

@@ -80,14 +80,14 @@ namespace JobModifier
 
         private void ApplyBinding(Binding binding)
         {
-            if (binding != Binding.NotSet)
+            if (binding != Binding.Unset)
             {
                 Modifications.ReplaceValue("BINDING", binding.ToString().ToUpperInvariant());
             }
         }
         private void ApplyPunching(Punching punching)
         {
-            if (punching != Punching.NotSet)
+            if (punching != Punching.Unset)
             {
                 Modifications.ReplaceValue("PUNCH", "ON");
                 Modifications.ReplaceValue("PUNCHNUM", GetHolesNumber(punching));
@@ -100,19 +100,19 @@ namespace JobModifier
             string result;
             switch (punching)
             {
-                case Punching.Punch2HolesLeft:
-                case Punching.Punch2HolesRight:
-                case Punching.Punch2HolesTop:
+                case Punching.LeftTwoHoles:
+                case Punching.RightTwoHoles:
+                case Punching.TopTwoHoles:
                     result = "2";
                     break;
-                case Punching.Punch3HolesLeft:
-                case Punching.Punch3HolesRight:
-                case Punching.Punch3HolesTop:
+                case Punching.LeftThreeHoles:
+                case Punching.RightThreeHoles:
+                case Punching.TopThreeHoles:
                     result = "3";
                     break;
-                case Punching.Punch4HolesLeft:
-                case Punching.Punch4HolesRight:
-                case Punching.Punch4HolesTop:
+                case Punching.LeftFourHoles:
+                case Punching.RightFourHoles:
+                case Punching.TopFourHoles:
                     result = "4";
                     break;
                 default:
@@ -127,19 +127,19 @@ namespace JobModifier
             string result;
             switch (punching)
             {
-                case Punching.Punch2HolesTop:
-                case Punching.Punch3HolesTop:
-                case Punching.Punch4HolesTop:
+                case Punching.TopTwoHoles:
+                case Punching.TopThreeHoles:
+                case Punching.TopFourHoles:
                     result = "TOP";
                     break;
-                case Punching.Punch2HolesRight:
-                case Punching.Punch3HolesRight:
-                case Punching.Punch4HolesRight:
+                case Punching.RightTwoHoles:
+                case Punching.RightThreeHoles:
+                case Punching.RightFourHoles:
                     result = "RIGHT";
                     break;
-                case Punching.Punch2HolesLeft:
-                case Punching.Punch3HolesLeft:
-                case Punching.Punch4HolesLeft:
+                case Punching.LeftTwoHoles:
+                case Punching.LeftThreeHoles:
+                case Punching.LeftFourHoles:
                     result = "LEFT";
                     break;
                 default:
@@ -152,23 +152,23 @@ namespace JobModifier
         {
             switch (stapling)
             {
-                case Stapling.Dual:
+                case Stapling.LeftTwoStaples:
                     Modifications.ReplaceValue("FINISH", "ANY2POINT");
                     Modifications.ReplaceValue("BINDING", "LEFT");
                     break;
-                case Stapling.Right:
+                case Stapling.RightTwoStaples:
                     Modifications.ReplaceValue("FINISH", "ANY2POINT");
                     Modifications.ReplaceValue("BINDING", "RIGHT");
                     break;
-                case Stapling.Top:
+                case Stapling.TopTwoStaples:
                     Modifications.ReplaceValue("FINISH", "ANY2POINT");
                     Modifications.ReplaceValue("BINDING", "TOP");
                     break;
-                case Stapling.Left:
+                case Stapling.TopLeftOneStaple:
                     Modifications.ReplaceValue("FINISH", "LEFT1POINT");
                     Modifications.ReplaceValue("BINDING", "LEFT");
                     break;
-                case Stapling.Saddle:
+                case Stapling.TopRightOneStaple:
                     Modifications.ReplaceValue("FINISH", "RIGHT1POINT");
                     Modifications.ReplaceValue("BINDING", "RIGHT");
                     break;
@@ -179,16 +179,16 @@ namespace JobModifier
         {
             switch (folding)
             {
-                case Folding.CenterFold:
+                case Folding.InHalf:
                     Modifications.ReplaceValue("FOLDING", "CENTERFOLDIN");
                     break;
-                case Folding.LetterFold:
+                case Folding.Letter:
                     Modifications.ReplaceValue("FOLDING", "LETTERFOLDIN");
                     break;
-                case Folding.ZFold:
+                case Folding.ZShaped:
                     Modifications.ReplaceValue("FOLDING", "ZFOLD");
                     break;
-                case Folding.DoubleParallelFolding:
+                case Folding.InHalfAllTogether:
                     Modifications.ReplaceValue("FOLDING", "CENTERFOLDIN");
                     Modifications.ReplaceValue("KMFOLDINGTYPE", "ALLPAGE");
                     break;

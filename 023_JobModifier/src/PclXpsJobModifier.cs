@@ -33,7 +33,7 @@ namespace JobModifier
             logger.Info($"Initializing Parser for modification version [{ParserApi.GetParserVersion()}], font path [{ParserApi.FontPath}].");
             var parserReturnCode = ParserReturnCode.PARSER_OK;
             // The parser handle must be valid before any of the SetX calls below.
-            this.parserHandle = ParserApi.ParserInit(ParserApi.FontPath, null, ref parserReturnCode);
+            this.parserHandle = ParserApi.ParserInit(ParserApi.FontPath, null, out parserReturnCode);
             if (parserReturnCode != ParserReturnCode.PARSER_OK)
             {
                 throw new ApplicationException($"Failed to initialize Parser with error [{parserReturnCode}].");
@@ -83,7 +83,7 @@ namespace JobModifier
             {
                 // Short-edge binding maps to "horizontal"; every other duplex side maps to
                 // "vertical".
-                this.SetFinishingOption("duplex", finishingOptions.Side == SideFinishingOption.TwoSidedShortEdge ? "horizontal" : "vertical");
+                this.SetFinishingOption("duplex", finishingOptions.Side == SideFinishingOption.DuplexShortEdge ? "horizontal" : "vertical");
             }
 
             if (finishingOptions.ForceBw)

@@ -12,8 +12,9 @@ namespace JobModifier
         public RicohPjlModifications(PrintRequest printRequest)
         {
             Modifications = new List<HeaderModification>();
-            Modifications.ReplaceQuotedValue(
-                "USERCODE", printRequest.PrintJob.VendorSpecifics.RicohUserCode, true);
+            if (printRequest.PrintJob.VendorSpecifics != null)
+                Modifications.ReplaceQuotedValue(
+                    "USERCODE", printRequest.PrintJob.VendorSpecifics.RicohUserCode, true);
             FinishingOptions finishingOptions = printRequest.PrintJob.FinishingOptions;
 
             ApplyStapling(finishingOptions.Stapling);
@@ -26,23 +27,23 @@ namespace JobModifier
         {
             switch (stapling)
             {
-                case Stapling.Left:
+                case Stapling.TopLeftOneStaple:
                     Modifications.ReplaceValue(
                         "STAPLE", "LEFTTOP", true);
                     break;
-                case Stapling.Right:
+                case Stapling.TopRightOneStaple:
                     Modifications.ReplaceValue(
                         "STAPLE", "RIGHTTOP", true);
                     break;
-                case Stapling.LeftTwo:
+                case Stapling.LeftTwoStaples:
                     Modifications.ReplaceValue(
                         "STAPLE", "LEFT2PORT", true);
                     break;
-                case Stapling.RightTwo:
+                case Stapling.RightTwoStaples:
                     Modifications.ReplaceValue(
                         "STAPLE", "RIGHT2PORT", true);
                     break;
-                case Stapling.TopTwo:
+                case Stapling.TopTwoStaples:
                     Modifications.ReplaceValue(
                         "STAPLE", "TOP2PORT", true);
                     break;
@@ -51,7 +52,7 @@ namespace JobModifier
 
         void ApplyPunching(Punching punching)
         {
-            if (punching == Punching.None)
+            if (punching == Punching.Unset)
             {
                 return;
             }
@@ -66,17 +67,17 @@ namespace JobModifier
         {
             switch (punching)
             {
-                case Punching.Left2Holes:
-                case Punching.Left3Holes:
-                case Punching.Left4Holes:
+                case Punching.LeftTwoHoles:
+                case Punching.LeftThreeHoles:
+                case Punching.LeftFourHoles:
                     return "LEFTPORT";
-                case Punching.Right2Holes:
-                case Punching.Right3Holes:
-                case Punching.Right4Holes:
+                case Punching.RightTwoHoles:
+                case Punching.RightThreeHoles:
+                case Punching.RightFourHoles:
                     return "RIGHTPORT";
-                case Punching.Top2Holes:
-                case Punching.Top3Holes:
-                case Punching.Top4Holes:
+                case Punching.TopTwoHoles:
+                case Punching.TopThreeHoles:
+                case Punching.TopFourHoles:
                     return "TOPPORT";
             }
             return "";
@@ -86,17 +87,17 @@ namespace JobModifier
         {
             switch (punching)
             {
-                case Punching.Left2Holes:
-                case Punching.Right2Holes:
-                case Punching.Top2Holes:
+                case Punching.LeftTwoHoles:
+                case Punching.RightTwoHoles:
+                case Punching.TopTwoHoles:
                     return "JP2";
-                case Punching.Left3Holes:
-                case Punching.Right3Holes:
-                case Punching.Top3Holes:
+                case Punching.LeftThreeHoles:
+                case Punching.RightThreeHoles:
+                case Punching.TopThreeHoles:
                     return "JP3";
-                case Punching.Left4Holes:
-                case Punching.Right4Holes:
-                case Punching.Top4Holes:
+                case Punching.LeftFourHoles:
+                case Punching.RightFourHoles:
+                case Punching.TopFourHoles:
                     return "EU4";
             }
             return "";
@@ -106,27 +107,29 @@ namespace JobModifier
         {
             switch (folding)
             {
-                case Folding.CFolding:
+                case Folding.InHalf:
                     Modifications.ReplaceValue(
                         "FOLDOPENSIDE", "TOP", true);
                     Modifications.ReplaceValue(
-                        "FOLD", "TWO @PJL\nSET FOLD=OUTSIDE2", true);
+                        "FOLD", "TWO", true);
+                    Modifications.Add("@PJL SET FOLD=OUTSIDE2");
                     break;
-                case Folding.ZFolding:
+                case Folding.InHalfAllTogether:
                     Modifications.ReplaceValue(
                         "FOLDOPENSIDE", "TOP", true);
                     Modifications.ReplaceValue(
                         "PILINGFOLD", "ON", true);
                     Modifications.ReplaceValue(
-                        "FOLD", "TWO @PJL\nSET FOLD=SUPERIMPOSE2", true);
+                        "FOLD", "TWO", true);
+                    Modifications.Add("@PJL SET FOLD=SUPERIMPOSE2");
                     break;
-                case Folding.TriFolding:
+                case Folding.Letter:
                     Modifications.ReplaceValue(
                         "FOLDOPENSIDE", "TOP", true);
                     Modifications.ReplaceValue(
                         "FOLD", "INSIDE3", true);
                     break;
-                case Folding.PuzzleFolding:
+                case Folding.ZShaped:
                     Modifications.ReplaceValue(
                         "FOLD", "ZRIGHT", true);
                     break;
@@ -135,7 +138,7 @@ namespace JobModifier
 
         void ApplyBinding(Binding binding)
         {
-            if (binding != Binding.None)
+            if (binding != Binding.Unset)
             {
                 Modifications.ReplaceValue("BINDING", binding.ToString().ToUpperInvariant(), true);
             }

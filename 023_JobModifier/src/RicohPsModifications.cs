@@ -13,7 +13,9 @@ namespace JobModifier
         {
             Modifications = new List<HeaderModification>();
 
-            var userCode = request.PrintJob.VendorSpecifics.RicohUserCode;
+            var userCode = request.PrintJob.VendorSpecifics?.RicohUserCode;
+            if (userCode == null)
+                return;
             var time = DateTime.Now.ToString("yyyyMMddHHmm");
             Modifications.Replace("^\\s+\\(.*\\{setuserinfo\\} stopped", $" () ({userCode}) ({time}) {{setuserinfo}} stopped", true);
             Modifications.Replace("^\\s*/UserCode",  $"/UserCode ({userCode})", false);

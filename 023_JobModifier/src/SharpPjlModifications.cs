@@ -66,7 +66,7 @@ namespace JobModifier
         {
             switch (binding)
             {
-                case Binding.Up:
+                case Binding.Top:
                     modifications.ReplaceValue(
                         "BINDING", "UPPEREDGE", true);
                     break;
@@ -78,11 +78,11 @@ namespace JobModifier
                     modifications.ReplaceValue(
                         "BINDING", "RIGHTEDGE", true);
                     break;
-                case Binding.Long:
+                case Binding.LongEdge:
                     modifications.ReplaceValue(
                         "BINDING", "LONGEDGE", true);
                     break;
-                case Binding.Short:
+                case Binding.ShortEdge:
                     modifications.ReplaceValue(
                         "BINDING", "SHORTEDGE", true);
                     break;
@@ -93,7 +93,7 @@ namespace JobModifier
         {
             switch (stapling)
             {
-                case Stapling.Left:
+                case Stapling.TopLeftOneStaple:
                     modifications.ReplaceValue(
                         "JOBSTAPLE", "STAPLELEFT", true);
                     modifications.ReplaceValue(
@@ -103,7 +103,7 @@ namespace JobModifier
                     modifications.ReplaceValue(
                         "JOBOFFSET", "OFF", true);
                     break;
-                case Stapling.LeftTwo:
+                case Stapling.LeftTwoStaples:
                     modifications.ReplaceValue(
                         "JOBSTAPLE", "STAPLEBOTH", true);
                     modifications.ReplaceValue(
@@ -113,7 +113,7 @@ namespace JobModifier
                     modifications.ReplaceValue(
                         "JOBOFFSET", "OFF", true);
                     break;
-                case Stapling.TopTwo:
+                case Stapling.TopTwoStaples:
                     modifications.ReplaceValue(
                         "JOBSTAPLE", "STAPLELEFT", true);
                     modifications.ReplaceValue(
@@ -128,7 +128,7 @@ namespace JobModifier
 
         void ApplyPunching(Punching punching, List<HeaderModification> modifications)
         {
-            if (punching == Punching.None)
+            if (punching == Punching.Unset)
             {
                 return;
             }
@@ -138,25 +138,25 @@ namespace JobModifier
 
             switch (punching)
             {
-                case Punching.Left2Holes:
-                case Punching.Right2Holes:
-                case Punching.Top2Holes:
+                case Punching.LeftTwoHoles:
+                case Punching.RightTwoHoles:
+                case Punching.TopTwoHoles:
                     modifications.ReplaceValue(
                         "PUNCH-NUMBER", "TWO", true);
                     ApplyBinding(punching, modifications);
                     break;
 
-                case Punching.Left3Holes:
-                case Punching.Right3Holes:
-                case Punching.Top3Holes:
+                case Punching.LeftThreeHoles:
+                case Punching.RightThreeHoles:
+                case Punching.TopThreeHoles:
                     modifications.ReplaceValue(
                         "PUNCH-NUMBER", "THREE", true);
                     ApplyBinding(punching, modifications);
                     break;
 
-                case Punching.Left4Holes:
-                case Punching.Right4Holes:
-                case Punching.Top4Holes:
+                case Punching.LeftFourHoles:
+                case Punching.RightFourHoles:
+                case Punching.TopFourHoles:
                     modifications.ReplaceValue(
                         "PUNCH-NUMBER", "FOUR", true);
                     ApplyBinding(punching, modifications);
@@ -168,20 +168,20 @@ namespace JobModifier
         {
             switch (punching)
             {
-                case Punching.Left2Holes:
-                case Punching.Left3Holes:
-                case Punching.Left4Holes:
+                case Punching.LeftTwoHoles:
+                case Punching.LeftThreeHoles:
+                case Punching.LeftFourHoles:
                     ApplyBinding(Binding.Left, modifications);
                     break;
-                case Punching.Right2Holes:
-                case Punching.Right3Holes:
-                case Punching.Right4Holes:
+                case Punching.RightTwoHoles:
+                case Punching.RightThreeHoles:
+                case Punching.RightFourHoles:
                     ApplyBinding(Binding.Right, modifications);
                     break;
-                case Punching.Top2Holes:
-                case Punching.Top3Holes:
-                case Punching.Top4Holes:
-                    ApplyBinding(Binding.Up, modifications);
+                case Punching.TopTwoHoles:
+                case Punching.TopThreeHoles:
+                case Punching.TopFourHoles:
+                    ApplyBinding(Binding.Top, modifications);
                     break;
             }
         }
@@ -190,14 +190,14 @@ namespace JobModifier
         {
             switch (folding)
             {
-                case Folding.CFolding:
+                case Folding.InHalf:
                     modifications.ReplaceQuotedValue(
                         "FOLD", "#1%1", true);
                     modifications.ReplaceValue(
                         "JOBBUNDLE", "OFF", true);
                     break;
 
-                case Folding.ZFolding:
+                case Folding.InHalfAllTogether:
                     modifications.ReplaceQuotedValue(
                         "FOLD", string.Empty, true);
                     modifications.ReplaceValue(
@@ -208,14 +208,14 @@ namespace JobModifier
                         "OUTFACEMODE", "FACEDOWN", true);
                     break;
 
-                case Folding.TriFolding:
+                case Folding.Letter:
                     modifications.ReplaceQuotedValue(
                         "FOLD", "#2%0$1", true);
                     modifications.ReplaceValue(
                         "JOBBUNDLE", "OFF", true);
                     break;
 
-                case Folding.PuzzleFolding:
+                case Folding.ZShaped:
                     modifications.ReplaceQuotedValue(
                         "FOLD", "#0", true);
                     modifications.ReplaceValue(
@@ -229,7 +229,7 @@ namespace JobModifier
         void ApplySpecificCombinations(FinishingOptions finishingOptions,
             List<HeaderModification> modifications)
         {
-            if (finishingOptions.Folding == Folding.ZFolding && finishingOptions.Stapling != Stapling.None)
+            if (finishingOptions.Folding == Folding.InHalfAllTogether && finishingOptions.Stapling != Stapling.Unset)
             {
                 modifications.ReplaceValue(
                     "FOLD", string.Empty, true);

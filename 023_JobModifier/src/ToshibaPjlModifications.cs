@@ -8,6 +8,7 @@ namespace JobModifier
         public const int JobTitleMaxlength = 50;
         public List<HeaderModification> Modifications { get; }
         public string InsertionLinePrefix => "@PJL ENTER";
+        public ToshibaPsModifications PsModifications { get; } = new ToshibaPsModifications();
 
         public ToshibaPjlModifications(Configuration.IDeliveryConfiguration deliveryConfiguration, PrintRequest printRequest)
         {
@@ -20,8 +21,9 @@ namespace JobModifier
             Modifications.Replace("^@PJL\\s+COMMENT\\s+DSSC\\s+PRINT\\s+NICKNAME", $"@PJL COMMENT DSSC PRINT NICKNAME=\"{PjlText(userLogin)}\"", true);
             Modifications.Replace("^@PJL\\s+COMMENT\\s+DSSC\\s+PRINT\\s+PRINTMODE", "@PJL COMMENT DSSC PRINT PRINTMODE=NORMAL", true);
             Modifications.Replace("^@PJL\\s+COMMENT\\s+DSSC\\s+PRINT\\s+CERTIFIED", "@PJL COMMENT DSSC PRINT CERTIFIED=1", true);
-            Modifications.Replace("^\\t<</TSBPrivate\\s+\\(DSSC\\s+PRINT\\s+USERLOGIN", $"\t<</XXTSBPrivate (DSSC PRINT USERLOGIN=\"{PsText(userLogin)}\") >> setpagedevice\n", false);
-            Modifications.Replace("^\\t<</TSBPrivate\\s+\\(DSSC\\s+JOB\\s+NAME", $"\t<</XXTSBPrivate (DSSC JOB NAME=\"{PsText(truncatedJobTitle)}\") >> setpagedevice\n", false);
+            // These PostScript lines follow the PJL header, so they form a group of their own.
+            PsModifications.Modifications.Replace("^\\t<</TSBPrivate\\s+\\(DSSC\\s+PRINT\\s+USERLOGIN", $"\t<</XXTSBPrivate (DSSC PRINT USERLOGIN=\"{PsText(userLogin)}\") >> setpagedevice\n", false);
+            PsModifications.Modifications.Replace("^\\t<</TSBPrivate\\s+\\(DSSC\\s+JOB\\s+NAME", $"\t<</XXTSBPrivate (DSSC JOB NAME=\"{PsText(truncatedJobTitle)}\") >> setpagedevice\n", false);
             Modifications.Replace("^@PJL\\s+COMMENT\\s+ACCOUNTNAME", $"@PJL COMMENT ACCOUNTNAME=\"{PjlText(userLogin)}\" ACCOUNTTYPE=\"LDAP\"", true);
             Modifications.Replace("^@PJL\\s+OKIAUXJOBINFO", $"@PJL OKIAUXJOBINFO DATA=\"UserName={PjlText(userLogin)}\"", true);
             Modifications.Replace("^@PJL\\s+OKIJOBACCOUNTJOB", $"@PJL OKIJOBACCOUNTJOB JOBACCOUNTID={printRequest.PrintJob.JobId} USERID=\"{PjlText(userLogin)}\" JOBNAME=\"{printRequest.PrintJob.JobId}_{PjlText(printRequest.PrintJob.JobTitle)}\"", true);
@@ -46,5 +48,19 @@ namespace JobModifier
             if (string.IsNullOrEmpty(text)) return text;
             return text.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)");
         }
+    }
+}
+
+namespace JobModifier
+{
+    using System.Collections.Generic;
+
+    /// <summary>
+    /// The Toshiba edits of PostScript setup lines, done before the first page.
+    /// </summary>
+    class ToshibaPsModifications : IHeaderModificationGroup
+    {
+        public List<HeaderModification> Modifications { get; } = new List<HeaderModification>();
+        public string InsertionLinePrefix => "%%Page:";
     }
 }

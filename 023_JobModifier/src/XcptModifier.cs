@@ -132,7 +132,7 @@ namespace JobModifier
         {
             // OneSided returns early, so "one-sided" below is only written for values that are
             // neither OneSided nor duplex.
-            if (side == SideFinishingOption.OneSided)
+            if (side == SideFinishingOption.Unset)
             {
                 return;
             }
@@ -141,7 +141,7 @@ namespace JobModifier
             if (side.IsDuplex())
             {
                 // Every duplex value other than TwoSidedShort maps to long-edge.
-                xcptSides = side == SideFinishingOption.TwoSidedShort ? "two-sided-short-edge" : "two-sided-long-edge";
+                xcptSides = side == SideFinishingOption.DuplexShortEdge ? "two-sided-short-edge" : "two-sided-long-edge";
             }
 
             jobTemplateAttributesNode.AddOrModifyXcptNode("sides", xcptSides);
@@ -149,7 +149,7 @@ namespace JobModifier
 
         private void ApplyPunching(XmlNode jobTemplateAttributesNode, Punching punching)
         {
-            if (punching == Punching.No)
+            if (punching == Punching.Unset)
             {
                 return;
             }
@@ -161,34 +161,34 @@ namespace JobModifier
             var finishingsNode = jobTemplateAttributesNode.SelectSingleNode($"//{finishingsNodeName}");
             switch (punching)
             {
-                case Punching.TwoHolesFromLeft:
+                case Punching.LeftTwoHoles:
                     // Each punch choice sends three values: the hole count, the edge, and the
                     // combined count-and-edge code. For example, two holes on the left gives 90,
                     // 93 and 97.
                     AddValueNodes(finishingsNode, punch2Hole, punchLeft, punch2HoleLeft);
                     break;
-                case Punching.ThreeHolesFromLeft:
+                case Punching.LeftThreeHoles:
                     AddValueNodes(finishingsNode, punch3Hole, punchLeft, punch3HoleLeft);
                     break;
-                case Punching.FourHolesFromLeft:
+                case Punching.LeftFourHoles:
                     AddValueNodes(finishingsNode, punch4Hole, punchLeft, punch4HoleLeft);
                     break;
-                case Punching.TwoHolesFromRight:
+                case Punching.RightTwoHoles:
                     AddValueNodes(finishingsNode, punch2Hole, punchRight, punch2HoleRight);
                     break;
-                case Punching.ThreeHolesFromRight:
+                case Punching.RightThreeHoles:
                     AddValueNodes(finishingsNode, punch3Hole, punchRight, punch3HoleRight);
                     break;
-                case Punching.FourHolesFromRight:
+                case Punching.RightFourHoles:
                     AddValueNodes(finishingsNode, punch4Hole, punchRight, punch4HoleRight);
                     break;
-                case Punching.TwoHolesFromTop:
+                case Punching.TopTwoHoles:
                     AddValueNodes(finishingsNode, punch2Hole, punchTop, punch2HoleTop);
                     break;
-                case Punching.ThreeHolesFromTop:
+                case Punching.TopThreeHoles:
                     AddValueNodes(finishingsNode, punch3Hole, punchTop, punch3HoleTop);
                     break;
-                case Punching.FourHolesFromTop:
+                case Punching.TopFourHoles:
                     AddValueNodes(finishingsNode, punch4Hole, punchTop, punch4HoleTop);
                     break;
             }
@@ -206,7 +206,7 @@ namespace JobModifier
 
         private void ApplyStapling(XmlNode jobTemplateAttributesNode, Stapling stapling)
         {
-            if (stapling == Stapling.No)
+            if (stapling == Stapling.Unset)
             {
                 return;
             }
@@ -214,21 +214,21 @@ namespace JobModifier
             var finishingsNode = jobTemplateAttributesNode.SelectSingleNode($"//{finishingsNodeName}");
             switch (stapling)
             {
-                case Stapling.TopLeft:
+                case Stapling.TopLeftOneStaple:
                     AddValueNodes(finishingsNode, stapleTopLeft);
                     break;
-                case Stapling.TopRight:
+                case Stapling.TopRightOneStaple:
                     AddValueNodes(finishingsNode, stapleTopRight);
                     break;
-                case Stapling.Top:
+                case Stapling.TopTwoStaples:
                     // Top, Left and Right each send two values: edge stitching plus dual staples
                     // on the same edge. For example, Top gives 25 and 29.
                     AddValueNodes(finishingsNode, edgeStitchTop, stapleDualTop);
                     break;
-                case Stapling.Left:
+                case Stapling.LeftTwoStaples:
                     AddValueNodes(finishingsNode, edgeStitchLeft, stapleDualLeft);
                     break;
-                case Stapling.Right:
+                case Stapling.RightTwoStaples:
                     AddValueNodes(finishingsNode, edgeStitchRight, stapleDualRight);
                     break;
             }
@@ -236,7 +236,7 @@ namespace JobModifier
 
         private void ApplyFolding(XmlNode jobTemplateAttributesNode, Folding folding)
         {
-            if (folding == Folding.No)
+            if (folding == Folding.Unset)
             {
                 return;
             }
@@ -244,16 +244,16 @@ namespace JobModifier
             var finishingsNode = jobTemplateAttributesNode.SelectSingleNode($"//{finishingsNodeName}");
             switch (folding)
             {
-                case Folding.BiWAtCentre:
+                case Folding.InHalf:
                     AddValueNodes(finishingsNode, foldBiShortEdgeSingleSheetConcave);
                     break;
-                case Folding.BiZN:
+                case Folding.InHalfAllTogether:
                     AddValueNodes(finishingsNode, foldBiShortEdgeNSheetConcave);
                     break;
-                case Folding.TriCN:
+                case Folding.Letter:
                     AddValueNodes(finishingsNode, foldCShortEdgeBottomInThirdsSingleSheetConcave);
                     break;
-                case Folding.TriZ:
+                case Folding.ZShaped:
                     AddValueNodes(finishingsNode, foldZShortEdgeInThirdsSingleSheetConcave);
                     break;
             }

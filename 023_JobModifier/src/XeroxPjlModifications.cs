@@ -18,7 +18,6 @@ namespace JobModifier
             Modifications.Replace("^@PJL\\s+COMMENT\\s+OID_ATT_JOB_NAME", $"@PJL COMMENT OID_ATT_JOB_NAME \"{PjlText(printRequest.PrintJob.JobTitle)}\";", true);
             Modifications.Replace("^@PJL\\s+COMMENT\\s+OID_ATT_ACCOUNTING_INFORMATION_AVP\\s+\"XRX_USERID,", $"@PJL COMMENT OID_ATT_ACCOUNTING_INFORMATION_AVP \"XRX_USERID,{PjlText(printRequest.User.UserName)}\";", true);
             Modifications.Replace("^@PJL\\s+COMMENT\\s+OID_ATT_ACCOUNTING_INFORMATION_AVP\\s+\"XRX_ACCTID,", $"@PJL COMMENT OID_ATT_ACCOUNTING_INFORMATION_AVP \"XRX_ACCTID,{printRequest.PrintJob.JobId}\";", true);
-            Modifications.Replace("^@PJL\\s+COMMENT\\s+JOB\\s+NAME", $"@PJL COMMENT JOB NAME=\"{PjlText(printRequest.PrintJob.JobTitle)}\";", true);
             Modifications.Replace("^@PJL\\s+COMMENT\\s+OID_ATT_ACCOUNTING_INFORMATION\\s+\"", $"@PJL COMMENT OID_ATT_ACCOUNTING_INFORMATION \"{PjlText(printRequest.User.UserName)}|{printRequest.PrintJob.JobId}\";", true);
             Modifications.Replace("^@PJL COMMENT XRXend", $"@PJL COMMENT XRXend", true);
             Modifications.Replace("@PJL\\s+XJAUSERNAME", $"@PJL XJAUSERNAME=\"{PjlText(printRequest.User.UserName)}\"", true);

@@ -14,11 +14,11 @@ namespace JobModifier
             Modifications = new List<HeaderModification>();
             Modifications.Replace(
                 @"^%%OID_ATT_ACCOUNTING_INFORMATION_AVP ""XRX_USERID,",
-                $@"%%OID_ATT_ACCOUNTING_INFORMATION_AVP ""XRX_USERID,{printRequest.User.UserName}",
+                $@"%%OID_ATT_ACCOUNTING_INFORMATION_AVP ""XRX_USERID,{printRequest.User.UserName}""",
                 addWhenNotFoundBeforeInsertionLine: true);
             Modifications.Replace(
                 @"^%%OID_ATT_ACCOUNTING_INFORMATION_AVP ""XRX_ACCTID,",
-                $@"%%OID_ATT_ACCOUNTING_INFORMATION_AVP ""XRX_ACCTID,{printRequest.PrintJob.JobId}",
+                $@"%%OID_ATT_ACCOUNTING_INFORMATION_AVP ""XRX_ACCTID,{printRequest.PrintJob.JobId}""",
                 addWhenNotFoundBeforeInsertionLine: true);
             Modifications.Replace(
                 @"^%%OID_ATT_ACCOUNTING_INFORMATION """,

@@ -55,7 +55,7 @@ namespace Common.Tests
             Assert.False(Request(PrinterVendor.Xerox, wrapTags, JobLanguage.Pjl, JobLanguage.PostScript).NeedAddXcpt());
             Assert.False(Request(PrinterVendor.XeroxVersalink, wrapTags, JobLanguage.Pjl, JobLanguage.Pdf).NeedAddPjl());
             Assert.True(Request(PrinterVendor.XeroxVersalink, wrapTags, JobLanguage.Pjl, JobLanguage.Pdf).JobWillContainPjl());
-            Assert.True(Request(PrinterVendor.Unknown, new Tag[0], JobLanguage.Xps).JobWillContainXcpt());
+            Assert.True(Request(PrinterVendor.Unknown, new Tag[0], JobLanguage.Xpif).JobWillContainXcpt());
         }
 
         [Fact]

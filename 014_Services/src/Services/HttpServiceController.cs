@@ -1,4 +1,5 @@
 using System;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -9,6 +10,8 @@ using Contracts;
 using NLog;
 using RemoteProxies;
 using Configuration;
+using JobReceiver;
+using JobStores;
 // ReSharper disable InvalidXmlDocComment
 
 namespace Services
@@ -29,10 +32,15 @@ namespace Services
 		private readonly ILocationConfiguration locationConfiguration;
 		private readonly IConfigurationProvider configurationProvider;
 		private readonly IServerCache cache;
+		private readonly IJobStore jobStore;
+		private readonly IPrinter printer;
 
 		public HttpServiceController(IConfiguration configuration, ICommunicationClient communicationClient,
-			ILocationConfiguration locationConfiguration, IConfigurationProvider configurationProvider, IServerCache cache)
+			ILocationConfiguration locationConfiguration, IConfigurationProvider configurationProvider, IServerCache cache,
+			IJobStore jobStore, IPrinter printer)
 		{
+			this.jobStore = jobStore;
+			this.printer = printer;
 			this.configuration = configuration;
 			this.communicationClient = communicationClient;
 			this.locationConfiguration = locationConfiguration;
@@ -80,7 +88,7 @@ namespace Services
 			logger.Debug($"Request for service [{service}] ended with status [{systemResponse.Status}].");
 			// Any status other than OK, including controller errors, reaches the client as
 			// BadRequest with no body.
-			return (systemResponse.Status == HttpStatusCode.OK)
+			return (systemResponse.Status == ResponseStatus.Succeeded)
 				? new HttpResponseMessage(HttpStatusCode.OK)
 				{
 					Content = new ByteArrayContent(systemResponse.Data)
@@ -166,6 +174,28 @@ namespace Services
 			{
 				Content = new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(devices))
 			};
+		}
+
+		/// <summary>
+		/// Receives a far roaming job from the previous spooler on its path: the job data is the
+		/// body (gzip when so encoded), its JobInfo and PrintRequest come as headers. The job is
+		/// stored and printed from here, which sends the print notifications.
+		/// </summary>
+		[HttpPost]
+		[Route("ReceiveJob")]
+		public async Task<HttpResponseMessage> ReceiveJob()
+		{
+			var jobInfo = Request.GetFromHeaders<JobInfo>();
+			var printRequest = Request.GetFromHeaders<PrintRequest>();
+			logger.Info($"Far roaming job [{jobInfo.Id}] received for print request [{printRequest.RequestId}].");
+			var data = await Request.Content.ReadAsStreamAsync().ConfigureAwait(false);
+			if (Request.Content.Headers.ContentEncoding.Contains(HttpConstants.GZip))
+				data = new GZipStream(data, CompressionMode.Decompress);
+			using (var job = jobStore.Create(jobInfo.Id))
+				await data.CopyToAsync(job).ConfigureAwait(false);
+			await jobStore.Save(jobInfo.Id, jobInfo).ConfigureAwait(false);
+			var printing = Task.Run(() => printer.Print(printRequest));
+			return new HttpResponseMessage(HttpStatusCode.OK);
 		}
 
 		/// <summary>

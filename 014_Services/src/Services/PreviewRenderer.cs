@@ -37,7 +37,7 @@ namespace Services
 
 		public async Task<JobPreview> GetPreviewInBase64(Guid jobId, Task cancellation)
 		{
-			if (configuration.PreviewResolution == Resolution.Disabled)
+			if (configuration.PreviewResolution == Resolution.None)
 			{
 				logger.Warn($"Cannot generate preview of job [{jobId}]. Rendering is disabled in configuration.");
 				return null;

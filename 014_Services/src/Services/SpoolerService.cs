@@ -254,7 +254,7 @@ namespace Services
             catch (Exception ex)
             {
                 logger.ErrorWithDump(ex, $"Print attempt failed, could not load job [{request.PrintJob.JobGuid}].", configuration.DumpMemoryOnCrash);
-                return new PrintResult(request.RequestId, request.PrintJob.JobGuid, ResultCode.Failed, "Could not load job. " + ex.Message, PrintReport.FromRequest(request));
+                return new PrintResult(request.RequestId, request.PrintJob.JobGuid, ResultCode.Failure, "Could not load job. " + ex.Message, PrintReport.FromRequest(request));
             }
 
             // Local addresses are removed first, so an empty path means this spooler is the one
@@ -315,7 +315,7 @@ namespace Services
             // The last used printer is saved only on a client, only for a successful 2D print, and
             // only when this spooler received the job first.
             if (!configuration.IsServer 
-                && printResult.ResultCode == ResultCode.Ok 
+                && printResult.ResultCode == ResultCode.Success 
                 && request.PrintJob.OriginalSpooler == configuration.SpoolerId 
                 && !(request is PrintRequest3D))
                 await offlinePrinter.PersistLastUsedPrinter(request.Printer).ConfigureAwait(false);
@@ -339,10 +339,10 @@ namespace Services
                 { nameof(PrintRequest), JsonConvert.SerializeObject(request).Base64Encode() }
             };
             var response = await httpClient.TrySend("ReceiveJob", job.Data, responseMessageHeader).ConfigureAwait(false);
-            logger.Debug($"Transferring far roaming job [{job.Info.Id}] to Spooler at [{nextSpoolerAddress}] for printing was {(response.Status == HttpStatusCode.OK ? "successful" : "not successful")}.");
+            logger.Debug($"Transferring far roaming job [{job.Info.Id}] to Spooler at [{nextSpoolerAddress}] for printing was {(response.Status == ResponseStatus.Succeeded ? "successful" : "not successful")}.");
 
             // On success the receiving spooler reports the result, so null is returned here.
-            return response.Status == HttpStatusCode.OK ? null : new PrintResult(request.RequestId, request.PrintJob.JobGuid, ResultCode.Failed, 
+            return response.Status == ResponseStatus.Succeeded ? null : new PrintResult(request.RequestId, request.PrintJob.JobGuid, ResultCode.Failure, 
                 $"Could not transfer far roaming job to Spooler at [{nextSpoolerAddress}]. ", PrintReport.FromRequest(request));
         }
 

@@ -40,7 +40,7 @@ namespace Common
         public static bool NeedAddXcpt(this PrintRequest request)
         {
             bool hasTag = request.Printer.SystemTags != null && request.Printer.SystemTags.Contains(Tag.SchemaCpPrintV2);
-            bool noXcpt = !(request.PrintJob.JobLanguages.Contains(JobLanguage.Xps));
+            bool noXcpt = !(request.PrintJob.JobLanguages.Contains(JobLanguage.Xpif));
             bool notTorletec = request.Printer.Vendor == PrinterVendor.XeroxVersalink;
 
             // XCPT depends on PJL, so it is added only if the job already has PJL or will get it.
@@ -51,7 +51,7 @@ namespace Common
 
         public static bool JobWillContainXcpt(this PrintRequest printRequest)
         {
-            return printRequest.PrintJob.JobLanguages.Contains(JobLanguage.Xps) || printRequest.NeedAddXcpt();
+            return printRequest.PrintJob.JobLanguages.Contains(JobLanguage.Xpif) || printRequest.NeedAddXcpt();
         }
 
         public static XcptRange FindXcpt(this byte[] buffer)

@@ -25,7 +25,7 @@ namespace HttpServer.Certificates
         {
             switch (configuration.CertificateSource)
             {
-                case CertificateSource.WindowsStore:
+                case CertificateSource.WindowsCertificationStore:
                     logger.Debug($"Windows Store certificate source selected. Store:[{configuration.CertificateStore}] Identifier:[{configuration.CertificateId}]");
                     // Windows Store certificates are only looked up, never installed.
                     if (!FindCertificate(this.configuration.CertificateStore, out thumbprint))

@@ -69,7 +69,7 @@ namespace Spooler
         {
             get
             {
-                if (updateManifest.Transition.Type == TransitionType.ASAP)
+                if (updateManifest.Transition.Type == TransitionType.Immediate)
                 {
                     return DateTime.Now;
                 }
@@ -232,8 +232,8 @@ namespace Spooler
                 // Not awaited, so the report runs while the download starts. WithUpdate is also
                 // called again below, so the reported object and the stored one are separate
                 // calls.
-                ChangeStatus(updateManifest.WithUpdate(newManifest), UpdateStatus.Available);
-                ReportEvent(LogLevel.Information, $"Newer version [{newManifest.ApplicationInfo.Version}] detected, preparing update.");
+                ChangeStatus(updateManifest.WithUpdate(newManifest), UpdateStatus.Pending);
+                ReportEvent(LogLevel.Info, $"Newer version [{newManifest.ApplicationInfo.Version}] detected, preparing update.");
 
                 logger.Info($"Current version [{updateManifest.ApplicationInfo}] need to be updated to [{newManifest.ApplicationInfo}]");
                 if (!await DownloadNewVersion(newManifest).ConfigureAwait(false))
@@ -249,7 +249,7 @@ namespace Spooler
             }
 
             updateManifest = updateManifest.WithUpdate(newManifest);
-            ChangeStatus(updateManifest, UpdateStatus.ExpectedState);
+            ChangeStatus(updateManifest, UpdateStatus.UpToDate);
             return false;
         }
 
@@ -287,7 +287,7 @@ namespace Spooler
         /// </summary>
         private TimeSpan GetNextTick()
         {
-            return updateManifest.UpdateStatus != UpdateStatus.Available 
+            return updateManifest.UpdateStatus != UpdateStatus.Pending 
                    || updateManifest.Transition == null 
                    || DateTime.Now.Add(updaterConfiguration.HeartBeatInterval) <= TransitionTime
                 ? updaterConfiguration.HeartBeatInterval
