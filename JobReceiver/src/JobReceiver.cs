@@ -1,11 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Threading.Tasks;
+using Common;
 using Configuration;
 using Contracts;
 using JobStores;
+using Logging;
 using NLog;
 using RemoteProxies;
 
@@ -93,6 +97,8 @@ namespace JobReceiver
                 }
 
                 var info = await jobStore.Load<JobInfo>(job.JobId).ConfigureAwait(false);
+                if (!info.Is3DJob)
+                    await Analyze(info).ConfigureAwait(false);
                 info.SafeQUserName = await GetUserName(info).ConfigureAwait(false);
                 if (info.SafeQUserName == null)
                 {
@@ -116,6 +122,33 @@ namespace JobReceiver
                 if (started != null)
                     await uiProxy.NotifyProcessingEnd(started.ReceivedUserName, displayed).ConfigureAwait(false);
             }
+        }
+
+        /// <summary>
+        /// The parser program tells the job's languages and pages; without rendering it reads only
+        /// the job's header. A job it cannot read is marked not parsable and takes the default
+        /// language.
+        /// </summary>
+        private async Task Analyze(JobInfo info)
+        {
+            var parser = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "ParserProcess.exe");
+            var resolution = receiveConfiguration.JobAnalysisResolution;
+            var length = resolution == Resolution.None ? Math.Min(receiveConfiguration.HeaderAnalysisBufferSize, info.Size) : info.Size;
+            ProcessResult result;
+            using (var data = jobStore.Open(info.Id))
+                result = await ExternalProcess.Run(parser, $"{ActivityScope.CurrentActivityId} {resolution.ToDpi()} False False",
+                    input => data.Copy(input.BaseStream, receiveConfiguration.BufferSize, length)).Executing.ConfigureAwait(false);
+
+            var lines = result.StandardOutput.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            var languages = lines.Where(line => line.StartsWith("Printing Languages:"))
+                .SelectMany(line => line.Substring("Printing Languages:".Length).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                .Select(name => (JobLanguage)Enum.Parse(typeof(JobLanguage), name)).ToList();
+            if (!languages.Any() && receiveConfiguration.DefaultJobLanguage != JobLanguage.Autodetect)
+                languages.Add(receiveConfiguration.DefaultJobLanguage);
+            info.IsParsable = result.IsSuccess;
+            info.JobLanguages = languages;
+            info.Properties = new PrintJobProperties(languages, result.IsSuccess ? lines.Length - 1 : 0, 1, false, true, new List<PaperFormat>());
+            logger.Info($"Job [{info.Id}] analysed: languages [{string.Join(", ", languages)}], parsable [{info.IsParsable}].");
         }
 
         private async Task<string> GetUserName(JobInfo info)

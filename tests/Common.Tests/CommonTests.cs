@@ -26,7 +26,7 @@ namespace Common.Tests
         {
             var result = await ExternalProcess.Run("/bin/cat", "", async input => { input.Write(Encoding.ASCII.GetBytes("hello")); await Task.Yield(); }).Executing;
             Assert.True(result.IsSuccess);
-            Assert.Equal("hello", result.StandardOutput);
+            Assert.Equal("hello" + Environment.NewLine, result.StandardOutput);
 
             Assert.False((await ExternalProcess.Run("/bin/false").Executing).IsSuccess);
         }

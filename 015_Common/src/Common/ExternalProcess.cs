@@ -47,8 +47,9 @@ namespace Common
 
 			process.OutputDataReceived += ( sender, args ) =>
 			{
-				// Lines are joined without separators, so line breaks from the child are not kept.
-				standardOutput += args.Data;
+				// Each line keeps its line break; null marks the end of the output.
+				if ( args.Data != null )
+					standardOutput += args.Data + Environment.NewLine;
 			};
 
 			process.ErrorDataReceived += ( sender, args ) =>

@@ -20,5 +20,9 @@ public class RemoteTask : MarshalByRefObject
     public override object InitializeLifetimeService()
         => null;
 
-    private readonly TaskCompletionSource<bool> completionSource = new();
+    /// <summary>
+    /// Continuations run apart from the completing call, which may come from a domain that the
+    /// continuation unloads.
+    /// </summary>
+    private readonly TaskCompletionSource<bool> completionSource = new(TaskCreationOptions.RunContinuationsAsynchronously);
 }

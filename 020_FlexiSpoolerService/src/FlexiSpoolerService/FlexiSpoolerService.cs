@@ -35,7 +35,7 @@ namespace FlexiSpoolerService
 				logger.Info("Starting to initialize the service...");
 				// Registered before the updater starts, so a trigger file can start the restarter
 				// even while startup is in progress.
-				restartTrigger.Initialize(_ => RestartTriggered(), Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
+				restartTrigger.Initialize(_ => RestartTriggered(), Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), FileTriggerId.RestartService);
 				updater = new Updater();
 				if(updater.Start())
 				{

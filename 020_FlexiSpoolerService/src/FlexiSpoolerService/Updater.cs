@@ -254,11 +254,10 @@ namespace FlexiSpoolerService
 		/// </summary>
 		public void Stop()
 		{
-			// Read before the isRunning check, so calling Stop before any spooler was loaded
-			// throws NullReferenceException.
-			string domainName = spooler.Domain.FriendlyName;
+			// No spooler is loaded when the start failed before loading it.
+			string domainName = spooler?.Domain.FriendlyName;
 
-			if(!isRunning)
+			if(!isRunning || spooler == null)
 			{
 				logger.Info($"[{domainName}] Service is not running anymore. No need to stop it.");
 				return;

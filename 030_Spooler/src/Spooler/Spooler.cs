@@ -76,8 +76,10 @@ namespace Spooler
             this.Container = new WindsorContainer();
             this.Container.AddFacility<TypedFactoryFacility>();
             // Installs every installer found in assemblies next to this one, so dropping a new
-            // assembly in that folder changes the wiring.
-            this.Container.Install(FromAssembly.InDirectory(new AssemblyFilter(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location))));
+            // assembly in that folder changes the wiring. Configuration goes first: other
+            // installers read it while installing.
+            this.Container.Install(FromAssembly.Containing<Configuration.ConfigurationInstaller>());
+            this.Container.Install(FromAssembly.InDirectory(new AssemblyFilter(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)).FilterByName(name => name.Name != "Configuration")));
 
             this.service = this.Container.Resolve<ISpoolerService>();
             this.jobReceiver = this.Container.Resolve<IJobReceiver>();

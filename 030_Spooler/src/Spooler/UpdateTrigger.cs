@@ -93,7 +93,8 @@ namespace Spooler
                 Task.Run(async () =>
                 {
                     triggerUpdate.Invoke(updateCompleted);
-                    if (await updateCompleted.Task.ConfigureAwait(false))
+                    // The trigger file hands no task: its outcome is not known here.
+                    if (updateCompleted != null && await updateCompleted.Task.ConfigureAwait(false))
                     {
                         // After a successful switch, both the watching and the polling stop.
                         Dispose();
