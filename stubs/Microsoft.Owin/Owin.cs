@@ -71,6 +71,8 @@ namespace Microsoft.Owin
         public IDictionary<string, object> Environment { get; } = new Dictionary<string, object>();
         public string Path { get; }
         public int StatusCode { get; set; } = 200;
+        /// <summary>True once Web API's response has been written.</summary>
+        public bool Answered { get; set; }
     }
 }
 
@@ -146,7 +148,8 @@ namespace Microsoft.Owin.Hosting
             }
             try
             {
-                context.Listener.Response.StatusCode = context.StatusCode;
+                if (!context.Answered)
+                    context.Listener.Response.StatusCode = context.StatusCode;
                 context.Listener.Response.Close();
             }
             catch (Exception)
@@ -185,6 +188,9 @@ namespace Microsoft.Owin.Hosting
                 foreach (var header in response.Headers.Concat(response.Content?.Headers ?? Enumerable.Empty<KeyValuePair<string, IEnumerable<string>>>()))
                     if (header.Key != "Content-Length" && header.Key != "Transfer-Encoding")
                         outgoing.Headers[header.Key] = string.Join(",", header.Value);
+                if (response.Content?.Headers.ContentLength != null)
+                    outgoing.ContentLength64 = response.Content.Headers.ContentLength.Value;
+                context.Answered = true;
                 if (response.Content != null)
                     await response.Content.CopyToAsync(outgoing.OutputStream).ConfigureAwait(false);
             }
