@@ -65,6 +65,13 @@ namespace Spooler.Tests
                 ""printer"": {{ ""hostName"": ""127.0.0.1"", ""port"": {printerPort}, ""vendor"": ""{vendor}"", ""deliveryMethod"": ""Raw"", ""jobEncoding"": ""utf-8"", ""allowSystemTags"": [] }} }}";
 
         [Fact]
+        public void InstallersBesideTheSpoolerProvideItsServiceAndJobReceiver()
+        {
+            Assert.IsType<Services.SpoolerService>(spooler.Spooler.Container.Resolve<ISpoolerService>());
+            Assert.IsType<JobReceiver.JobReceiver>(spooler.Spooler.Container.Resolve<IJobReceiver>());
+        }
+
+        [Fact]
         public void LprJobIsAcknowledgedStoredAnalysedAndItsTicketAccepted()
         {
             var job = ReceiveByLpr("Quarterly report");

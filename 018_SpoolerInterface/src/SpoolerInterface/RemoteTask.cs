@@ -4,15 +4,16 @@ using System.Threading.Tasks;
 namespace SpoolerInterface;
 
 /// <summary>
-/// Crosses the domain boundary by reference; SetCompleted may be called only once, a second call
-/// throws.
+/// Crosses the domain boundary by reference. SetCompleted completes the task on a thread of the
+/// domain that owns it, not on the calling thread, which may come from another domain (Mono fails
+/// when a completion runs across domains); only the first call counts.
 /// </summary>
 public class RemoteTask : MarshalByRefObject
 {
     public Task<bool> Task => completionSource.Task;
 
     public void SetCompleted(bool successful = true)
-        => completionSource.SetResult(successful);
+        => System.Threading.Tasks.Task.Run(() => completionSource.TrySetResult(successful));
 
     /// <summary>
     /// Returning null keeps the remote proxy alive indefinitely instead of expiring under a lease.
@@ -20,9 +21,5 @@ public class RemoteTask : MarshalByRefObject
     public override object InitializeLifetimeService()
         => null;
 
-    /// <summary>
-    /// Continuations run apart from the completing call, which may come from a domain that the
-    /// continuation unloads.
-    /// </summary>
-    private readonly TaskCompletionSource<bool> completionSource = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private readonly TaskCompletionSource<bool> completionSource = new();
 }
