@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using ThinkGear.Formatters;
@@ -55,7 +56,7 @@ namespace NeuroSky
         /// <summary>
         /// A reference to the IPacketGenerator instance which is a JSON type of IPacketGenerator
         /// </summary>
-        private IPacketGenerator packetFormatter;
+        private JsonPacketFormatter packetFormatter;
         /// <summary>
         /// A reference to an instance of the Recording object
         /// </summary>
@@ -241,7 +242,7 @@ namespace NeuroSky
                     // Seconds since the Unix epoch in UTC with a fractional part, e.g. 1.5 for
                     // 1500 ms after it; the same format as recordData rows.
                     TimeSpan t = (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, 0));
-                    double timeStamp = t.TotalMilliseconds / 1000;
+                    string timeStamp = (t.TotalMilliseconds / 1000).ToString(CultureInfo.InvariantCulture);
                     this.eventId++;
                     // The event line is both written to the session and returned as the reply.
                     response = "{\"timeStamp\":" + timeStamp + ",\"eventId\":" + this.eventId + ",\"event\":" + j.ToString() + "}";
@@ -250,14 +251,8 @@ namespace NeuroSky
             }
             else if (j.Contains("getSessionIds"))
             {
-                // A name from an earlier command wins over the one sent here; the request value is
-                // used only when no command has been kept yet.
-                if (command == null || command.applicationName == null)
-                {
-                    command = new RecordCommand();
-                    command.applicationName = j["getSessionIds"].ToString();
-                }
-                DirectoryInfo appDir = new DirectoryInfo(Path.Combine(this.path, command.applicationName));
+                // The application asked for is the one named in the request.
+                DirectoryInfo appDir = new DirectoryInfo(Path.Combine(this.path, j["getSessionIds"].ToString()));
                 if (!IsWithinFolder(this.path, appDir.FullName) || !appDir.Exists)
                 {
                     response = "{\"availableSessionIds\":null}";
@@ -297,12 +292,7 @@ namespace NeuroSky
             }
             else if (j.Contains("getSessionId"))
             {
-                if (command == null || command.applicationName == null)
-                {
-                    command = new RecordCommand();
-                    command.applicationName = j["applicationName"].ToString();
-                }
-                string fileToRead = Path.Combine(this.path, command.applicationName);
+                string fileToRead = Path.Combine(this.path, j["applicationName"].ToString());
                 fileToRead = Path.Combine(fileToRead, j["getSessionId"] + ".json");
                 FileInfo fileToReadInfo = new FileInfo(fileToRead);
 
@@ -519,7 +509,7 @@ namespace NeuroSky
                     // the same timestamp.
                     string[] packetTokens = s.Split(separator, StringSplitOptions.RemoveEmptyEntries);
                     TimeSpan t = (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, 0));
-                    double timeStamp = t.TotalMilliseconds / 1000;
+                    string timeStamp = (t.TotalMilliseconds / 1000).ToString(CultureInfo.InvariantCulture);
 
                     foreach (string rowString in packetTokens)
                     {

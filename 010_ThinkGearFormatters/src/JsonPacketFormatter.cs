@@ -140,6 +140,14 @@ namespace ThinkGear.Formatters
         }
 
         /// <summary>
+        /// The records of Packetize as text.
+        /// </summary>
+        public string PacketizeString(DataRow[] dataRows)
+        {
+            return Encoding.UTF8.GetString(Packetize(dataRows));
+        }
+
+        /// <summary>
         /// Allocates p only when it is null and only for the codes listed, so an existing packet
         /// keeps collecting later rows.
         /// </summary>

@@ -308,6 +308,8 @@ namespace ThinkGear.Libraries
         
         public void Start(string address, int port)
         {
+            // A Stop before switched the threads off.
+            enableClientConnect = enableClientTransmit = enableClientReceive = enableHeadsetConnect = true;
             this.address = IPAddress.Parse(address);
             server = new TcpListener(this.address, port);
             server.Start();
@@ -475,8 +477,15 @@ namespace ThinkGear.Libraries
                         }
                         else
                         {
-                            ClientConfiguration config = (ClientConfiguration) JsonConvert.Import(typeof(ClientConfiguration), message);
-                            ReconfigureOutput(config);
+                            try
+                            {
+                                ClientConfiguration config = (ClientConfiguration) JsonConvert.Import(typeof(ClientConfiguration), message);
+                                ReconfigureOutput(config);
+                            }
+                            catch (Jayrock.Json.JsonException e)
+                            {
+                                Console.WriteLine("Ignoring a client message that is not a configuration: " + e.Message);
+                            }
                         }
                     }
                 }
@@ -616,10 +625,8 @@ namespace ThinkGear.Libraries
                 }
             }
 
-            if (c.enableRawOutput != currentConfig.enableRawOutput)
-            {
-                outFormat.EnableRawOutput = c.enableRawOutput;
-            }
+            // Also after a format change, whose new formatter starts with raw output off.
+            outFormat.EnableRawOutput = c.enableRawOutput;
 
             currentConfig = c;
         }
