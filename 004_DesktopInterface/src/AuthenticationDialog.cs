@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;
 using Contracts;
 using Localization.Properties;
-using DesktopInterface.Windows.Controls;
 using Eto.Drawing;
 using Eto.Forms;
 using RemoteProxies;
@@ -129,7 +128,7 @@ namespace DesktopInterface
                     }, true).ConfigureAwait(true);
 
                 // Any status other than Success keeps the dialog open so the user can try again.
-                if (authenticationResult.Status == AuthenticationStatus.Success)
+                if (authenticationResult.Status == AuthenticationStatus.Accepted)
                 {
                     UserName = authenticationModel.UserName;
                     Close(DialogResult.Ok);

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Contracts;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
 using NLog;
+using AuthenticationResult = Microsoft.IdentityModel.Clients.ActiveDirectory.AuthenticationResult;
 
 namespace DesktopInterface
 {
@@ -36,7 +37,7 @@ namespace DesktopInterface
                 try
                 {
                     //If UserPrincipalName is available try to acquire token silently without prompt
-                    result = AcquireToken(configuration, PromptBehavior.Never, userIdentifier);
+                    result = await AcquireToken(configuration, PromptBehavior.Never, userIdentifier).ConfigureAwait(false);
                 }
                 catch (AdalException)
                 {
@@ -44,13 +45,13 @@ namespace DesktopInterface
                     logger.Debug($"Unable to acquire token for [{upn}] without prompt for authentication. Opening authentication window.");
                     // The retry drops the user identifier, so the prompt may sign in as a
                     // different account.
-                    result = AcquireToken(configuration, PromptBehavior.Auto);
+                    result = await AcquireToken(configuration, PromptBehavior.Auto).ConfigureAwait(false);
                 }
             }
             else
             {
                 //Otherwise try to acquire token with prompt
-                result = AcquireToken(configuration, PromptBehavior.Auto);
+                result = await AcquireToken(configuration, PromptBehavior.Auto).ConfigureAwait(false);
             }
 
             return result?.CreateAuthorizationHeader();
@@ -88,7 +89,7 @@ namespace DesktopInterface
             }
         }
 
-        private AuthenticationResult AcquireToken(
+        private Task<AuthenticationResult> AcquireToken(
             HttpAuthenticationConfiguration configuration,
             PromptBehavior promptBehavior,
             UserIdentifier userIdentifier = null)
@@ -97,20 +98,20 @@ namespace DesktopInterface
             // the cached or prompted user.
             if (userIdentifier != null)
             {
-                return authenticationContext.AcquireToken(
+                return authenticationContext.AcquireTokenAsync(
                     configuration["AzureApplicationIdUri"],
                     configuration["AzureNativeClientId"],
                     new Uri(configuration["AzureNativeClientRedirectUri"]),
-                    promptBehavior,
+                    new PlatformParameters(promptBehavior),
                     userIdentifier);
             }
             else
             {
-                return authenticationContext.AcquireToken(
+                return authenticationContext.AcquireTokenAsync(
                     configuration["AzureApplicationIdUri"],
                     configuration["AzureNativeClientId"],
                     new Uri(configuration["AzureNativeClientRedirectUri"]),
-                    promptBehavior);
+                    new PlatformParameters(promptBehavior));
             }
         }
     }

@@ -60,7 +60,7 @@ namespace DesktopInterface
         public async Task<Response> TrySend<TMessage>(string service, TMessage data)
         {
             var success = await ymqClient.TrySend(service, data).ConfigureAwait(false);
-            return success ? new Response(ResponseStatus.Success) : new Response(ResponseStatus.Error);
+            return success ? new Response(ResponseStatus.Succeeded) : new Response(ResponseStatus.Failed);
         }
 
         /// <summary>

@@ -27,15 +27,15 @@ namespace DesktopInterface
             {
                 // ServiceController caches Status after its first read. Without Refresh, later
                 // reads would keep returning that first value.
-                this.controller.Refresh();
-
                 try
                 {
+                    this.controller.Refresh();
+
                     // Reading Status for a service that does not exist throws
                     // InvalidOperationException, which is reported as NotInstalled.
                     return this.GetExtendedStatus(this.controller.Status);
                 }
-                catch (System.InvalidOperationException) // service not installed, not found...
+                catch (System.Exception e) when (e is System.InvalidOperationException || e is System.NotImplementedException) // service not installed, not found, no service manager (Mono)...
                 {
                     logger.Debug($"FlexiSpooler service [{serviceName}] is not installed.");
                     return ServiceStatus.NotInstalled;

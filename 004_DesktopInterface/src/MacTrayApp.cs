@@ -50,7 +50,7 @@ namespace DesktopInterface
         {
             switch (notificationType)
             {
-                case NotificationType.Information:
+                case NotificationType.Info:
                     return "";                
                 case NotificationType.Warning:
                     return "Warning: "; 

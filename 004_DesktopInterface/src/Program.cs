@@ -8,8 +8,6 @@ using System.Runtime;
 using Castle.Windsor;
 using Castle.Windsor.Installer;
 using DesktopInterface.BillingCodes;
-using ILogger = Logging.ILogger;
-using LogLevel = Logging.LogLevel;
 
 namespace DesktopInterface
 {

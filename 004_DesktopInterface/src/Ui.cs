@@ -9,7 +9,6 @@ using Castle.Windsor.Installer;
 using Localization.Properties;
 using DesktopInterface.Providers;
 using DesktopInterface.Windows;
-using DesktopInterface.Windows.Controls;
 using Eto.Forms;
 using Logging;
 using NLog;
@@ -141,7 +140,7 @@ namespace DesktopInterface
             logger.Debug("Configuring and installing Castle Windsor.");
 
             Container = new WindsorContainer();
-            Container.Install(FromAssembly.Containing<ConfigurationInstaller>());
+            Container.Install(FromAssembly.Containing<Configuration.ConfigurationInstaller>());
 
             Container.Install(FromAssembly.This());
         }
@@ -182,13 +181,16 @@ namespace DesktopInterface
 
         public void ShutdownFromUi()
         {
-            // WPF Shutdown must run on the dispatcher thread, and this callback may come from
-            // another thread.
-            wpfInstance.Dispatcher.Invoke(() =>
+            // WPF Shutdown and Eto Quit must run on their UI thread, and this callback may come
+            // from another thread.
+            if (wpfInstance != null)
             {
-                wpfInstance?.Shutdown();
-                etoInstance?.Quit();
-            });
+                wpfInstance.Dispatcher.Invoke(() => wpfInstance.Shutdown());
+            }
+            else
+            {
+                etoInstance?.AsyncInvoke(() => etoInstance.Quit());
+            }
         }
 
         private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)

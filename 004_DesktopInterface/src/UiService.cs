@@ -9,7 +9,6 @@ using Contracts;
 using Localization;
 using RemoteProxies;
 using DesktopInterface.Providers;
-using ConfigurationException = Configuration.ConfigurationException;
 
 namespace DesktopInterface
 {

@@ -105,7 +105,7 @@ namespace DesktopInterface
                 {
                     return;
                 }
-                FileTrigger.CreateTriggerFile("../..", FileTriggerId.Restart);
+                FileTrigger.CreateTriggerFile("../..", FileTriggerId.RestartService);
             }
             else
             {

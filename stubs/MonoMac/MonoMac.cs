@@ -1,7 +1,10 @@
 // Stand-in for MonoMac, the Cocoa (macOS) bindings (not served; Cocoa does not exist here). Objects
 // hold no native handle; NSApplication.Main runs the delegate's launch, which is all the
-// applications here do on the run loop.
+// applications here do on the run loop. The status bar and user notifications keep their values
+// and show nothing.
 using System;
+using System.Drawing;
+using System.IO;
 
 namespace MonoMac.Foundation
 {
@@ -42,6 +45,51 @@ namespace MonoMac.Foundation
         {
         }
     }
+
+    public class NSBundle : NSObject
+    {
+        public static NSBundle MainBundle { get; } = new NSBundle();
+
+        /// <summary>The bundle's Contents/Resources folder; here the program's folder.</summary>
+        public string ResourcePath => AppDomain.CurrentDomain.BaseDirectory;
+    }
+
+    public class NSDate : NSObject
+    {
+        public DateTime Value { get; private set; }
+
+        public static explicit operator NSDate(DateTime value) => new NSDate { Value = value };
+    }
+
+    public class NSUserNotification : NSObject
+    {
+        public const string NSUserNotificationDefaultSoundName = "DefaultSoundName";
+
+        public string Title { get; set; }
+        public string InformativeText { get; set; }
+        public NSDate DeliveryDate { get; set; }
+        public string SoundName { get; set; }
+    }
+
+    public class NSUserNotificationCenter : NSObject
+    {
+        public static NSUserNotificationCenter DefaultUserNotificationCenter { get; } = new NSUserNotificationCenter();
+
+        public Func<NSUserNotificationCenter, NSUserNotification, bool> ShouldPresentNotification { get; set; }
+
+        public void ScheduleNotification(NSUserNotification notification)
+        {
+        }
+    }
+
+    // Types named by the NSUrlProtocol event arguments (024_MonoMac/src/MonoMac/Foundation).
+    public class NSUrlRequest : NSObject { }
+    public class NSUrlResponse : NSObject { }
+    public class NSCachedUrlResponse : NSObject { }
+    public class NSData : NSObject { }
+    public class NSError : NSObject { }
+    public class NSUrlAuthenticationChallenge : NSObject { }
+    public enum NSUrlCacheStoragePolicy { Allowed, AllowedInMemoryOnly, NotAllowed }
 }
 
 namespace MonoMac.AppKit
@@ -60,11 +108,15 @@ namespace MonoMac.AppKit
         }
     }
 
+    public enum NSApplicationActivationPolicy { Regular, Accessory, Prohibited }
+
     public class NSApplication : NSObject
     {
         public static NSApplication SharedApplication { get; private set; }
 
         public NSApplicationDelegate Delegate { get; set; }
+
+        public NSApplicationActivationPolicy ActivationPolicy { get; set; }
 
         public static void Init()
         {
@@ -104,5 +156,32 @@ namespace MonoMac.AppKit
         }
 
         public NSWindow Window { get; protected set; }
+    }
+
+    public class NSImage : NSObject
+    {
+        public SizeF Size { get; set; }
+
+        public static NSImage FromStream(Stream stream)
+        {
+            using (stream)
+            {
+                return new NSImage();
+            }
+        }
+    }
+
+    public class NSStatusItem : NSObject
+    {
+        public string Title { get; set; }
+        public NSImage Image { get; set; }
+        public bool HighlightMode { get; set; }
+    }
+
+    public class NSStatusBar : NSObject
+    {
+        public static NSStatusBar SystemStatusBar { get; } = new NSStatusBar();
+
+        public NSStatusItem CreateStatusItem(float length) => new NSStatusItem();
     }
 }

@@ -30,9 +30,9 @@ namespace DesktopInterface.Windows
 			{
 				switch(authenticationType)
 				{
-					case AuthenticationType.UserCard:
+					case AuthenticationType.Card:
 						return CardTextBox;
-					case AuthenticationType.UserPin:
+					case AuthenticationType.Pin:
 						return PinTextBox;
 					default:
 						return UserNameTextBox;
@@ -46,8 +46,8 @@ namespace DesktopInterface.Windows
 			{
 				switch(authenticationType)
 				{
-					case AuthenticationType.UserName:
-					case AuthenticationType.PrivilegedCode:
+					case AuthenticationType.Username:
+					case AuthenticationType.UsernameAndPassword:
 						return Visibility.Visible;
 					default:
 						return Visibility.Collapsed;
@@ -61,7 +61,7 @@ namespace DesktopInterface.Windows
 			{
 				switch(authenticationType)
 				{
-					case AuthenticationType.PrivilegedCode:
+					case AuthenticationType.UsernameAndPassword:
 						return Visibility.Visible;
 					default:
 						return Visibility.Collapsed;
@@ -75,7 +75,7 @@ namespace DesktopInterface.Windows
 			{
 				switch(authenticationType)
 				{
-					case AuthenticationType.UserPin:
+					case AuthenticationType.Pin:
 						return Visibility.Visible;
 					default:
 						return Visibility.Collapsed;
@@ -89,7 +89,7 @@ namespace DesktopInterface.Windows
 			{
 				switch(authenticationType)
 				{
-					case AuthenticationType.UserCard:
+					case AuthenticationType.Card:
 						return Visibility.Visible;
 					default:
 						return Visibility.Collapsed;
@@ -105,7 +105,7 @@ namespace DesktopInterface.Windows
 				{
 					// In card mode the button and the card box both have zero height. The button
 					// stays IsDefault, so Enter in the card box still runs the login command.
-					case AuthenticationType.UserCard:
+					case AuthenticationType.Card:
 						return 0;
 					default:
 						return 40;
@@ -154,7 +154,7 @@ namespace DesktopInterface.Windows
 				return;
 			}
 
-			if(authenticationResult.Status == AuthenticationStatus.Success)
+			if(authenticationResult.Status == AuthenticationStatus.Accepted)
 			{
 				// The name returned by the server replaces what was typed. In card and PIN modes
 				// nothing was typed.
@@ -194,11 +194,11 @@ namespace DesktopInterface.Windows
 		{
 			switch (authenticationType)
 			{
-				case AuthenticationType.PrivilegedCode:
+				case AuthenticationType.UsernameAndPassword:
 					return PasswordTextBox;
-				case AuthenticationType.UserName:
+				case AuthenticationType.Username:
 					return UserNameTextBox;
-				case AuthenticationType.UserPin:
+				case AuthenticationType.Pin:
 					return PinTextBox;
 				default:
 					// For card mode, focus is left where it is.
@@ -210,15 +210,15 @@ namespace DesktopInterface.Windows
 		{
 			switch (authenticationType)
 			{
-				case AuthenticationType.PrivilegedCode:
+				case AuthenticationType.UsernameAndPassword:
 					return await userServer.Authenticate("AuthenticationService.AuthenticateUserByUsernameAndPassword", new UserCredentials { UserName = UserName, Password = PasswordTextBox.Password }, true).ConfigureAwait(false);
-				case AuthenticationType.UserName:
+				case AuthenticationType.Username:
 					bool userExists = await userServer.CheckUserName(UserName).ConfigureAwait(false);
 					// Name-only mode checks only that the user exists, and it reports user id 0.
-					return new AuthenticationResult(userExists ? AuthenticationStatus.Success : AuthenticationStatus.NotFound, 0, UserName);
-				case AuthenticationType.UserCard:
+					return new AuthenticationResult(userExists ? AuthenticationStatus.Accepted : AuthenticationStatus.InvalidCredentials, 0, UserName);
+				case AuthenticationType.Card:
 					return await userServer.Authenticate("AuthenticationService.AuthenticateByCardNumber", new UserCredentials { CardNumber = CardNumber }, true).ConfigureAwait(false);
-				case AuthenticationType.UserPin:
+				case AuthenticationType.Pin:
 					return await userServer.Authenticate("AuthenticationService.AuthenticateByUserPin", new UserCredentials { Pin = PinTextBox.Password }, false).ConfigureAwait(false);
 				default:
 					// This is caught in Login, which logs it and shows the could-not-verify

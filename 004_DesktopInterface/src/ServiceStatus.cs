@@ -1,0 +1,13 @@
+namespace DesktopInterface
+{
+    public enum ServiceStatus
+    {
+        NotInstalled,
+        Running,
+        Stopped,
+        Paused,
+        StopPending,
+        StartPending,
+        StatusChanging
+    }
+}
