@@ -3,7 +3,7 @@ using System;
 
 namespace Sandbox.Visualisation.Global
 {
-    public static class FocusPointFacade
+    public static class H
     {
         /// <summary>
         /// Returns null when nothing is being watched or no solution is loaded, so callers must

@@ -89,8 +89,9 @@ namespace SandboxLib.AI
                     var ng = node.g + distance; // next `g` value
 
                     // A node reached for the first time, or by a cheaper route, takes this node as
-                    // its parent. Only untested nodes are added to the open list.
+                    // its parent. An open node leaves the sorted open list while its f changes.
                     if (jumpNodeTile.State == NodeState.Untested || ng < jumpNodeTile.g) {
+                        openList.Remove(jumpNodeTile);
                         jumpNodeTile.g = ng;
                         // h uses the heuristic field (manhattan), while g above accumulates octile
                         // distances.
@@ -98,10 +99,8 @@ namespace SandboxLib.AI
                         jumpNodeTile.f = jumpNodeTile.g + jumpNodeTile.h;
                         jumpNodeTile.parent = node;
                         CubeVisShow(new Point(jumpNodeTile.X, jumpNodeTile.Y), "jumpNode", Color.Silver);
-                        if (jumpNodeTile.State == NodeState.Untested) {
-                            openList.Add(jumpNodeTile);
-                            jumpNodeTile.State = NodeState.Open;
-                        }
+                        openList.Add(jumpNodeTile);
+                        jumpNodeTile.State = NodeState.Open;
 
                     }
                 }

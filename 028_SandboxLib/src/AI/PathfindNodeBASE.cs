@@ -4,7 +4,7 @@ namespace SandboxLib.AI {
     using Microsoft.Xna.Framework;
 
     public class Node {
-        public NodeState State = NodeState.Open;
+        public NodeState State = NodeState.Untested;
         public int X;
         public int Y;
         public int SearchNumber;
@@ -34,11 +34,11 @@ namespace SandboxLib.AI {
 
     /// <summary>
     /// Returns 0 only for the same instance, so the SortedSet keeps distinct nodes with equal f
-    /// rather than treating them as duplicates.
+    /// rather than treating them as duplicates: equal f is ordered by position.
     /// </summary>
     public class NodeComparer : IComparer<Node> {
         public int Compare(Node nodeA, Node nodeB) {
-            return nodeA != nodeB ? nodeA.f > nodeB.f ? 1 : -1 : 0;
+            return nodeA != nodeB ? nodeA.f != nodeB.f ? nodeA.f.CompareTo(nodeB.f) : nodeA.X != nodeB.X ? nodeA.X.CompareTo(nodeB.X) : nodeA.Y.CompareTo(nodeB.Y) : 0;
         }
     }
 }

@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Content;
 
 using SandboxLib.MathSpace;
-using SandboxLib.Visualisation;
 using SandboxLib.Resources;
 using SandboxLib.Physics;
 using SandboxLib.Render;
@@ -294,6 +293,11 @@ namespace SandboxLib.Animation
             Matrix[] bonePoseAbsoluteTransforms = new Matrix[model.Bones.Count];
             BonePoses.CopyAbsoluteTransformsTo(bonePoseAbsoluteTransforms, null, null, 0);
             return bonePoseAbsoluteTransforms;
+        }
+
+        public Vector3 GetBonePosition(string name)
+        {
+            return GetAbsoluteBoneTransforms()[GetBoneIndex(name)].Translation;
         }
 
         public int GetBoneIndex(string name)

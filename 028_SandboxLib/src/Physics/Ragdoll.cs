@@ -144,7 +144,7 @@ namespace SandboxLib.Physics
 
 		public void BuildRagdoll()
 		{
-			Global.H.Info("BuildRagdoll", Color.Red);
+			Sandbox.Visualisation.Global.H.Info("BuildRagdoll", Color.Red);
 			var gd = DI.Import<GraphicsDevice>();
 			this.ModelDrawer = new InstancedModelDrawer(gd, DI.Import<IServiceProvider>());
 			this.ConstraintDrawer = new LineDrawer(gd);

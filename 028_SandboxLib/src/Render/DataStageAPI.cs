@@ -100,6 +100,22 @@ namespace SandboxLib.Render
         /// Any new variant has to take the next free bit, after 1 &lt;&lt; 9.
         /// </summary>
         Deferred_CurveXY = 1 << 8,
-        Spec_FromSpecularMap = 1 << 9
+        Spec_FromSpecularMap = 1 << 9,
+
+        // The deferred and water renderers' (029) names for their effects' techniques.
+        Outside = 1 << 10,
+        NotOutside = 1 << 11,
+        Debug = 1 << 12,
+        Instancing = 1 << 13,
+        Vertex_ColourMap = 1 << 14,
+        Vertex_ColourConstant = 1 << 15,
+        Normal_PxConstant = 1 << 16,
+        Normal_PxMap = 1 << 17,
+        Specular_PxConstant = 1 << 18,
+        Specular_PxMap_Intensity = 1 << 19,
+        Bone_4WeightsSkinning = 1 << 20,
+        Colour_FullMap = 1 << 21,
+        Transform_Local = 1 << 22,
+        Transform_Animated = 1 << 23
     }
 }

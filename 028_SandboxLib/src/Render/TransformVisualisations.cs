@@ -2,7 +2,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using SandboxLib.Render._2D;
-using SandboxLib.Render._2D.Font;
 using SandboxLib.Utils;
 using System;
 using System.Collections.Generic;

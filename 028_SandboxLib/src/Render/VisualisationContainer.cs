@@ -7,7 +7,6 @@ using SandboxLib.Foundations;
 using Microsoft.Xna.Framework;
 using SandboxLib.Input.Keyboard;
 using Microsoft.Xna.Framework.Input;
-using SandboxLib.Utils.Vector;
 using SandboxLib.Shapes._3D;
 
 namespace SandboxLib.Render

@@ -50,6 +50,7 @@ namespace SandboxLib.Shaders
         {
             this["Depthmap"].SetValue(depthTexture);
             Apply();
+            quad.Render();
         }
     }
 }

@@ -351,7 +351,7 @@ namespace SandboxLib.Utils
                 return false;
             }
 
-            // Lengths are compared as squares, so no square root is needed.
+            // Lengths are compared as squares.
             float raysq = Vector3.DistanceSquared(linePoint1, linePoint2);
             float intersectionAtDistsq = intersectionAtDist.Value * intersectionAtDist.Value;
 
@@ -367,9 +367,10 @@ namespace SandboxLib.Utils
             float minDistSq = minDist * minDist;
 
             // E.g. a segment of length 100 hit at distance 6 with minDist 10 gives A = 36 − 100 =
-            // −64 and B = 10000 − 36 − 100 = 9864, so the type is Point1.
+            // −64 and B = (100 − 6)² − 100 = 8736, so the type is Point1.
+            float distToLinePointB = (float)Math.Sqrt(raysq) - intersectionAtDist.Value;
             float distSqToLinePointA = intersectionAtDistsq - minDistSq;
-            float distSqToLinePointB = raysq - intersectionAtDistsq - minDistSq;
+            float distSqToLinePointB = distToLinePointB * distToLinePointB - minDistSq;
 
             //Will be return type Point1 if A is the closest, Point2 if B is closest and New
             //if neither are closer.

@@ -111,7 +111,7 @@ namespace SandboxLib.Utils {
                 // and Convert.ChangeType, so both sides use the current culture's formatting.
                 var element = new XElement(XName.Get(usefulMemberInfo.Name.ToLower()), usefulMemberInfo.Value.ToString());
                 yield return element;
-            } else if (usefulMemberInfo.Type.IsPrimitive) {
+            } else if (usefulMemberInfo.Type.IsPrimitive || usefulMemberInfo.Type == typeof(string)) {
                 var element = new XElement(XName.Get(usefulMemberInfo.Name.ToLower()), usefulMemberInfo.Value.ToString());
                 yield return element;
             } else if (usefulMemberInfo.Type.IsArray) {
@@ -246,7 +246,7 @@ namespace SandboxLib.Utils {
             if (type.IsEnum) {
                 var instance = Enum.Parse(type, element.Value, true);
                 createdInstance = instance;
-            } else if (type.IsPrimitive) {
+            } else if (type.IsPrimitive || type == typeof(string)) {
                 var instance = Convert.ChangeType(element.Value, type);
                 createdInstance = instance;
             } else if (type.IsArray) {
@@ -271,7 +271,7 @@ namespace SandboxLib.Utils {
                     object childInstance;
                     var succeeded = memberSerialiser.MemberConversionFromFile(child, new UsefulMemberInfo { Name = child.Name.LocalName, Type = childType }, isRoot: true, createdInstance: out childInstance, memberCustomConverter: null);
                     if (succeeded) {
-                        ((dynamic)instance).Add(childInstance);
+                        ((dynamic)instance).Add((dynamic)childInstance);
                     }
                 }
                 createdInstance = instance;
@@ -375,7 +375,7 @@ namespace SandboxLib.Utils {
                         object childInstance;
                         var succeeded = memberSerialiser.MemberConversionFromFile(child, new UsefulMemberInfo { Name = child.Name.LocalName, Type = childType }, isRoot: true, createdInstance: out childInstance, memberCustomConverter: null);
                         if (succeeded) {
-                            ((dynamic)instance).Add(childInstance);
+                            ((dynamic)instance).Add((dynamic)childInstance);
                         }
                     }
                 }

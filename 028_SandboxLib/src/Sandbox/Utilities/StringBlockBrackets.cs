@@ -1,7 +1,6 @@
 using Microsoft.Xna.Framework;
 
 
-using BEPUphysics.BroadPhaseEntries;
 
 using Sandbox.Utilities;
 
