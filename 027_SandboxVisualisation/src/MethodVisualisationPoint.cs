@@ -3,7 +3,10 @@ using Microsoft.Xna.Framework;
 
 namespace Sandbox.Visualisation
 {
-    public class MethodVisualisationPoint
+    /// <summary>
+    /// A focus point of a watched method. Disposing it ends its visuals unless they are maintained.
+    /// </summary>
+    public class MethodVisualisationPoint : System.IDisposable
     {
         public Color Colour { get; set; }
 
@@ -21,6 +24,14 @@ namespace Sandbox.Visualisation
         public MethodVisualisationPoint()
         {
             Items = new List<Global.VisualisationItem>();
-        }        
+        }
+
+        public void Dispose()
+        {
+            if (!MaintainVisuals)
+            {
+                Items.ForEach(item => item.IsComplete = true);
+            }
+        }
     }
 }

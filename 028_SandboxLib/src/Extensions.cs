@@ -29,11 +29,91 @@ namespace SandboxLib
         }
     }
 
+    public static class DirectoryExt
+    {
+        /// <summary>
+        /// Creates the folder and its parents when missing; an empty path is the current folder.
+        /// </summary>
+        public static void Create(string path)
+        {
+            if (!string.IsNullOrEmpty(path))
+            {
+                Directory.CreateDirectory(path);
+            }
+        }
+
+        /// <summary>
+        /// Deletes the folder with everything in it, when it exists.
+        /// </summary>
+        public static void Delete(string path)
+        {
+            if (Directory.Exists(path))
+            {
+                Directory.Delete(path, true);
+            }
+        }
+    }
+
+    public static class BoundingBoxExt
+    {
+        /// <summary>
+        /// The box around the transformed corners.
+        /// </summary>
+        public static BoundingBox Transform(this BoundingBox box, Matrix transform)
+        {
+            var corners = box.GetCorners();
+            Vector3.Transform(corners, ref transform, corners);
+            return BoundingBox.CreateFromPoints(corners);
+        }
+
+        public static Vector3 GetCenter(this BoundingBox box)
+        {
+            return (box.Min + box.Max) / 2;
+        }
+    }
+
     public static class BinaryExt
     {
         public static Vector3 ReadVector3(this BinaryReader reader)
         {
             return new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
+        }
+
+        public static Vector2 ReadVector2(this BinaryReader reader)
+        {
+            return new Vector2(reader.ReadSingle(), reader.ReadSingle());
+        }
+
+        public static Vector4 ReadVector4(this BinaryReader reader)
+        {
+            return new Vector4(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
+        }
+
+        public static Utils.IntVector4 ReadIntVector4(this BinaryReader reader)
+        {
+            return new Utils.IntVector4(reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt32());
+        }
+
+        public static void Write(this BinaryWriter writer, Vector2 value)
+        {
+            writer.Write(value.X);
+            writer.Write(value.Y);
+        }
+
+        public static void Write(this BinaryWriter writer, Vector4 value)
+        {
+            writer.Write(value.X);
+            writer.Write(value.Y);
+            writer.Write(value.Z);
+            writer.Write(value.W);
+        }
+
+        public static void Write(this BinaryWriter writer, Utils.IntVector4 value)
+        {
+            writer.Write(value._1);
+            writer.Write(value._2);
+            writer.Write(value._3);
+            writer.Write(value._4);
         }
 
         public static Quaternion ReadQuaternion(this BinaryReader reader)

@@ -113,7 +113,7 @@ namespace SandboxLib
         }
 
 
-        public static Vector3 TransformNormalise(Vector3 value, Matrix transform)
+        public static Vector3 TransformNormalise(this Vector3 value, Matrix transform)
         {
             Vector3 v;
             Vector3.TransformNormal(ref value, ref transform, out v);

@@ -13,6 +13,11 @@ namespace Sandbox.Visualisation.Global
         {
             return VisualisationCore.AddOrUpdateFocusPoint(desc, colour, alwaysContinue, maintainVisuals);
         }
+
+        public static MethodVisualisationPoint Info(string desc)
+        {
+            return Info(desc, Color.White);
+        }
     }
 
     /// <summary>

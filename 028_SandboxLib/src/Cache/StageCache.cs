@@ -526,7 +526,7 @@ namespace SandboxLib.Cache {
 		private const int MAX_COUNT = 500;
 
 		private static Dictionary<Type, List<object>> listCache = new Dictionary<Type, List<object>>();
-		public static List<T> GetList<T>(int capacity) {
+		public static List<T> GetList<T>(this int capacity) {
 			lock (listCache) {
 				var type = typeof(T);
 				List<object> lit;

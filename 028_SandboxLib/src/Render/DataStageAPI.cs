@@ -116,6 +116,16 @@ namespace SandboxLib.Render
         Bone_4WeightsSkinning = 1 << 20,
         Colour_FullMap = 1 << 21,
         Transform_Local = 1 << 22,
-        Transform_Animated = 1 << 23
+        Transform_Animated = 1 << 23,
+
+        // The model library's (009) names, the same variants of the forward effect.
+        VertexColour = Vertex_Colour,
+        Texcoord = Vertex_TexCoords | Colour_FromTexture,
+        Normal = Vertex_Normal,
+        NormalSupplied = Vertex_Normal,
+        NormalMapping = Normal_FromNormalMap,
+        SpecularMapping = Spec_FromSpecularMap,
+        SolidColour = Vertex_Colour,
+        SkinnedAnim = Vertex_Skinned
     }
 }

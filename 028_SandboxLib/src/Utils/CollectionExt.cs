@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 
 namespace SandboxLib.Utils
@@ -40,20 +39,6 @@ namespace SandboxLib.Utils
 
             var name = type.Name.Substring(0, type.Name.IndexOf('`'));
             return name + "<" + string.Join(", ", type.GetGenericArguments().Select(PrettyTypeName)) + ">";
-        }
-    }
-
-    public static class DirectoryExt
-    {
-        /// <summary>
-        /// Creates the folder and its parents when missing; an empty path is the current folder.
-        /// </summary>
-        public static void Create(string path)
-        {
-            if (!string.IsNullOrEmpty(path))
-            {
-                Directory.CreateDirectory(path);
-            }
         }
     }
 }

@@ -98,7 +98,7 @@ namespace CodeModel._2_0
                     {
                         // Linear blend of bone transforms; the weights are not normalised here, so
                         // they should sum to 1, e.g. 0.5 and 0.5 on two bones gives their average.
-                        xMat += Bones[i].OriginalWorld.TransformMat * BlendWeights[i];
+                        xMat += Bones[i].OriginalWorld.TransformMat * BlendWeights.ToNumerics()[i];
                     }
                 }
             }

@@ -11,7 +11,7 @@ namespace Ode.Animation
     public class AnimationClip
     {
         public string Name;
-        public readonly List<TimedPose> Poses;
+        public List<TimedPose> Poses;
         public bool Loops;
 
         /// <summary>
@@ -26,7 +26,7 @@ namespace Ode.Animation
         }
 
         /// <summary>
-        /// Leaves Poses null, so TotalDuration throws on an instance built this way.
+        /// For XmlSerializer, which sets Poses; TotalDuration throws until it is set.
         /// </summary>
         public AnimationClip()
         {

@@ -76,7 +76,7 @@ namespace Ode.Model
 
             // A 16-bit element size matches the ushort data set below.
             indexBuffer = new IndexBuffer(device,
-                typeof(short), indicies.FilledLength, BufferUsage.None);
+                IndexElementSize.SixteenBits, indicies.FilledLength, BufferUsage.None);
             try
             {
                 indexBuffer.SetData<ushort>(indicies.InternalArray, 0, indicies.FilledLength);
@@ -92,7 +92,7 @@ namespace Ode.Model
             // Each vertex takes 68 bytes in the stream, matching the size written in
             // GetObjectData; 6800 bytes read back as 100 vertices.
             var count = bytes.Length / 68;
-            vertices = OpenList<VertexPositionNormalTexColourAnim>.Create(null, count, true);
+            vertices = new OpenList<VertexPositionNormalTexColourAnim>(count);
             VertexPositionNormalTexColourAnim v;
             for (int i = 0; i < count; i++)
             {
@@ -136,7 +136,7 @@ namespace Ode.Model
             if (indicies == null || indicies.FilledLength == 0)
                 info.AddValue("indicies", null);
             else
-                info.AddValue("indicies", this.indicies.InternalArray);
+                info.AddValue("indicies", this.indicies.InternalArray.Take(this.indicies.FilledLength).ToArray());
 
         }
 

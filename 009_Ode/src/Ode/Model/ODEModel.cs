@@ -311,12 +311,16 @@ namespace Ode.Model
 
         public static ODEModel ImportXML(string filepath)
         {
-            return XmlFile.Load<ODEModel>(filepath);   
+            var model = SandboxLib.Utils.XmlFile.Load<ODEModel>(filepath);
+            // XmlSerializer does not run OnDeserialization: the bones' links and bind pose are
+            // rebuilt here.
+            model.OnDeserialization(null);
+            return model;   
         }
 
         public void ExportXML(string filepath)
         {
-            XmlFile.Save(this, filepath);
+            SandboxLib.Utils.XmlFile.Save(this, filepath);
         }
 
         public void ExportObj(string filepath, Matrix? posTransform = null, Texture2D diffuse = null)
@@ -477,7 +481,7 @@ namespace Ode.Model
                             }
                             vertices.Add(new VertexPositionNormalTexture()
                             {
-                                Position = Vector3.Transform(position, ref matTransform)
+                                Position = Vector3.Transform(position, matTransform)
                             });
                             break;
 
@@ -609,7 +613,7 @@ namespace Ode.Model
                 if (odeModel.TextureName != null)
                 {
                     var contentManager = DI.Import<ContentManager>();
-                    var trimmedPath = Path.Combine(Path.GetDirectoryName(contentPath), odeModel.TextureName);
+                    var trimmedPath = Path.Combine(Path.GetDirectoryName(contentPath ?? filepath), odeModel.TextureName);
                     if (File.Exists(Path.Combine(contentManager.RootDirectory, trimmedPath + ".xnb")))
                     {
                         odeModel.Texture = contentManager.Load<Texture2D>(trimmedPath);
@@ -622,7 +626,7 @@ namespace Ode.Model
 
         public static ODEModel Import(Stream importStream)
         {
-            BinaryFormatter binFormatter = new BinaryFormatter();
+            BinaryFormatter binFormatter = new BinaryFormatter { SurrogateSelector = new MonoGameSurrogates() };
             return (ODEModel)binFormatter.Deserialize(importStream);
         }
 
@@ -653,7 +657,7 @@ namespace Ode.Model
 
         public void Export(Stream exportStream)
         {
-            BinaryFormatter binFormatter = new BinaryFormatter();
+            BinaryFormatter binFormatter = new BinaryFormatter { SurrogateSelector = new MonoGameSurrogates() };
             binFormatter.Serialize(exportStream, this);
         }
 

@@ -492,8 +492,8 @@ namespace CodeModel.Blockly.Models
             var vis = Sandbox.Visualisation.Global.H.Info(
                 "SplitAtSeams",
                 Color.Gray,
-                alwaysOn: false,
-                singleFrame:false
+                alwaysContinue: false,
+                maintainVisuals:false
                 );
             #endregion
 

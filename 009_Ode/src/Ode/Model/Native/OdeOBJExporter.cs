@@ -108,12 +108,12 @@ namespace Ode.Model.Native
                             sw.WriteLine(String.Format("Kd {0} {1} {2}", diffuse.X, diffuse.Y, diffuse.Z));
                             sw.WriteLine(String.Format("Ks {0} {1} {2}", specular.X, specular.Y, specular.Z));
                             sw.WriteLine(String.Format("Ke {0} {1} {2}", emissive.X, emissive.Y, emissive.Z));
-                            sw.WriteLine("illum_0");
+                            sw.WriteLine("illum 0");
                             sw.WriteLine(String.Format("d {0}", diffuse.W));
                             sw.WriteLine(String.Format("Ns {0}", material.SpecularIntensity));
-                            // Every material points at the same texture, named from the diffuse
-                            // file with a .png extension.
-                            sw.WriteLine(String.Format("map_Kd {0}.png", basename));
+                            // Every material points at the same texture: the diffuse file, whose
+                            // path is relative to the OBJ.
+                            sw.WriteLine(String.Format("map_Kd {0}", diffusePath.Replace('\\', '/')));
                         }
                 }
             }
