@@ -4,28 +4,12 @@ using System.Linq;
 using SandboxLib.Render;
 using SandboxLib;
 using CodeModel.Blockly.Models.Splines;
-using SandboxLib.Extra;
 using Microsoft.Xna.Framework;
-using CodeModel.Blockly.API.Meshes;
 using SandboxLib.Cache;
 using Sandbox.Visualisation;
 using System.Linq;
-using CodeModel.Blockly.Models.Blockly;
 using CodeModel._2_0;
-using CodeModel.Patterns.Animation;
-using CodeModel.Patterns.Blockly;
 using Ode.Model;
-using CodeModel.Blockly.Models.AlgorithmColorVisualisation;
-using CodeModel.Blockly.API.Forms.Parametric;
-using CodeModel._3_0;
-using CodeModel.Blockly.API.Animation;
-using CodeModel.Compilation.API;
-using Block.Nodes.AttribBased;
-using Block.Nodes.AttribBased.Core;
-using Block.Nodes.Expression;
-using Block.Nodes;
-using CodeModel.Compilation;
-using BEPUutilities.Threading;
 
 namespace CodeModel.Blockly.Models
 {

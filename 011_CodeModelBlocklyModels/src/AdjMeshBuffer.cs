@@ -7,29 +7,22 @@ using Microsoft.Xna.Framework.Graphics;
 
 using BEPUphysics;
 
-using BEPUutilities.Threading;
 
 using SandboxLib;
 using SandboxLib.Foundations;
 using SandboxLib.Cache;
 using SandboxLib.Animation;
-using SandboxLib.Cache.Diff;
 using SandboxLib.MathSpace;
 
-using Network;
 
 using Ode.Model;
 
-using BEPUPhysicsDrawer.LinePrimitives;
 
-using CodeModel.Blockly.Models.RouteBlocks;
-using CodeModel.Blockly.Models.Render;
 using CodeModel._2_0;
 using CodeModel.Blockly.Models.Splines;
 using CodeModel.Blockly.Models.Compose;
 using CodeModel.Blockly.Models.Blocks;
 
-using ComposeCSG;
 
 namespace CodeModel.Blockly.Models {
     /// <summary>
@@ -142,7 +135,7 @@ namespace CodeModel.Blockly.Models {
             var mesh = ToMesh(owner, setBuffers);
             // A null mesh from the builder yields no model rather than an empty one.
             if (mesh == null) return null;
-            return new ODEModel() {
+            return (Ode.Model.ODEModelInstance)new ODEModel() {
                 Meshes = { mesh }
             }.GetInstance(WorldMatrix.Identity, null);
         }

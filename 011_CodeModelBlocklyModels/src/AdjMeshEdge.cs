@@ -2,9 +2,7 @@ using Microsoft.Xna.Framework;
 
 using BEPUphysics;
 
-using BEPUPhysicsDrawer.LinePrimitives;
 
-using CodeModel.Blockly.Models.CSG;
 
 namespace CodeModel.Blockly.Models {
     /// <summary>

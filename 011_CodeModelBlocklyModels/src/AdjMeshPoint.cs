@@ -13,17 +13,13 @@ using BEPUphysics;
 
 using BEPUutilities;
 
-using BEPUPhysicsDrawer.LinePrimitives;
 
 using CodeModel.Blockly.Models.Splines;
 using CodeModel.Blockly.Models.Blocks;
-using CodeModel.Blockly.Models.Render;
-using CodeModel.Blockly.Models.Render.Line;
 
 using CodeModel._2_0;
 
 using Ode.Model;
-using ComposeCSG;
 
 namespace CodeModel.Blockly.Models {
     /// <summary>
@@ -49,9 +45,9 @@ namespace CodeModel.Blockly.Models {
         public AdjMeshPoint Clone(IGCFreeOwner owner, Vector3? newPosition = null, bool maintainLinks = true, bool maintainIfUserPointOrUVStart=true) {
             var cloneSegPoint = Point.With(
                 owner: owner,
-                newPosition: newPosition ?? Point.Position,
-                userPointId: maintainIfUserPointOrUVStart ? Point.UserPointId : -1, //negative number means its not a user point
-                uvIslandStart: maintainIfUserPointOrUVStart ? (IEnumerable<string>)Point.UVIslandStart : new string[0]
+                Position: newPosition ?? Point.Position,
+                UserPointId: maintainIfUserPointOrUVStart ? Point.UserPointId : -1, //negative number means its not a user point
+                UVIslandStart: maintainIfUserPointOrUVStart ? (IEnumerable<string>)Point.UVIslandStart : new string[0]
                 );
 
             // Bones and weights are reused from this point's vertex, not copied.

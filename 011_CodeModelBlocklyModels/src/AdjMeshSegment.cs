@@ -8,7 +8,6 @@ using SandboxLib;
 using SandboxLib.Cache;
 
 using CodeModel.Blockly.Models.Splines;
-using CodeModel.Blockly.Models.Render.Line;
 
 using Ode.Model;
 using Sandbox.Visualisation;

@@ -5,16 +5,12 @@ using BEPUphysics;
 
 using BEPUutilities;
 
-using BEPUPhysicsDrawer.LinePrimitives;
 
 using CodeModel._2_0;
 using CodeModel.Blockly.Models.Splines;
 using CodeModel.Blockly.Models.Blocks;
-using CodeModel.Blockly.Models.Render;
-using CodeModel.Blockly.Models.Render.Line;
 
 using Ode.Model;
-using ComposeCSG;
 using SandboxLib.Cache;
 using Sandbox.Visualisation;
 using Microsoft.Xna.Framework;

@@ -1,5 +1,6 @@
 using Ode.Animation;
 using System;
+using SandboxLib.Foundations;
 using System.Collections.Generic;
 using System.Xml;
 
@@ -57,7 +58,7 @@ namespace CodeModel.Blockly.Models
                                 break;
 
                             case "slerp":
-                                Interpolation = AnimInterpolation.Slerp;
+                                Interpolation = AnimInterpolation.SLerp;
                                 break;
 
                             case "cubic":

@@ -1,6 +1,4 @@
 using CodeModel.Blockly.Models.Compose;
-using CodeModel.Blockly.Models.Game;
-using CodeModel.Blockly.ViewModel;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Newtonsoft.Json.Linq;
@@ -10,8 +8,6 @@ using SandboxLib;
 using SandboxLib.Cache;
 using SandboxLib.Foundations;
 using SandboxLib.MathSpace;
-using SandboxLib.MathSpace.Geometries;
-using SandboxLib.Patterns;
 using SandboxLib.Utils;
 using System;
 using System.Collections.Generic;

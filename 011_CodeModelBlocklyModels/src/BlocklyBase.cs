@@ -1,5 +1,4 @@
 using CodeModel.Blockly.Models.Blocks;
-using CodeModel.Blockly.ViewModel;
 using Microsoft.Xna.Framework;
 using SandboxLib;
 using SandboxLib.Cache;

@@ -1,7 +1,5 @@
 using CodeModel.Blockly.Models.Blocks;
 using CodeModel.Blockly.Models.Compose;
-using CodeModel.Blockly.Models.SceneMatrix;
-using CodeModel.Blockly.ViewModel;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Newtonsoft.Json;
@@ -33,6 +31,11 @@ namespace CodeModel.Blockly.Models
         public int ExecutionIndex { get; set; } = -1;
 
         public abstract bool TryCalculateValues(object prevData);
+
+        /// <summary>
+        /// Calculates a block that no previous block hands data to, e.g. a root block.
+        /// </summary>
+        public bool TryCalculateValues() { return TryCalculateValues(null); }
 
         public abstract Err<object> GetValue();
 
@@ -79,7 +82,7 @@ namespace CodeModel.Blockly.Models
         /// <summary>
         /// Fields exists before Construct runs, because FromNode clears and fills it.
         /// </summary>
-        public BlocklyBlock(BlocklyTree tree, BlocklyBase parent, BlocklyBlock prevSibling, XmlNode node, int variableCount)
+        public BlocklyBlock(BlocklyTree tree, BlocklyBase parent, BlocklyBlock prevSibling, XmlNode node, int variableCount = 0)
             : base(tree, parent, variableCount)
         {
             PrevSibling = prevSibling;

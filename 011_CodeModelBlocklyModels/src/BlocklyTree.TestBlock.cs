@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework;
 using SandboxLib;
-using SandboxLib.Debug;
 using SandboxLib.Foundations;
 using SandboxLib.Utils;
 using SandboxLib.MathSpace;

@@ -1,16 +1,8 @@
-using CodeModel.Blockly.Blockly.Core.Converters;
 using CodeModel.Blockly.Blockly.Events;
-using CodeModel.ColourPicker;
 using Microsoft.Xna.Framework;
 using Newtonsoft.Json;
 using Sandbox;
-using Sandbox.Attributes;
-using Sandbox.Linq;
-using Sandbox.Physics;
-using Sandbox.Utils;
-using Sandbox.Visualisation.Mesh;
 using SandboxLib;
-using SandboxLib.Extensions;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

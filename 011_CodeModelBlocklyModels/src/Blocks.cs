@@ -1,7 +1,4 @@
 using CodeModel.Blockly.Models.Blocks;
-using CodeModel.Blockly.Models.SceneMatrix;
-using CodeModel.Blockly.Parsing;
-using CodeModel.Blockly.ViewModel;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Newtonsoft.Json;
@@ -9,7 +6,6 @@ using Newtonsoft.Json.Linq;
 using Ode.Animation;
 using SandboxLib;
 using SandboxLib.Foundations;
-using SandboxLib.PoseSensor;
 using SandboxLib.Utils;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,3 @@
-using CodeModel.Blockly.Models.Curves;
-using CodeModel.Blockly.Models.Patterns.Counters;
-using CodeModel.Blockly.Models.Patterns.Options;
 using CodeModel.Blockly.Models.Splines;
 using Microsoft.Xna.Framework;
 using SandboxLib;
@@ -229,7 +226,7 @@ namespace CodeModel.Blockly.Models
 			// passed as the marker name to seek up to.
 			context.SetupCurvesForSeekingWhereNeeded(endCommand.StartsWith(":") ? null : endCommand);
 
-			PatternSeekPoint seekPoint = null;
+			PatternSeekPoint seekPoint = default;
 
 			if (blendCurve != null)
 			{
@@ -268,7 +265,7 @@ namespace CodeModel.Blockly.Models
 							if (p.IsUVStart) builder.AddRange(p.UVIslandStart);
 						}
 
-						var point = activeSurface.Points[0].With(layer, markerName: markers, uvIslandStart: builder.ToImmutable());
+						var point = activeSurface.Points[0].With(layer, MarkerName: markers, UVIslandStart: builder.ToImmutable());
 						point.Flags |= SplinePointFlags.IsSingularity;
 
 						var openList = OpenList<SplinePoint>.Create(layer, 1);
@@ -442,7 +439,7 @@ namespace CodeModel.Blockly.Models
 			Items = new List<PatternBaseProcessItem>();
 		}
 
-		public Compose.PatternLayer Run(ComposeLayerBlock layerBlock, Compose.PatternLayer mutLayer = null,
+		public Compose.PatternLayer Run(ComposeLayerBlock layerBlock = null, Compose.PatternLayer mutLayer = null,
 			Vector3? startPos = null, List<AddProcessModItem> mods = null, float? modIteratePercent = null,
 			SetCurveProcessItem PositionCurve = null, SetCurveProcessItem ScaleCurve = null, SetCurveProcessItem RotationCurve = null,
 			float? overrideCurveRadians = null, bool runPhysicsBlocks = true, ComposeOptions options = null, ImmutableHashSet<BlocklyBlock> prevPatternRecursionHeirarchy = null)

@@ -1,5 +1,4 @@
 using CodeModel._2_0;
-using CodeModel.Algorithms;
 using CodeModel.Blockly.Models;
 using CodeModel.Blockly.Models.Blocks;
 using CodeModel.Blockly.Models.Compose;
@@ -12,7 +11,6 @@ using Sandbox.Visualisation;
 using Sandbox.Visualisation.Global;
 using SandboxLib;
 using SandboxLib.Cache;
-using SandboxLib.Euclidean._3D;
 using SandboxLib.Render;
 using SandboxLib.Shapes._3D;
 using SandboxLib.States;
@@ -20,6 +18,7 @@ using SandboxLib.Utilities;
 using SandboxLib.Utils;
 using SandboxLib.MathSpace;
 using System;
+using SandboxLib.Foundations;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
@@ -1425,7 +1424,7 @@ namespace CodeModel.Blockly.Models
 
                                 LineArrowVis.CreateLine(ref lines,
                                     hole.Points[i].intersectionPoint1.ToWorld(ref worldMat).value,
-                                    Vector3.Transform(hole.Points[i].intersectionPoint2.value + (norm * 50), ref worldMat.value),
+                                    Vector3.Transform(hole.Points[i].intersectionPoint2.value + (norm * 50), worldMat.value),
                                     Color.Black);
                             }
                             else
@@ -1450,13 +1449,13 @@ namespace CodeModel.Blockly.Models
                         vc.Add("Visualisation of the hole", (r) =>
                         {
                             model.OdeType.Texture = BProject.darkBlueTex;
-                            model.Draw(r, drawNonTexVertices: true);
+                            model.Draw(r);
 
                             model.OdeType.Texture = (Texture2D)BProject.whiteTex;
                             r.WithStates(null, null, RasterizerStates.WireFrameBias, () => model.Draw(r));
 
                             triangleModel.OdeType.Texture = BProject.orangeTexture;
-                            triangleModel.Draw(r, drawNonTexVertices: true);
+                            triangleModel.Draw(r);
 
                             LineArrowVis.DrawLineBuffer(r, buffer, DepthStencilState.None);
                         });
@@ -1489,7 +1488,7 @@ namespace CodeModel.Blockly.Models
                 vc.Add("Visualisation of the Split Faces", (r) =>
                 {
                     model.OdeType.Texture = BProject.darkBlueTex;
-                    model.Draw(r, drawNonTexVertices: true);
+                    model.Draw(r);
                     if (triangleModel != null)
                     {
                         triangleModel.OdeType.Texture = (Texture2D)BProject.whiteTex;

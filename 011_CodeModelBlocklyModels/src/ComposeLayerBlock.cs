@@ -1,4 +1,4 @@
-using CodeModel.Blockly.BProject;
+using static CodeModel.Blockly.BProject;
 using CodeModel.Blockly.Models._3d;
 using CodeModel.Blockly.Models.Blocks;
 using CodeModel.Blockly.Models.Compose;
@@ -135,7 +135,7 @@ namespace CodeModel.Blockly.Models
             if (layer == null)
                 return false;
 
-            if (BProject.BProject.EnableCSG)
+            if (BProject.EnableCSG)
             {
                 // With CSG on, moving an added or subtracted layer changes the resulting geometry,
                 // so it cannot be patched in place.

@@ -1,8 +1,7 @@
-using CodeModel.Blockly.BProject;
+using static CodeModel.Blockly.BProject;
 using CodeModel.Blockly.Models._3d;
 using CodeModel.Blockly.Models.Blocks;
 using CodeModel.Blockly.Models.Compose;
-using Patterns.Spline;
 using Sandbox.Visualisation;
 using SandboxLib.Foundations;
 using SandboxLib.MathSpace;

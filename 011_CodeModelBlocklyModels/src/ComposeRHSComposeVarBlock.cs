@@ -1,4 +1,4 @@
-using CodeModel.Blockly.BProject;
+using static CodeModel.Blockly.BProject;
 using CodeModel.Blockly.Models._3d;
 using CodeModel.Blockly.Models.Compose;
 using SandboxLib.Foundations;

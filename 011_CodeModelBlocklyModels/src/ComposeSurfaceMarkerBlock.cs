@@ -1,9 +1,8 @@
-using CodeModel.Blockly.BProject;
+using static CodeModel.Blockly.BProject;
 using CodeModel.Blockly.Models._3d;
 using CodeModel.Blockly.Models.Blocks;
 using CodeModel.Blockly.Models.Compose;
 using Microsoft.Xna.Framework;
-using Patterns.Spline;
 using Sandbox.Visualisation;
 using SandboxLib.Foundations;
 using SandboxLib.MathSpace;
@@ -160,7 +159,7 @@ namespace CodeModel.Blockly.Models
                     break;
             }
 
-            BProject.BProject.Instance.DispatchError(new BlockErrorItem(markerBlock, BlockErrorType.Error, $"Line marker Name '{this.lineMarkerName}' not found.", "Check the name is correct", UserSelection.ErrorTag));
+            BProject.Instance.DispatchError(new BlockErrorItem(markerBlock, BlockErrorType.Error, $"Line marker Name '{this.lineMarkerName}' not found.", "Check the name is correct", UserSelection.ErrorTag));
             return 0;
         }
 

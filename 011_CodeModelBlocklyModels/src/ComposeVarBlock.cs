@@ -1,4 +1,4 @@
-using CodeModel.Blockly.BProject;
+using static CodeModel.Blockly.BProject;
 using CodeModel.Blockly.Models._3d;
 using CodeModel.Blockly.Models.Blocks;
 using CodeModel.Blockly.Models.Compose;
@@ -72,7 +72,7 @@ namespace CodeModel.Blockly.Models
                 {
                     if (processed.Contains(layer))
                     {
-                        BProject.BProject.Instance.DispatchError(new BlockErrorItem(layerBlock, BlockErrorType.Error, "Recursion Detected. Blocks can not reference themselves in a composition.", "Remove this layer or make a clone."));
+                        BProject.Instance.DispatchError(new BlockErrorItem(layerBlock, BlockErrorType.Error, "Recursion Detected. Blocks can not reference themselves in a composition.", "Remove this layer or make a clone."));
                         break;
                     }
                     localProcessed = processed.Add(layer);

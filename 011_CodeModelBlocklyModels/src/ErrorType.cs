@@ -1,7 +1,6 @@
 using CodeModel.Blockly.Models._3d;
 using Newtonsoft.Json;
 using Ode.Animation;
-using Lsystem.Models;
 
 namespace CodeModel.Blockly.Models
 {

@@ -1,5 +1,4 @@
 using CodeModel.Blockly.Models.Compose;
-using CodeModel.Blockly.Models.MarkerLines;
 using CodeModel.Blockly.Models.Splines;
 using CodeModel.Blockly.Models._3d;
 using CodeModel.Updater.Diff;
@@ -17,6 +16,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Sandbox.Visualisation;
+using Sandbox.Visualisation.Global;
 
 namespace CodeModel.Blockly.Models
 {

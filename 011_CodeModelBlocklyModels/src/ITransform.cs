@@ -1,5 +1,4 @@
 using SandboxLib.MathSpace;
-using Lsystem.Models;
 using CodeModel.Blockly.Models.Compose;
 using Ode.Animation;
 using Microsoft.Xna.Framework;

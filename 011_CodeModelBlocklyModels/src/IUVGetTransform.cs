@@ -1,5 +1,3 @@
-using CodeModel_XNA.MathNets.Numerics;
-using CodeModel_XNA.MathNets.Numerics.LinearAlgebra;
 using Microsoft.Xna.Framework;
 
 namespace CodeModel.Blockly.Models

@@ -1,8 +1,4 @@
 using System.Collections.Generic;
-using CodeModel_XNA.MathNets.Numerics;
-using CodeModel_XNA.MathNets.Numerics.LinearAlgebra;
-using CodeModel_XNA;
-using CodeModel_XNA.CG;
 
 namespace CodeModel.Blockly.Models
 {

@@ -15,7 +15,6 @@ using CodeModel.Blockly.Models.Splines;
 using CodeModel.Blockly.Models.Blocks;
 
 using Ode.Model;
-using BEPUPhysicsDrawer.LinePrimitives;
 
 namespace CodeModel.Blockly.Models {
     /// <summary>

@@ -1,5 +1,4 @@
 using CodeModel.Blockly.Models.Compose;
-using CodeModel.Blockly.Models.Helpers;
 using Microsoft.Xna.Framework;
 using SandboxLib;
 using SandboxLib.Foundations;

@@ -1,4 +1,3 @@
-using CodeModel.Blockly.Models.Helpers;
 using SandboxLib;
 using SandboxLib.Foundations;
 using System;

@@ -3,7 +3,6 @@ using CodeModel.Blockly.Models.Splines;
 using Microsoft.Xna.Framework;
 using SandboxLib;
 using SandboxLib.Foundations;
-using SandboxLib.Messages;
 using System;
 using System.Xml;
 
@@ -86,7 +85,7 @@ namespace CodeModel.Blockly.Models
             return new Err<object>(this);
         }
 
-        public Compose.RouteCurve GetCurve(PatternRunContext context)
+        public RouteCurve GetCurve(PatternRunContext context)
         {
             if (splineDef == null)
                 return null;

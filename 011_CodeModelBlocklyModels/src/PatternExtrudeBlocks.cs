@@ -1,6 +1,6 @@
 using System;
 using System.Xml;
-using CodeModel.Blockly.BProject;
+using static CodeModel.Blockly.BProject;
 using CodeModel.Blockly.Models.Splines;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;

@@ -1,7 +1,6 @@
 using BEPUphysics.Entities;
 using CodeModel.Blockly.Models.Compose;
 using CodeModel.Blockly.Models.Physics;
-using CodeModel.Blockly.Models.UVs;
 using Microsoft.Xna.Framework;
 using SandboxLib;
 using SandboxLib.MathSpace;

@@ -3,7 +3,6 @@ using CodeModel.Blockly.Models.Splines;
 using Microsoft.Xna.Framework;
 using SandboxLib;
 using SandboxLib.Foundations;
-using SandboxLib.Messages;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -191,7 +190,7 @@ namespace CodeModel.Blockly.Models
 
             RouteCurve curveDef = new RouteCurve(sourceSpline, new XYZCommand("XYZ"), MathHelper.ToRadians(degreeChange), SampleType.Distributed, 10);
 
-            var curvePoints = curveDef.GetPoints(context.layer, radianAngle: context.GetRadianAngle(curveDef.RadiansChange));
+            var curvePoints = curveDef.GetPoints(context.layer, null, context.GetRadianAngle(curveDef.RadiansChange), false);
 
             List<List<SplinePoint>> listListPoints = new List<List<SplinePoint>>();
 
@@ -264,7 +263,7 @@ namespace CodeModel.Blockly.Models
                             // Linear interpolation inside the bracketing pair. Example: last 0.4,
                             // current 0.6, target 0.5 gives a factor of 0.5.
                             Vector3 fixedPos = Vector3Ext.InterpolatePosition(last.Position, curvePoint.Position, lastToNextPercentDiff / lastToCurrentPercentDiff);
-                            splinePointsList.Add(last.With(last.Owner, position: fixedPos));
+                            splinePointsList.Add(last.With(last.Owner, Position: fixedPos));
                             break;
                         }
                     }

@@ -45,7 +45,7 @@ namespace CodeModel.Blockly.Models
             return new Err<object>(this);
         }
 
-        public Compose.RouteCurve GetCurve(PatternRunContext context)
+        public RouteCurve GetCurve(PatternRunContext context)
         {
             SetCurveProcessItem sourceSetCurve;
 

@@ -56,7 +56,7 @@ namespace CodeModel.Blockly.Models
             return new Err<object>(this);
         }
 
-        public Compose.RouteCurve GetCurve(PatternRunContext context)
+        public RouteCurve GetCurve(PatternRunContext context)
         {
             RouteCurve curveDef = rhsCurve?.GetCurve(context);
             if (curveDef == null)
@@ -64,7 +64,7 @@ namespace CodeModel.Blockly.Models
 
             // Wraps whatever curve is attached on the right and overrides only its sample count
             // and sample type, switching it to Uniform.
-            curveDef = curveDef.With(sampleCount: sampleCount, sampleType: SampleType.Uniform);
+            curveDef = curveDef.With(UniformSamplesToTake: sampleCount, SampleType: SampleType.Uniform);
 
             return curveDef;
         }

@@ -1,6 +1,5 @@
 using CodeModel.Blockly;
 using Ode.Animation;
-using Pose;
 using SandboxLib.Foundations;
 using System.Xml;
 

@@ -5,7 +5,6 @@ using BEPUphysics.Constraints.TwoEntity.JointLimits;
 using BEPUphysics.Entities;
 using BEPUutilities;
 using CodeModel.Blockly.Models.Physics;
-using CodeModel.Blockly.Models.Ragdolls;
 
 using Microsoft.Xna.Framework;
 

@@ -1,4 +1,3 @@
-using CodeModel.Blockly.SplineHelpers;
 using CodeModel.Blockly.Models.Splines;
 
 using Microsoft.Xna.Framework;
@@ -19,15 +18,6 @@ using Sandbox.Visualisation;
 
 namespace CodeModel.Blockly.Models
 {
-
-    /// <summary>
-    /// Distributed samples by the angle threshold passed in; Uniform takes a fixed count.
-    /// </summary>
-    public enum SampleType
-    {
-        Distributed = 0,
-        Uniform
-    }
 
     public class RouteCurve
     {
@@ -77,7 +67,7 @@ namespace CodeModel.Blockly.Models
         /// <summary>
         /// The returned list is sized to the point count and owned by the given owner.
         /// </summary>
-        public RouteCurveData GetData(IGCFreeOwner owner, float minAngleRadians, bool isJoinedUpCurve, SampleType? overrideType = null, int? overrideUniformSamplesToTake = null)
+        public RouteCurveData GetData(IGCFreeOwner owner, float minAngleRadians, bool isJoinedUpCurve = false, SampleType? overrideType = null, int? overrideUniformSamplesToTake = null)
         {
             List<SplinePoint> points = GetPoints(owner, null, minAngleRadians, isJoinedUpCurve, overrideType: overrideType, overrideUniformSamplesToTake: overrideUniformSamplesToTake);
 

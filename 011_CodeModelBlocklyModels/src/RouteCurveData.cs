@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework;
 using Sandbox.Visualisation;
 using SandboxLib;
 using SandboxLib.Cache;
-using SandboxLib.Renderers.CableNurbs;
 using SandboxLib.Utils;
 using System;
 using System.Collections.Generic;

@@ -4,7 +4,6 @@ using CodeModel.Blockly.Models.Compose;
 using CodeModel.Blockly.Models.Splines;
 using Microsoft.Xna.Framework;
 using SandboxLib.Cache;
-using SandboxLib.Cloning;
 using SandboxLib.MathSpace;
 using SandboxLib.Utils;
 
@@ -62,7 +61,7 @@ namespace CodeModel.Blockly.Models
             rotCurve = new List<SplinePoint>();
         }
 
-        public CurveSection(string name, List<SplinePoint> posCurve, List<SplinePoint> scaleCurve, List<SplinePoint> rotCurve)
+        public CurveSection(string name, List<SplinePoint> posCurve, List<SplinePoint> scaleCurve = null, List<SplinePoint> rotCurve = null)
         {
             this.name = name;
             this.posCurve = posCurve;

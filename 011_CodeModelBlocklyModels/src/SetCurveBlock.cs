@@ -120,7 +120,7 @@ namespace CodeModel.Blockly.Models
 					// A failed parse leaves degreeChange in an unknown state, but the block fails
 					// anyway.
 					if (!ParseFloat(result.Result, out degreeChange)) {
-						return FailurePoint();
+						return FailurePoint(ErrorType.NaN);
 					}
 					break;
 				default:

@@ -8,7 +8,7 @@ namespace CodeModel.Blockly.Models
 {
     public abstract class TransformBaseBlock : BlocklyBlock, IHasRightConnection
     {
-        public TransformBaseBlock(BlocklyTree tree, BlocklyBase parent, BlocklyBlock prevSibling, XmlNode node, int varCount)
+        public TransformBaseBlock(BlocklyTree tree, BlocklyBase parent, BlocklyBlock prevSibling, XmlNode node, int varCount = 0)
             : base(tree, parent, prevSibling, node, varCount)
         {
         }

@@ -1,14 +1,11 @@
 using System;
 using CodeModel.Blockly.Models.Compose;
-using CodeModel.Loader;
-using SandboxLib.AssetsUnifier;
 using SandboxLib.Foundations;
 using SandboxLib.Shapes;
 using SandboxLib.Shapes._3D;
 using Microsoft.Xna.Framework;
 using SandboxLib.MathSpace;
 using Microsoft.Xna.Framework.Graphics;
-using CodeModel.Shaders;
 
 namespace CodeModel.Blockly.Models
 {

@@ -2,15 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CodeModel.Blockly.Models.Compose;
-using CodeModel.Loader;
 using SandboxLib;
-using SandboxLib.AssetsUnifier;
 using SandboxLib.Foundations;
 using SandboxLib.Shapes;
 using Microsoft.Xna.Framework;
 using SandboxLib.MathSpace;
 using Microsoft.Xna.Framework.Graphics;
-using CodeModel.Shaders;
 
 namespace CodeModel.Blockly.Models
 {

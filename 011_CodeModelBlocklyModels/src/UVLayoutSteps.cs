@@ -225,7 +225,7 @@ namespace CodeModel.Blockly.Models
         [AlgorithmVisualisation]
         public LSCMPositionedResult GetResult(BMesh mesh, UVFlattenedLayout mut_flattenResult)
         {
-            var vis = Global.H.Info("GetResult", Color.Red);
+            var vis = Sandbox.Visualisation.Global.H.Info("GetResult", Color.Red);
 
             var result = new LSCMPositionedResult(mut_flattenResult.Owner, this, mesh);
             var builder = result.buffer.Builder;
@@ -319,7 +319,7 @@ namespace CodeModel.Blockly.Models
             Vector2 uvMinNew = new Vector2(float.MaxValue), uvMaxNew = new Vector2(float.MinValue);
             for (int i = 0; i < result.TexCoordPositions.Count; ++i)
             {
-                Vector2 newPoint = Vector2.Transform(result.TexCoordPositions[i], ref UVCenter3);
+                Vector2 newPoint = Vector2.Transform(result.TexCoordPositions[i], UVCenter3);
                 result.TexCoordPositions[i] = newPoint;
                 uvMinNew = Vector2.Min(uvMinNew, newPoint);
                 uvMaxNew = Vector2.Max(uvMaxNew, newPoint);
@@ -365,7 +365,7 @@ namespace CodeModel.Blockly.Models
         [AlgorithmVisualisation]
         private void AddBorderToBuilder(BMesh mesh, PathBuilder mut_builder, List<Vector2> mut_texCoordPositions, ref Vector2 mut_minTexCoord, ref Vector2 mut_maxTexCoord)
         {
-            var vis = Global.H.Info("AddBorderToBuilder", Color.Red);
+            var vis = Sandbox.Visualisation.Global.H.Info("AddBorderToBuilder", Color.Red);
 
             // A mesh with fewer than three vertices has no face to border, so nothing is added and
             // the bounds stay as they are.

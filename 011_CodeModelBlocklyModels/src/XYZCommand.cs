@@ -47,7 +47,7 @@ namespace CodeModel.Blockly.Models
         /// </summary>
         public Vector3 Process(Vector3 input, bool isScale = false)
         {
-            Vector3 output = Vector3.Zero;
+            System.Numerics.Vector3 output = System.Numerics.Vector3.Zero;
             for (int i = 0; i < 3; i++)
             {
                 switch (channels[i])

@@ -6,8 +6,70 @@ using Microsoft.Xna.Framework;
 
 namespace SandboxLib
 {
+    public static class DictionaryExt
+    {
+        /// <summary>
+        /// The value under the key, or the type's default when the key is absent.
+        /// </summary>
+        public static TValue LookupOrDefault<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key)
+        {
+            return dictionary.TryGetValue(key, out var value) ? value : default(TValue);
+        }
+
+        public static void AddOrUpdate<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue value)
+        {
+            dictionary[key] = value;
+        }
+
+        /// <summary>
+        /// Makes room for the count of items without growing again.
+        /// </summary>
+        public static void SetCapacity<T>(this HashSet<T> set, int capacity)
+        {
+            set.EnsureCapacity(capacity);
+        }
+
+        public static void AddRange<T>(this HashSet<T> set, IEnumerable<T> items)
+        {
+            set.UnionWith(items);
+        }
+    }
+
     public static class StringExt
     {
+        /// <summary>
+        /// The name itself when isFree accepts it, else the name with the first number from 1 up
+        /// that isFree accepts, e.g. "Bone" → "Bone2" when "Bone" and "Bone1" are taken.
+        /// </summary>
+        public static string SelfOrFreeName(this string name, Func<string, bool> isFree)
+        {
+            return name.SelfOrFreeName(isFree, out _);
+        }
+
+        /// <summary>
+        /// As SelfOrFreeName; number is the number appended (0 for the name itself).
+        /// </summary>
+        public static string SelfOrFreeName(this string name, Func<string, bool> isFree, out int number)
+        {
+            number = 0;
+            var candidate = name;
+            while (!isFree(candidate))
+            {
+                number++;
+                candidate = name + number;
+            }
+
+            return candidate;
+        }
+
+        /// <summary>
+        /// Deletes the file at this path.
+        /// </summary>
+        public static void Delete(this string filepath)
+        {
+            File.Delete(filepath);
+        }
+
         /// <summary>
         /// Fills named placeholders in order of their first appearance, e.g.
         /// "{a} + {b} = {a}b" with (1, 2) gives "1 + 2 = 1b".
@@ -64,6 +126,11 @@ namespace SandboxLib
             var corners = box.GetCorners();
             Vector3.Transform(corners, ref transform, corners);
             return BoundingBox.CreateFromPoints(corners);
+        }
+
+        public static Vector3 GetSize(this BoundingBox box)
+        {
+            return box.Max - box.Min;
         }
 
         public static Vector3 GetCenter(this BoundingBox box)
@@ -148,6 +215,15 @@ namespace SandboxLib
             vector /= length;
         }
 
+        /// <summary>
+        /// The vector normalised, turned to point the same way as the reference.
+        /// </summary>
+        public static Vector3 SetNormalisedSignOf(this Vector3 vector, Vector3 reference)
+        {
+            var normalised = Vector3.Normalize(vector);
+            return Vector3.Dot(normalised, reference) < 0 ? -normalised : normalised;
+        }
+
         extension(Vector3)
         {
             /// <summary>
@@ -160,6 +236,33 @@ namespace SandboxLib
         }
     }
 
+    public static class QuaternionExt
+    {
+        /// <summary>
+        /// The shortest rotation that turns the first direction onto the second.
+        /// </summary>
+        public static Quaternion GetRotationQuat(Vector3 from, Vector3 to)
+        {
+            return Quaternion.CreateFromRotationMatrix(MatrixExt.GetRotationMatrix(from, to));
+        }
+
+        public static bool IsZeroOrNaN(Quaternion rotation)
+        {
+            return float.IsNaN(rotation.X + rotation.Y + rotation.Z + rotation.W) || rotation.LengthSquared() == 0;
+        }
+
+        /// <summary>
+        /// The rotation's unit axis and its angle in radians (0 to 2π); any axis for no rotation.
+        /// </summary>
+        public static Vector3 ToAxisAngle(Quaternion rotation, out float angle)
+        {
+            rotation.Normalize();
+            angle = 2 * (float)Math.Acos(MathHelper.Clamp(rotation.W, -1f, 1f));
+            var sine = (float)Math.Sqrt(1 - rotation.W * rotation.W);
+            return sine < 1e-6f ? Vector3.UnitX : new Vector3(rotation.X, rotation.Y, rotation.Z) / sine;
+        }
+    }
+
     public static class RandomExt
     {
         /// <summary>
@@ -168,6 +271,17 @@ namespace SandboxLib
         public static Color NextColour(this Random random)
         {
             return new Color(random.Next(256), random.Next(256), random.Next(256));
+        }
+
+        public static Color[] NextColours(Random random, int count)
+        {
+            var colours = new Color[count];
+            for (var i = 0; i < count; i++)
+            {
+                colours[i] = random.NextColour();
+            }
+
+            return colours;
         }
     }
 }

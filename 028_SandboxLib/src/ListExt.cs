@@ -122,6 +122,11 @@ namespace SandboxLib
             return -1;
         }
 
+        public static List<TOut> ToList<TIn, TOut>(this IEnumerable<TIn> source, Func<TIn, TOut> selector)
+        {
+            return source.Select(selector).ToList();
+        }
+
         public static List<TOut> ToList<TIn, TOut>(this List<TIn> list, Func<TIn, TOut> selector)
         {
             var result = new List<TOut>(list.Count);

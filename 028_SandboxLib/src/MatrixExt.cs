@@ -175,7 +175,7 @@ namespace SandboxLib
         /// <param name="dir">The current / destination direction.</param>
         /// <param name="allowFlip">Whether to allow the dot product result to be negative.</param>
         /// <returns>The rotation matrix between the two directions.</returns>
-        public static Matrix GetRotationMatrix (Vector3 prevDir, Vector3 dir, bool allowFlip = true, MethodVisualisationPoint vis = null, Vector3? visOrigin = null)
+        public static Matrix GetRotationMatrix (this Vector3 prevDir, Vector3 dir, bool allowFlip = true, MethodVisualisationPoint vis = null, Vector3? visOrigin = null)
         {
             // Zero or NaN input cannot be normalised into a direction, so no rotation is applied.
             if (prevDir.IsZeroOrNaN () || dir.IsZeroOrNaN ()) return Matrix.Identity;

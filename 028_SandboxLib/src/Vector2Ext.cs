@@ -36,7 +36,7 @@ namespace SandboxLib
         }
 
 
-        public static Vector2 DirFromTo(Vector2 A, Vector2 B)
+        public static Vector2 DirFromTo(this Vector2 A, Vector2 B)
         {
             return Vector2.Normalize(B - A);
         }

@@ -181,7 +181,7 @@ namespace SandboxLib
             return float.IsNaN(vec.X) || float.IsNaN(vec.Y) || float.IsNaN(vec.Z) || vec.LengthSquared() == 0;
         }
 
-        public static Vector3 DirFromTo(Vector3 A, Vector3 B)
+        public static Vector3 DirFromTo(this Vector3 A, Vector3 B)
         {
             Vector3 dir;
             Vector3.Subtract(ref B, ref A, out dir);
@@ -193,7 +193,7 @@ namespace SandboxLib
         /// distance receives the true length; for A equal to B it stays 0 and the zero vector is
         /// returned unnormalized.
         /// </summary>
-        public static Vector3 DirFromTo(Vector3 A, Vector3 B, out float distance)
+        public static Vector3 DirFromTo(this Vector3 A, Vector3 B, out float distance)
         {
             Vector3 dir;
             Vector3.Subtract(ref B, ref A, out dir);
@@ -389,7 +389,7 @@ namespace SandboxLib
         /// triangle area; e.g. f at p1 gives weight1 = 1 and the others 0. Weights are unsigned, so
         /// f is assumed inside the triangle.
         /// </summary>
-        public static Vector2 InterpolateTexCoord(Vector3 p1,Vector3 p2,Vector3 p3, Vector2 t1, Vector2 t2, Vector2 t3, Vector3 f)
+        public static Vector2 InterpolateTexCoord(this Vector3 p1,Vector3 p2,Vector3 p3, Vector2 t1, Vector2 t2, Vector2 t3, Vector3 f)
         {
             Vector3 f1 = p1 - f, f2 = p2 - f, f3 = p3 - f;
             float area = Vector3.Cross(p1 - p2, p1 - p3).Length();
@@ -472,7 +472,7 @@ namespace SandboxLib
             return new Vector3(0, 0, 1);
         }
 
-        public static Vector3 InterpolatePosition(Vector3 position1, Vector3 position2, float p)
+        public static Vector3 InterpolatePosition(this Vector3 position1, Vector3 position2, float p)
         {
             return position1 + (position2 - position1) * p;
         }

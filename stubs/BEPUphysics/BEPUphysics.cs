@@ -1,7 +1,7 @@
 // Stand-in for BEPUphysics v1 (the XNA-math build) and BEPUphysicsDrawer, its demo drawer; neither
 // is served. It does not simulate: a Space holds the bodies and constraints added to it, a body
 // keeps the position and orientation it is given, and the drawers keep what they are handed and
-// draw nothing.
+// draw nothing. A convex hull is computed for real (its shape is exported as a mesh).
 using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
@@ -26,7 +26,14 @@ namespace BEPUphysics
         {
             Objects.Remove(spaceObject);
         }
+
+        public IReadOnlyList<Entities.Entity> Entities => System.Linq.Enumerable.ToList(System.Linq.Enumerable.OfType<Entities.Entity>(Objects));
     }
+}
+
+namespace BEPUphysics.CollisionShapes
+{
+    public enum MobileMeshSolidity { Clockwise, Counterclockwise, DoubleSided, Solid }
 }
 
 namespace BEPUphysics.Entities
@@ -52,6 +59,25 @@ namespace BEPUphysics.Entities
         public float Mass { get; set; }
 
         public EntityActivityInformation ActivityInformation { get; } = new EntityActivityInformation();
+
+        public bool IsDynamic { get; private set; }
+
+        public BEPUutilities.Matrix3x3 OrientationMatrix
+        {
+            get => BEPUutilities.Matrix3x3.CreateFromQuaternion(Orientation);
+            set => Orientation = Quaternion.CreateFromRotationMatrix(value.Value);
+        }
+
+        /// <summary>
+        /// The body's collision shape, which the drawers read; here the body itself.
+        /// </summary>
+        public Entity CollisionInformation => this;
+
+        public void BecomeDynamic(float mass)
+        {
+            Mass = mass;
+            IsDynamic = true;
+        }
 
         /// <summary>
         /// Rotation then translation; a scale in a matrix set here is dropped.
@@ -90,6 +116,144 @@ namespace BEPUphysics.Entities.Prefabs
         public Box(Vector3 position, float width, float height, float length, float mass) : this(position, width, height, length)
         {
             Mass = mass;
+        }
+    }
+
+    public class Sphere : Entity
+    {
+        public float Radius { get; set; }
+
+        public Sphere(Vector3 position, float radius)
+        {
+            Position = position;
+            Radius = radius;
+        }
+    }
+
+    public class Capsule : Entity
+    {
+        public float Length { get; set; }
+        public float Radius { get; set; }
+
+        public Capsule(Vector3 position, float length, float radius)
+        {
+            Position = position;
+            Length = length;
+            Radius = radius;
+        }
+    }
+
+    /// <summary>
+    /// A mesh body; the vertices are kept as given.
+    /// </summary>
+    public class MobileMesh : Entity
+    {
+        public Vector3[] Vertices { get; }
+        public ushort[] Indices { get; }
+
+        public MobileMesh(Vector3[] vertices, ushort[] indices, BEPUutilities.AffineTransform localTransform, BEPUphysics.CollisionShapes.MobileMeshSolidity solidity)
+        {
+            Vertices = vertices;
+            Indices = indices;
+        }
+    }
+
+    /// <summary>
+    /// The convex hull of a set of points, centred on its position (the points' mean), as BEPU
+    /// centres a hull. Throws when the points span no volume.
+    /// </summary>
+    public class ConvexHull : Entity
+    {
+        /// <summary>
+        /// The hull's outward triangles, as indices into HullVertices.
+        /// </summary>
+        public List<int> HullTriangles { get; } = new List<int>();
+
+        public List<Vector3> HullVertices { get; } = new List<Vector3>();
+
+        public ConvexHull(IList<Vector3> points)
+        {
+            var centre = Vector3.Zero;
+            foreach (var point in points)
+            {
+                centre += point;
+            }
+
+            Position = centre / points.Count;
+            var local = new List<Vector3>();
+            foreach (var point in points)
+            {
+                local.Add(point - Position);
+            }
+
+            Build(local);
+        }
+
+        // Incremental hull: a first tetrahedron, then each outside point replaces the faces it sees.
+        private void Build(List<Vector3> p)
+        {
+            const float epsilon = 1e-5f;
+            int a = 0, b = -1, c = -1, d = -1;
+            for (var i = 1; i < p.Count && b < 0; i++)
+                if ((p[i] - p[a]).LengthSquared() > epsilon) b = i;
+            for (var i = 1; i < p.Count && b >= 0 && c < 0; i++)
+                if (Vector3.Cross(p[b] - p[a], p[i] - p[a]).LengthSquared() > epsilon) c = i;
+            for (var i = 1; i < p.Count && c >= 0 && d < 0; i++)
+                if (System.Math.Abs(Vector3.Dot(Vector3.Cross(p[b] - p[a], p[c] - p[a]), p[i] - p[a])) > epsilon) d = i;
+            if (d < 0)
+            {
+                throw new ArgumentException("The points of a convex hull must span a volume.");
+            }
+
+            var faces = new List<int[]>();
+            void AddFace(int i, int j, int k, Vector3 inside)
+            {
+                var normal = Vector3.Cross(p[j] - p[i], p[k] - p[i]);
+                faces.Add(Vector3.Dot(normal, inside - p[i]) > 0 ? new[] { i, k, j } : new[] { i, j, k });
+            }
+
+            var interior = (p[a] + p[b] + p[c] + p[d]) / 4;
+            AddFace(a, b, c, interior);
+            AddFace(a, b, d, interior);
+            AddFace(a, c, d, interior);
+            AddFace(b, c, d, interior);
+            for (var n = 0; n < p.Count; n++)
+            {
+                var visible = faces.FindAll(f => Vector3.Dot(Vector3.Cross(p[f[1]] - p[f[0]], p[f[2]] - p[f[0]]), p[n] - p[f[0]]) > epsilon);
+                if (visible.Count == 0)
+                {
+                    continue;
+                }
+
+                // The horizon: edges of visible faces that no other visible face shares.
+                var horizon = new List<(int, int)>();
+                foreach (var f in visible)
+                    for (var e = 0; e < 3; e++)
+                    {
+                        var from = f[e];
+                        var to = f[(e + 1) % 3];
+                        if (!visible.Exists(g => g != f && ((g[0] == to && g[1] == from) || (g[1] == to && g[2] == from) || (g[2] == to && g[0] == from))))
+                            horizon.Add((from, to));
+                    }
+
+                faces.RemoveAll(visible.Contains);
+                foreach (var (from, to) in horizon)
+                    faces.Add(new[] { from, to, n });
+            }
+
+            var map = new Dictionary<int, int>();
+            foreach (var f in faces)
+                foreach (var i in f)
+                {
+                    if (!map.TryGetValue(i, out var index))
+                    {
+                        index = HullVertices.Count;
+                        map.Add(i, index);
+                        HullVertices.Add(p[i]);
+                    }
+
+                    HullTriangles.Add(index);
+                }
         }
     }
 }
@@ -192,6 +356,11 @@ namespace BEPUphysicsDrawer.Lines
         public void Draw(Matrix view, Matrix projection)
         {
         }
+
+        public void Clear()
+        {
+            DisplayedObjects.Clear();
+        }
     }
 
     public class Line
@@ -249,6 +418,34 @@ namespace BEPUphysicsDrawer.Models
         public void Draw(Matrix view, Matrix projection)
         {
         }
+
+        public void Clear()
+        {
+            DisplayedObjects.Clear();
+        }
+    }
+
+    public static class DisplayConvexHull
+    {
+        /// <summary>
+        /// The triangles of a convex hull, in its local space.
+        /// </summary>
+        public static void GetShapeMeshData(BEPUphysics.Entities.Entity collidable, List<VertexPositionNormalTexture> vertices, List<ushort> indices)
+        {
+            var hull = (BEPUphysics.Entities.Prefabs.ConvexHull)collidable;
+            for (var i = 0; i < hull.HullTriangles.Count; i += 3)
+            {
+                var a = hull.HullVertices[hull.HullTriangles[i]];
+                var b = hull.HullVertices[hull.HullTriangles[i + 1]];
+                var c = hull.HullVertices[hull.HullTriangles[i + 2]];
+                var normal = Vector3.Normalize(Vector3.Cross(b - a, c - a));
+                foreach (var corner in new[] { a, b, c })
+                {
+                    indices.Add((ushort)vertices.Count);
+                    vertices.Add(new VertexPositionNormalTexture(corner, normal, Vector2.Zero));
+                }
+            }
+        }
     }
 
     public class InstancedModelDrawer : ModelDrawer
@@ -264,6 +461,13 @@ namespace BEPUutilities
     /// <summary>
     /// A 3x3 rotation/scale matrix, held as an XNA matrix without translation.
     /// </summary>
+    public struct AffineTransform
+    {
+        public Matrix Value;
+
+        public static AffineTransform Identity => new AffineTransform { Value = Matrix.Identity };
+    }
+
     public struct Matrix3x3
     {
         public Matrix Value;

@@ -25,7 +25,7 @@ namespace CodeModel.Blockly.Models.Blocks
             }
         }
 
-        public BlockErrorItem(BlocklyBlock block, BlockErrorType type, string errorMessage, string resolution, object tag = null)
+        public BlockErrorItem(BlocklyBlock block, BlockErrorType type, string errorMessage, string resolution = null, object tag = null)
         {
             // A null block gives tree index 0 and block index 0.
             TreeIndex = block?.Tree.currentMasterIndex ?? 0;

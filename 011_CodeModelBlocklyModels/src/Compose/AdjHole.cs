@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework;
 using SandboxLib;
 
 using CodeModel._2_0;
-using CodeModel.Blockly.Models.Render;
 
 using Ode.Model;
 

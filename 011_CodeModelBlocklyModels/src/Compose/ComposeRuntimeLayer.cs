@@ -1,10 +1,6 @@
-using BEPUphysics.Paths.PathFollowing;
-using CodeModel.Blockly.Generators.Atom;
 using CodeModel.Blockly.Models.Blocks;
 using CodeModel.Blockly.Models.Physics;
-using CodeModel.Debug;
 using CodeModel.RagdollUnityClasses;
-using CodeModel.Renderers;
 using Microsoft.Xna.Framework;
 using Newtonsoft.Json;
 using Ode.Model;
@@ -450,7 +446,7 @@ namespace CodeModel.Blockly.Models.Compose
         public abstract LinkedModelContext CreateLinkedModelContext();
 
         public abstract void CreateBModel(SRTMatrix parentWorld, ComposeOptions parentOptions, bool csgEnabled, bool physicsOn, VisualisationContainer vc);
-        public abstract void CreateUVMeshes(bool uvIsAvailable, VisualisationContainer vc);
+        public abstract void CreateUVMeshes(bool uvIsAvailable, VisualisationContainer vc = null);
 
         public abstract void BubbleUpUpdateCSGMeshSplitFaceMaterials();
         public abstract void BubbleUpReverseInterpolateSplitFaceTexCoords();

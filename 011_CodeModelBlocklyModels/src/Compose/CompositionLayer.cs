@@ -9,7 +9,6 @@ using SandboxLib.Render;
 using CodeModel.Blockly.Models.Blocks;
 using SandboxLib.Cache;
 using SandboxLib.Utils;
-using SandboxLib.Utils.Data;
 using SandboxLib;
 
 namespace CodeModel.Blockly.Models.Compose
@@ -25,7 +24,7 @@ namespace CodeModel.Blockly.Models.Compose
         //Exclude csg children from store and revert. Children are restored via csg sources.
         public Dictionary<ComposeRuntimeLayer, List<CSGMesh>> CSGMeshes = new Dictionary<ComposeRuntimeLayer, List<CSGMesh>>();
 
-        public CompositionLayer(ComposeLayerBlock block)
+        public CompositionLayer(ComposeLayerBlock block = null)
             : base(block)
         {
         }
@@ -121,7 +120,7 @@ namespace CodeModel.Blockly.Models.Compose
             }
         }
 
-        public override void CreateUVMeshes(bool uvIsAvailable, VisualisationContainer vc)
+        public override void CreateUVMeshes(bool uvIsAvailable, VisualisationContainer vc = null)
         {
             foreach (var l in Layers)
             {

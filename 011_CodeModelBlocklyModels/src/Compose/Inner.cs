@@ -138,7 +138,7 @@ namespace CodeModel.Blockly.Models.Compose {
                     foreach(var p in bmodel.Vertices) {
                         for(var x = 0; x < 4; x++) {
                             p.Bones[x] = bones[x]?.OdeBone;
-                            p.BlendWeights[x] = weights[x];
+                            var blendWeights = p.BlendWeights.ToNumerics(); blendWeights[x] = weights.ToNumerics()[x]; p.BlendWeights = blendWeights;
                         }
                     }
                 }
@@ -157,7 +157,7 @@ namespace CodeModel.Blockly.Models.Compose {
                 Meshes.AddRange(l.Meshes);
             }
         }
-        public override void CreateUVMeshes(bool uvIsAvailable, VisualisationContainer vc) {
+        public override void CreateUVMeshes(bool uvIsAvailable, VisualisationContainer vc = null) {
             if(Mesh != null) {
                 var useFlatShading = CombinedOptions?.UseFlatShading ?? false;
                 // Seams are split when UVs exist or flat shading is on. Flat normals are

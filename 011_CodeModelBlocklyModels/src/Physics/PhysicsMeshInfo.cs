@@ -1,4 +1,3 @@
-using BEPUphysics.BroadPhaseEntries.MobileCollidables;
 using BEPUphysics.Entities;
 using BEPUphysics.Entities.Prefabs;
 using BEPUutilities;
@@ -64,7 +63,7 @@ namespace CodeModel.Blockly.Models.Physics
             var worldScale = Vector3.Transform(physicsScale, Matrix.CreateFromQuaternion(Bone.OdeBone.OriginalWorld.rotation));
             worldScale = worldScale * worldScale.Sign() * physicsScale.Sign(); //keep direction while applying original sign
 
-            var p = instance.PatternInstance.pattern.Run(radiansChange: radiansChange, layer_options: instance.Layer_Options);
+            var p = instance.PatternInstance.pattern.Run(overrideCurveRadians: radiansChange, options: instance.Layer_Options);
             try
             {
                 var inv = useBoneCenter ? Bone.OdeBone.OriginalWorldCenter : Bone.OdeBone.OriginalWorld;

@@ -9,8 +9,6 @@ using System.Collections.Immutable;
 using SandboxLib.Cache;
 using Microsoft.Xna.Framework;
 using System.Runtime.CompilerServices;
-using PostSharp.Patterns.Diagnostics;
-using SandboxLib.ShapeBuilder;
 using SandboxLib.Render;
 
 namespace CodeModel.Blockly.Models.Splines {
@@ -90,7 +88,7 @@ namespace CodeModel.Blockly.Models.Splines {
             pts.Add(StartPoint);
             for (int i = 0; i < spline.m_points.Count; i++) {
                 // Interior points get t = -1, so their curve parameter is not recorded.
-                pts.Add(SplinePoint.Create(owner, spline.m_points[i], t: -1, uvRanges: uvEnabled));
+                pts.Add(SplinePoint.Create(owner, spline.m_points[i], Percent: -1, UVRanges: uvEnabled));
             }
             pts.Add(EndPoint);
             return pts.MoveToImmutable();
@@ -143,7 +141,7 @@ namespace CodeModel.Blockly.Models.Splines {
             var stack = new Stack<RecursionSample>();
             stack.Push(new RecursionSample(0, 1, 0));
             var points = new List<SplinePoint>(50);
-            points.Add(StartPoint.With(owner, t: 0));
+            points.Add(StartPoint.With(owner, Percent: 0));
 
             var a = StartPoint.Position;
             var b = ((SplineBezierPoint)StartPoint).ControlPoint2.Position;
@@ -164,7 +162,7 @@ namespace CodeModel.Blockly.Models.Splines {
                 }
             } while (stack.Count > 0);
 
-            points.Add(EndPoint.With(owner, t: 1));
+            points.Add(EndPoint.With(owner, Percent: 1));
             return points;
         }
 

@@ -49,7 +49,7 @@ namespace CodeModel.Blockly.Models.Splines {
 
         public override SplinePoint Transform(IGCFreeOwner owner, ref Matrix transform) {
             Vector3 transformed;
-            Vector3.Transform(Position, ref transform, out transformed);
+            transformed = Vector3.Transform(Position, transform);
             // Control points are moved by the same matrix as the position, which keeps the curve's
             // shape under the transform.
             return With(owner, ControlPoint1.Transform(owner, ref transform), ControlPoint2.Transform(owner, ref transform), transformed);

@@ -1,16 +1,13 @@
 using System.Collections.Immutable;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Sandbox.Rendering.GUI;
 using SandboxLib.Cache;
-using SandboxLib.Props._3;
 using SandboxLib.Render;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using SandboxLib.Shapes._3D;
 using SandboxLib.Utils;
-using SandboxLib.Tools;
 using SandboxLib;
 
 namespace CodeModel.Blockly.Models.Splines {

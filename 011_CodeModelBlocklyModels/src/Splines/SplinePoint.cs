@@ -62,7 +62,7 @@ namespace CodeModel.Blockly.Models.Splines {
 
         public virtual SplinePoint Transform(IGCFreeOwner owner, ref Matrix transform) {
             Vector3 transformed;
-            Vector3.Transform(Position, ref transform, out transformed);
+            transformed = Vector3.Transform(Position, transform);
             return With(owner, Position: transformed);
         }
 

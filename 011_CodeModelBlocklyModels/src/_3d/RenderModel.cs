@@ -1,38 +1,25 @@
-using BEPUphysics.Collidables;
 using BEPUphysics.Entities;
 using BEPUphysics.Entities.Prefabs;
-using BEPUphysics.Settings;
 using BEPUutilities;
-using BEPUphysics.CollisionTests;
 
-using BEPUphysics.CollisionTests.CollisionAlgorithms;
-using BEPUphysics.CollisionTests.CollisionAlgorithms.ConvexPairHandlers;
-using BEPUphysics.CollisionTests.ConvexCollidables;
-using BEPUphysics.CollisionTests.Manifolds;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using CodeModel.Blockly.Models._3d.Overlays;
 using CodeModel.Blockly.Models.Compose;
 using SandboxLib.MathSpace;
 using SandboxLib.Animation;
-using CodeModel.Blockly.Models.Fabrication;
 using SandboxLib.Render;
 using SandboxLib;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using BEPUphysics.BroadPhaseEntries;
 using SandboxLib.Cache;
 using Ode.Model;
 using FileFolderTreeview.Models;
 using SandboxLib.States;
 using static CodeModel.Blockly.BProject;
 using CodeModel.Blockly.Models.Blocks;
-using SandboxLib.Context;
 using Microsoft.Xna.Framework.Graphics.PackedVector;
-using static CodeModel.Updater.Diff.DiffZipObject;
-using BEPUphysics.CollisionRuleManagement;
 using System.Xml.Serialization;
 using System.Xml.Schema;
 

@@ -2,13 +2,11 @@ using CodeModel.Blockly.Models.Blocks;
 using CodeModel.Blockly.Models.Compose;
 using Ode.Animation;
 using Ode.Model;
-using Sandbox.Visualisation.Shapes;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
 using System.Web;
-using CodeModel.Blockly.Models.Xml;
 using CodeModel._2_0;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -17,18 +15,12 @@ using SandboxLib.Foundations;
 using SandboxLib;
 using SandboxLib.Cache;
 using SandboxLib.Render;
-using SandboxLib.Uv;
-using SandboxLib.Math;
 using System.Threading;
-using BEPUphysics.Constraints.SolverGroups;
 using BEPUphysics.Entities;
 using System.Security.Policy;
 using SandboxLib.Shapes._3D;
-using Ode.Model.Loader;
 using SandboxLib.States;
 using SandboxLib.Utilities;
-using SandboxLib._2_State;
-using SandboxLib.Visualisation;
 using Microsoft.Xna.Framework.Input;
 using Newtonsoft.Json;
 
@@ -588,7 +580,7 @@ namespace CodeModel.Blockly.Models._3d
 				// it is published.
 				if (SelectedUVBlock != null && currentModels.Count > 0)
 				{
-					res = UVCreator.CreateBlockUV(newRootLayer, SelectedUVBlock, rootLayr:newRootLayer, modelWide: true);
+					res = UVCreator.CreateBlockUV(newRootLayer, SelectedUVBlock, rootLayer:newRootLayer, setTextureCoordinates: true);
 				}
                 ActiveUVBlock = SelectedUVBlock;
             }
@@ -647,7 +639,7 @@ namespace CodeModel.Blockly.Models._3d
 					// A single pose is shown as a looping one-pose clip so that the normal
 					// animation player can display it.
 					var clip = new AnimationClip("anim");
-					clip.Poses.Add(new TimedPose(pose.ToPose(), 1, AnimInterpolation.Linear));
+					clip.Poses.Add(new TimedPose(pose.ToPose(), 1, AnimInterpolation.Lerp));
 					clip.Loops = true;
 					model.OdeType.Animations.Clear();
 					model.OdeType.Animations.Add(clip.Name, clip);
@@ -820,7 +812,7 @@ namespace CodeModel.Blockly.Models._3d
 
 				}
 
-				var fillModel = mesh.ToModel(owner, UpdateRenderLock, false, forceCollisionMesh: false, rememberMesh: true);
+				var fillModel = mesh.ToModel(owner, UpdateRenderLock, false);
 				Vis.Add("Normals", (r) =>
 				{
 					r.WithStates(BlendState.Opaque, DepthStencilState.Default, RasterizerState.CullNone, () =>

@@ -2229,8 +2229,8 @@ namespace CodeModel.Blockly.Models._3d
                     {
                         // A long axis line (±1000) is drawn through the pivot, with depth testing
                         // off so it is never hidden.
-                        var p1 = Vector3.Transform(transform_origin + (transform_renderAxis.Value * -1000), ref transform_renderTransform);
-                        var p2 = Vector3.Transform(transform_origin + (transform_renderAxis.Value * 1000), ref transform_renderTransform);
+                        var p1 = Vector3.Transform(transform_origin + (transform_renderAxis.Value * -1000), transform_renderTransform);
+                        var p2 = Vector3.Transform(transform_origin + (transform_renderAxis.Value * 1000), transform_renderTransform);
                         r.WithStates(BlendState.Opaque, DepthStencilState.None, RasterizerState.CullNone, () =>
                         {
                             r.ShaderGlobal_World = Matrix.Identity;

@@ -630,7 +630,7 @@ namespace SandboxLib.Cache {
 		/// pool only if the enumeration runs to the end; if it is abandoned early, the stack is
 		/// never returned.
 		/// </summary>
-		public static IEnumerable<T> SelfAndDescendants<T>(T self, Func<T, IEnumerable<T>> getChildren) {
+		public static IEnumerable<T> SelfAndDescendants<T>(this T self, Func<T, IEnumerable<T>> getChildren) {
 			var stack = CacheExtensions.GetStack<T>(5);
 			stack.Push(self);
 			while (stack.Count > 0) {

@@ -33,7 +33,7 @@ namespace SandboxLib.Foundations
         /// Success and error are taken as given, so a success with an error message, or a failure
         /// with null, can be built.
         /// </summary>
-        public Err(T result, bool success, string error)
+        public Err(T result, bool success, string error = null)
         {
             Result = result;
             Success = success;

@@ -126,6 +126,10 @@ namespace SandboxLib.Render
         NormalMapping = Normal_FromNormalMap,
         SpecularMapping = Spec_FromSpecularMap,
         SolidColour = Vertex_Colour,
-        SkinnedAnim = Vertex_Skinned
+        SkinnedAnim = Vertex_Skinned,
+
+        // The model core's (011) names: coloured points, and coloured lines.
+        _PositionColor = Vertex_Colour,
+        RenderType2 = Vertex_Colour_LineBias
     }
 }

@@ -15,7 +15,15 @@ namespace SandboxLib.Utils
             None,
             Point1,
             Point2,
-            New
+            New,
+
+            // The names the model library (011) uses: snapped to an end, or inside the segment.
+            BeforeLine = Point1,
+            AfterLine = Point2,
+            OnSegment = New,
+            End1 = Point1,
+            End2 = Point2,
+            Within = New
         }
 
         /// <summary>

@@ -236,7 +236,10 @@ namespace SandboxLib.Utils
         private static GCFreeMemberPool<OpenList<T>> Pool = new GCFreeMemberPool<OpenList<T>>(100000);
         public IGCFreeOwner Owner { get; set; }
 
-        public static OpenList<T> Create(IGCFreeOwner owner, int initialCapacity, bool ensureCapacity)
+        /// <summary>
+        /// resetNewToZero clears a reused list's whole array to default values.
+        /// </summary>
+        public static OpenList<T> Create(IGCFreeOwner owner, int initialCapacity, bool ensureCapacity = true, bool resetNewToZero = false)
         {
             // Only a newly built list is registered with the owner; a pooled one keeps whatever
             // FilledLength and contents it had.
@@ -251,6 +254,8 @@ namespace SandboxLib.Utils
                 // With ensureCapacity false a reused list may be smaller than initialCapacity.
                 if (ensureCapacity)
                     ret.SetMinCapacity(initialCapacity);
+                if (resetNewToZero)
+                    Array.Clear(ret.InternalArray, 0, ret.InternalArray.Length);
             }
             return ret;
         }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Ode.Model;
@@ -90,6 +91,53 @@ namespace CodeModel._2_0
             Indicies.Add(AddVertice(v3));
         }
 
+        /// <summary>
+        /// The vertex at a position of the index list.
+        /// </summary>
+        public VertexPoint GetIndexedVertex(int indexPosition)
+        {
+            return Vertices[Indicies[indexPosition]];
+        }
+
+        /// <summary>
+        /// The open borders of the triangles: edges that only one triangle uses, joined into loops.
+        /// </summary>
+        public BoundaryEdges GetBoundaryEdges()
+        {
+            var directed = new HashSet<(ushort, ushort)>();
+            for (var i = 0; i + 2 < Indicies.Count; i += 3)
+            {
+                directed.Add((Indicies[i], Indicies[i + 1]));
+                directed.Add((Indicies[i + 1], Indicies[i + 2]));
+                directed.Add((Indicies[i + 2], Indicies[i]));
+            }
+
+            var next = new Dictionary<ushort, ushort>();
+            foreach (var (from, to) in directed)
+            {
+                if (!directed.Contains((to, from)))
+                {
+                    next[from] = to;
+                }
+            }
+
+            var result = new BoundaryEdges();
+            while (next.Count > 0)
+            {
+                var boundary = new Boundary();
+                var start = next.Keys.First();
+                for (var from = start; next.TryGetValue(from, out var to); from = to)
+                {
+                    next.Remove(from);
+                    boundary.Edges.Add((Vertices[from], Vertices[to]));
+                }
+
+                result.Boundaries.Add(boundary);
+            }
+
+            return result;
+        }
+
         public BoundingBox? CalculateBoundingBox()
         {
             if (Vertices.Count == 0)
@@ -168,5 +216,29 @@ namespace CodeModel._2_0
         }
 
         private static readonly GCFreeMemberPool<PathBuilder> Pool = new GCFreeMemberPool<PathBuilder>(1000);
+    }
+
+    /// <summary>
+    /// A mesh's open borders.
+    /// </summary>
+    public class BoundaryEdges
+    {
+        public List<Boundary> Boundaries { get; } = new List<Boundary>();
+    }
+
+    /// <summary>
+    /// One open border: its edges in order around it.
+    /// </summary>
+    public class Boundary
+    {
+        public List<(VertexPoint From, VertexPoint To)> Edges { get; } = new List<(VertexPoint From, VertexPoint To)>();
+
+        /// <summary>
+        /// The border's points in order, each once.
+        /// </summary>
+        public IEnumerable<VertexPoint> UniquePoints()
+        {
+            return Edges.Select(e => e.From).Distinct();
+        }
     }
 }

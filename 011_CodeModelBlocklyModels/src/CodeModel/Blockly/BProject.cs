@@ -1,6 +1,4 @@
 using BEPUphysics;
-using BEPUphysics.BroadPhaseEntries;
-using BEPUphysics.CollisionRuleManagement;
 using BEPUphysicsDrawer;
 using BEPUphysicsDrawer.Models;
 using FileFolderTreeview.Models;
@@ -14,8 +12,6 @@ using Ode.Model;
 using SandboxLib;
 using SandboxLib.Render;
 using SandboxLib.Textures;
-using SandboxLib.Tools;
-using Sandbox.Visualisation.Lib.ModelRenderers;
 using System;
 using System.IO;
 using System.Collections.Generic;
@@ -420,7 +416,7 @@ namespace CodeModel.Blockly
                 }
                 r.WithStates(BlendState.Opaque, DepthStencilState.Default, EnableCulling ? null : RasterizerState.CullNone, () =>
                 {
-                    diffuseModel.Draw(r, draw: false);
+                    diffuseModel.Draw(r, withStates: false);
                 });
             }
         }

@@ -717,7 +717,7 @@ namespace CodeModel.Blockly.Models
 
         #region Serialization
 
-        public Ode.Model.ODEModelInstance ToModel(SandboxLib.Cache.IGCFreeOwner owner, object updateRenderLock, bool splitByMaterial, bool? applyInvSkinTransforms, bool setBuffers = true)
+        public Ode.Model.ODEModelInstance ToModel(SandboxLib.Cache.IGCFreeOwner owner, object updateRenderLock, bool splitByMaterial = false, bool? applyInvSkinTransforms = null, bool setBuffers = true)
         {
             var model = new Ode.Model.ODEModel();
 

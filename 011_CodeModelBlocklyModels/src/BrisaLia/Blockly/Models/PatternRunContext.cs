@@ -3,11 +3,9 @@ using Microsoft.Xna.Framework.Graphics;
 using Sandbox.Visualisation;
 using SandboxLib;
 using SandboxLib.Shapes._3D;
-using BrisaLia.Blockly.Models.Blocks;
-using BrisaLia.Blockly.Models.Compose;
-using BrisaLia.Blockly.Models.Generators;
-using BrisaLia.Blockly.Models.Splines;
-using BrisaLia.Blockly.Wires;
+using CodeModel.Blockly.Models.Blocks;
+using CodeModel.Blockly.Models.Compose;
+using CodeModel.Blockly.Models.Splines;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
@@ -16,7 +14,7 @@ using System.Linq;
 using SandboxLib.Cache;
 using SandboxLib.Utils;
 
-namespace BrisaLia.Blockly.Models {
+namespace CodeModel.Blockly.Models {
 	/// <summary>
 	/// Stores all the variables for a pattern that is being run
 	/// </summary>
@@ -86,7 +84,7 @@ namespace BrisaLia.Blockly.Models {
 		public bool runPhysics;
 		#endregion
 
-		public PatternRunContext(PatternInstance instance, ComposeLayerBlock layerBlock, PatternLayer mutLayer = null, ImmutableHashSet<BlocklyBlock> prevPatternRecursionHeirarchy = null) {
+		public PatternRunContext(PatternInstance instance, ComposeLayerBlock layerBlock = null, PatternLayer mutLayer = null, ImmutableHashSet<BlocklyBlock> prevPatternRecursionHeirarchy = null) {
 			this.instance = instance;
 			layer = mutLayer ?? new PatternLayer(layerBlock);
 			layer.PatternInstance = instance;
@@ -183,7 +181,7 @@ namespace BrisaLia.Blockly.Models {
 			// On the last block, a bone start on the final point would have no surfaces after it,
 			// so the bone name is cleared.
 			if (ExtrudeBlockIndex >= ExtrudeBlocksCount - 1 && lastPoint.IsBoneStart)
-				curve[curve.Count - 1] = lastPoint.With(lastPoint.Owner, boneStart: "");
+				curve[curve.Count - 1] = lastPoint.With(lastPoint.Owner, BoneName: "");
 		}
 
 		private List<CurveSection> SplitIntoNamedSections(
@@ -326,11 +324,11 @@ namespace BrisaLia.Blockly.Models {
 			#endregion
 
 			seekPoint = new PatternSeekPoint(
-				controlPoint: point.IsUserPoint,
+				isUserPoint: point.IsUserPoint,
 				position: position,
 				percent: point.Percent,
-				markerName: point.MarkerName,
-				UVRanges: point.UVRanges,
+				markerNames: point.MarkerName,
+				uvRanges: point.UVRanges,
 				faceDir: faceDir,
 				scale: scalePoint != null ? (ActualScaleCurve ?? ActualPositionCurve).command.Process(scalePoint.Position, true) : (Vector3?)null,
 				rotation: rotPoint != null ? ActualPositionCurve.command.Process(rotPoint.Position, false) : (Vector3?)null
@@ -442,7 +440,7 @@ namespace BrisaLia.Blockly.Models {
 							var sampleList = allPointLists[0];
 							// The new point copies p1 but gets id -2 and no markers. UV is enabled
 							// only when list 0's point at the same index has UV enabled.
-							var newPoint = p1.With(p1.Owner, p1.Position + (vector * interpolateLerpValue), percent: smallestPercent, id: -2, markerName: new string[0], UVRanges: sampleList[pointer - 1].UVEnabled ? UVRange.UVIsEnabledButNoRanges : null);
+							var newPoint = p1.With(p1.Owner, p1.Position + (vector * interpolateLerpValue), Percent: smallestPercent, UserPointId: -2, MarkerName: new OpenList<string>(0), UVRanges: sampleList[pointer - 1].UVEnabled ? UVRange.UVIsEnabledButNoRanges : null);
 							newPoint.MarkerName = null;
 							// Inserting at the last index pushes the old end point one place on.
 							// Bumping the pointer keeps it on that end point.
@@ -476,7 +474,7 @@ namespace BrisaLia.Blockly.Models {
 				if (diff > 0) {
 					for (int j = 0; j < diff; j++) { // Start off by making a copy of the last point diff number of times
 						var lastP = list.Last();
-						list.Add(lastP.With(lastP.Owner, position: null, percent: null, id: null, markerName: null, boneStart: null));
+						list.Add(lastP.With(lastP.Owner, Position: null, Percent: null, UserPointId: null, MarkerName: null, BoneName: null));
 					}
 				}
 			}
@@ -487,7 +485,7 @@ namespace BrisaLia.Blockly.Models {
 		[AlgorithmVisualisation]
 		public void AddSurface(IGCFreeOwner owner, RouteCurveData surfaceTemplate, PatternSeekPoint seekPoint, bool isExtrude, bool allowFlip, ComposeOptions options) {
 			#region Surface Section - Local space
-			var v = Global.H.Info("AddSurface", Color.Green, false, true);
+			var v = Sandbox.Visualisation.Global.H.Info("AddSurface", Color.Green, false, true);
 
 			// Order matters: scale, then face rotation, then extra rotation, then translation, so
 			// scaling and rotation happen about the local origin before the surface is moved into
@@ -531,7 +529,7 @@ namespace BrisaLia.Blockly.Models {
 			var points = OpenList<SplinePoint>.Create(owner, surfaceTemplate.Points.Count, true);
 			for (int i = 0; i < surfaceTemplate.Points.Count; i++)
 				points.Add(surfaceTemplate.Points[i].Transform(owner, ref transformMatrix));
-			var curveData = surfaceTemplate.With(points, surfaceTemplate.Curve.With(bones: instance.rig.CurrentBones, boneWeights: instance.rig.CurrentBoneWeights), UVRanges: seekPoint.UVRanges);
+			var curveData = surfaceTemplate.With(points, surfaceTemplate.Curve.With(Bones: instance.rig.CurrentBones, BoneWeights: instance.rig.CurrentBoneWeights), uvRanges: seekPoint.UVRanges);
 			curveData.Visualise(v, Color.LightGreen);
 			#endregion
 			#region Physics Radius

@@ -80,7 +80,7 @@ namespace CodeModel.Blockly.Virtual {
                 return new VirtualBlock(workspace, p, lastSiblingLayer, parentLayer);
             }
         }
-        public VirtualBlock(VirtualBlockWorkspace workspace, BlocklyBlock block, ComposeRuntimeLayer layer, ComposeRuntimeLayer parentLayer) {
+        public VirtualBlock(VirtualBlockWorkspace workspace, BlocklyBlock block, ComposeRuntimeLayer layer, ComposeRuntimeLayer parentLayer = null) {
             this.workspace = workspace;
             this.block = block;
             this.layer = layer;

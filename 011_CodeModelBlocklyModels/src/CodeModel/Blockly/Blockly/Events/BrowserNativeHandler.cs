@@ -7,7 +7,7 @@ using CodeModel.Updater.Diff;
 using Eto.Forms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Clipboard = System.Windows.Clipboard;
+using Clipboard = Eto.Forms.Clipboard;
 
 namespace CodeModel.Blockly.Blockly.Events
 {
@@ -328,7 +328,7 @@ namespace CodeModel.Blockly.Blockly.Events
 
 			BProject.Instance.UIDispatchAction(() =>
 			{
-				Clipboard.SetText(xml);
+				Clipboard.Instance.Text = xml;
 			});
 		}
 
@@ -336,7 +336,7 @@ namespace CodeModel.Blockly.Blockly.Events
 		{
 			BProject.Instance.UIDispatchAction(() =>
 			{
-				var xml = Clipboard.GetText();
+				var xml = Clipboard.Instance.Text;
 
 				if (string.IsNullOrWhiteSpace(xml))
 				{

@@ -1,0 +1,12 @@
+// Stand-in for JitterDemo.Display, the Jitter physics demo's overlay that the 3D view host uses for
+// its fonts. The fonts are whatever the host sets; the overlay itself draws nothing.
+using Microsoft.Xna.Framework.Graphics;
+
+namespace JitterDemo
+{
+    public class Display
+    {
+        public static SpriteFont font1;
+        public static SpriteFont font2;
+    }
+}
