@@ -71,7 +71,7 @@ namespace CodeModel.Blockly.Models
             {
                 BlocklyTree codeModelTimeline = codeModel.GetOrCreateTree();
                 if (codeModelTimeline != null)
-                    codeModelTimeline.AddToMasterTree(master, codeModel as TimelineItem);
+                    codeModelTimeline.AddToMasterTree(master, codeModel);
             }
 
             // A fresh master has no selected tree, so the index is -1 until SetSelectedTree is

@@ -96,6 +96,18 @@ namespace CodeModel.Blockly.Models
       blockTypesLookup.Add("anim_pose_combine", (tree, parent, prevSibling, blockNode) => new CombinePosesBlock(tree, parent, prevSibling, blockNode));
       blockTypesLookup.Add("anim_clip_var", (tree, parent, prevSibling, blockNode) => new AnimClipVar(tree, blockNode));
       blockTypesLookup.Add("anim_clip_added_pose", (tree, parent, prevSibling, blockNode) => new AnimClipAddedPoseBlock(tree, parent, prevSibling, blockNode));
+
+      blockTypesLookup.Add("math_arithmetic", (tree, parent, prevSibling, blockNode) => new BlocklyMathArithmetic(tree, parent, prevSibling, blockNode));
+      blockTypesLookup.Add("math_vector3", (tree, parent, prevSibling, blockNode) => new BlocklyMathVector3(tree, parent, prevSibling, blockNode));
+      blockTypesLookup.Add("math_vector3_dir", (tree, parent, prevSibling, blockNode) => new BlocklyMathVector3Dir(tree, parent, prevSibling, blockNode));
+      blockTypesLookup.Add("variable_get", (tree, parent, prevSibling, blockNode) => new VariableGetBlock(tree, parent, blockNode));
+      blockTypesLookup.Add("break_execution", (tree, parent, prevSibling, blockNode) => new BreakExecutionBlock(tree, parent, blockNode));
+      blockTypesLookup.Add("transform_yaw_pitch_roll", (tree, parent, prevSibling, blockNode) => new TransformRHSYawPitchRollBlock(tree, parent, prevSibling, blockNode));
+      blockTypesLookup.Add("uv_flip", (tree, parent, prevSibling, blockNode) => new UVFlip(tree, parent, prevSibling, blockNode));
+      blockTypesLookup.Add("uv_rotate", (tree, parent, prevSibling, blockNode) => new UVRotate(tree, parent, prevSibling, blockNode));
+      blockTypesLookup.Add("uv_scale", (tree, parent, prevSibling, blockNode) => new UVScale(tree, parent, prevSibling, blockNode));
+      blockTypesLookup.Add("uv_translate", (tree, parent, prevSibling, blockNode) => new UVTranslate(tree, parent, prevSibling, blockNode));
+      blockTypesLookup.Add("pose_ik_chain", (tree, parent, prevSibling, blockNode) => new PoseIKChain(tree, parent, prevSibling, blockNode));
     }
 
     #endregion statics
@@ -344,7 +356,7 @@ namespace CodeModel.Blockly.Models
     /// <summary>
     /// Detaches from any previous master first, so a tree is never in two masters at once.
     /// </summary>
-    public void AddToMasterTree(BlocklyMasterTree newMaster, TimelineItem item, int? insertIndex = null)
+    public void AddToMasterTree(BlocklyMasterTree newMaster, ITreesContainerFileItem item, int? insertIndex = null)
     {
       if (Master != null)
       {

@@ -90,5 +90,14 @@ namespace FileFolderTreeview.Models
         public FolderItem(string filepath) : base(filepath)
         {
         }
+
+        /// <summary>
+        /// Puts the item at the index in this folder and makes this folder its parent.
+        /// </summary>
+        public void ChildrenInsert(int index, FileFolderTreeviewItem item)
+        {
+            item.ParentItem = this;
+            Children.Insert(index, item);
+        }
     }
 }

@@ -161,9 +161,15 @@ namespace CodeModel.Blockly.Models._3d
         }
 
 
+        /// <summary>
+        /// Frees the GPU buffers and meshes of a model that is replaced; the ODE model holds the
+        /// same meshes, which a second dispose leaves alone.
+        /// </summary>
         public void Dispose()
         {
-
+            odeModel?.Dispose();
+            odeModel = null;
+            renderMeshes?.ForEach(mesh => mesh.Dispose());
         }
     }
 }

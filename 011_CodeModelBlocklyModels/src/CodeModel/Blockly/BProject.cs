@@ -46,6 +46,25 @@ namespace CodeModel.Blockly
         /// </summary>
         public static bool BrowserVersionIsValid {  get { return IEVersion >= 9000; } }
 
+        /// <summary>
+        /// The Internet Explorer behind the block editor's web view on Windows (its svcVersion, e.g.
+        /// "11.0.19041" gives 11000); elsewhere the web view is no IE and counts as 9.0, the lowest
+        /// the editor page needs.
+        /// </summary>
+        public static uint DetectIEVersion()
+        {
+            if (!OperatingSystem.IsWindows())
+            {
+                return 9000;
+            }
+            var key = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Internet Explorer";
+            var text = (Microsoft.Win32.Registry.GetValue(key, "svcVersion", null) ?? Microsoft.Win32.Registry.GetValue(key, "Version", null)) as string;
+            var parts = (text ?? "0.0").Split('.');
+            uint.TryParse(parts[0], out var major);
+            uint.TryParse(parts.Length > 1 ? parts[1] : "0", out var minor);
+            return major * 1000 + minor;
+        }
+
         public BlocklyProject project;
         public BlocklyMasterTree Master;
 
@@ -163,9 +182,15 @@ namespace CodeModel.Blockly
         /// </summary>
         public static BProject Load(string filepath)
         {
+            // As BlocklyProject.Load, a file that cannot be read gives no project.
+            var blocklyProject = BlocklyProject.Load(filepath);
+            if (blocklyProject == null)
+            {
+                return null;
+            }
             var project = new BProject()
             {
-                project = BlocklyProject.Load(filepath)
+                project = blocklyProject
             };
             project.project.Root.AfterDeserialize(null);
             return project;

@@ -37,6 +37,7 @@ namespace CodeModel.Blockly.Blockly.Events
 		public BrowserNativeHandler(WebView browser)
 		{
 			this.browser = browser;
+			BProject.IEVersion = BProject.DetectIEVersion();
 
 			browser.DocumentLoading += WelcomeBrowser_ProcessCommand;
 			browser.DocumentLoaded += WelcomeBrowser_DocumentLoaded;
@@ -478,6 +479,7 @@ namespace CodeModel.Blockly.Blockly.Events
 			{
 				BProject.Instance.Master.SelectedTree.queuedEvents.Enqueue(ev);
 				BProject.Instance.Master.newBlocklyUserChangesNeedProcessing = true;
+				BProject.saveSession.StartAutosave();
 			}
 
 			eventCount++;
