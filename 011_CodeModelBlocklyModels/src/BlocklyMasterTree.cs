@@ -205,7 +205,7 @@ namespace CodeModel.Blockly.Models
             SelectedTreeIndex = Trees.IndexOf(tree);
         }
 
-        public void SetIsDirtyPoint(int treeIndex, int blockIndex)
+        public void SetIsDirtyPoint(int treeIndex, int blockIndex = 0)
         {
             // Returns without change when the tree index is out of range or the tree is already
             // dirty from an earlier block. The dirty start can only move earlier, never later.

@@ -62,6 +62,19 @@ namespace SandboxLib
             return candidate;
         }
 
+        public static string ToFormat(this string format, params object[] args)
+        {
+            return string.Format(format, args);
+        }
+
+        /// <summary>
+        /// The name with each character a file name cannot hold replaced by '_'.
+        /// </summary>
+        public static string ToSafeFileName(this string name)
+        {
+            return string.Join("_", name.Split(Path.GetInvalidFileNameChars()));
+        }
+
         /// <summary>
         /// Deletes the file at this path.
         /// </summary>

@@ -20,11 +20,17 @@ namespace FileFolderTreeview.Models
         [XmlIgnore]
         public FileFolderTreeviewItem ParentItem { get; set; }
 
+        string name;
+
         /// <summary>
-        /// The file or folder name, with its extension.
+        /// The file or folder name, with its extension: the file's own until a new name is given.
         /// </summary>
         [XmlIgnore]
-        public string Name => Path.GetFileName(Filepath);
+        public string Name
+        {
+            get => name ?? Path.GetFileName(Filepath);
+            set => name = value;
+        }
 
         /// <summary>
         /// The name shown in the tree: without the extension.

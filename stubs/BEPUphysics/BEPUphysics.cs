@@ -17,6 +17,32 @@ namespace BEPUphysics
     {
         public List<ISpaceObject> Objects { get; } = new List<ISpaceObject>();
 
+        public ForceUpdater ForceUpdater { get; } = new ForceUpdater();
+
+        public Space()
+        {
+        }
+
+        public Space(BEPUutilities.Threading.ParallelLooper looper)
+        {
+        }
+
+        /// <summary>
+        /// A step of the simulation, which the stand-in does not run.
+        /// </summary>
+        public void Update(float dt)
+        {
+        }
+
+        /// <summary>
+        /// The stand-in has no collision detection: a ray hits nothing.
+        /// </summary>
+        public bool RayCast(Ray ray, float maximumLength, Func<BroadPhaseEntries.BroadPhaseEntry, bool> filter, out RayCastResult result)
+        {
+            result = default;
+            return false;
+        }
+
         public void Add(ISpaceObject spaceObject)
         {
             Objects.Add(spaceObject);
@@ -28,6 +54,56 @@ namespace BEPUphysics
         }
 
         public IReadOnlyList<Entities.Entity> Entities => System.Linq.Enumerable.ToList(System.Linq.Enumerable.OfType<Entities.Entity>(Objects));
+    }
+}
+
+namespace BEPUphysics
+{
+    public class ForceUpdater
+    {
+        public Vector3 Gravity { get; set; }
+    }
+
+    public struct RayCastResult
+    {
+        public BEPUutilities.RayHit HitData;
+        public BroadPhaseEntries.BroadPhaseEntry HitObject;
+    }
+
+    /// <summary>
+    /// The demos' scaling of the engine's tolerances to a world's units, which the stand-in has none of.
+    /// </summary>
+    public static class PhysicsConfigurationHelper
+    {
+        public static void ApplyScale(Space space, float scale)
+        {
+        }
+    }
+}
+
+namespace BEPUphysics.BroadPhaseEntries
+{
+    public class BroadPhaseEntry
+    {
+        public CollisionRuleManagement.CollisionRules CollisionRules { get; } = new CollisionRuleManagement.CollisionRules();
+    }
+}
+
+namespace BEPUphysics.BroadPhaseEntries.MobileCollidables
+{
+    public class EntityCollidable : BroadPhaseEntry
+    {
+        public Entities.Entity Entity { get; set; }
+    }
+}
+
+namespace BEPUphysics.CollisionRuleManagement
+{
+    public enum CollisionRule { Defer, NoNarrowPhasePair, NoNarrowPhaseUpdate, Normal, NoSolver, NoBroadPhase }
+
+    public class CollisionRules
+    {
+        public CollisionRule Personal { get; set; } = CollisionRule.Defer;
     }
 }
 
@@ -331,6 +407,21 @@ namespace BEPUphysics.PositionUpdating
         public bool IsUpdating { get; set; }
         public Vector3 GoalPosition { get; set; }
         public Vector3 GrabbedPosition { get; set; }
+        public Entities.Entity Entity { get; private set; }
+        public bool IsGrabbing => Entity != null;
+
+        public void Setup(Entities.Entity entity, Vector3 grabLocation)
+        {
+            Entity = entity;
+            GrabbedPosition = GoalPosition = grabLocation;
+            IsUpdating = true;
+        }
+
+        public void Release()
+        {
+            Entity = null;
+            IsUpdating = false;
+        }
     }
 }
 
@@ -340,13 +431,19 @@ namespace BEPUphysicsDrawer.Lines
     {
         public List<object> DisplayedObjects { get; } = new List<object>();
 
+        /// <summary>
+        /// The display class of each kind of object.
+        /// </summary>
+        public Dictionary<Type, Type> DisplayTypes { get; } = new Dictionary<Type, Type>();
+
         public LineDrawer(GraphicsDevice device)
         {
         }
 
-        public void Add(object displayedObject)
+        public LineDisplayObjectBase Add(object displayedObject)
         {
             DisplayedObjects.Add(displayedObject);
+            return new LineDisplayObjectBase();
         }
 
         public void Update()
@@ -377,10 +474,15 @@ namespace BEPUphysicsDrawer.Lines
         }
     }
 
+    public class LineDisplayObjectBase
+    {
+        public bool IsDrawing { get; set; } = true;
+    }
+
     /// <summary>
     /// Lines that show an object; Update moves them onto the object.
     /// </summary>
-    public abstract class LineDisplayObject<T>
+    public abstract class LineDisplayObject<T> : LineDisplayObjectBase
     {
         protected readonly List<Line> myLines = new List<Line>();
 
@@ -475,6 +577,39 @@ namespace BEPUutilities
         public static Matrix3x3 CreateFromQuaternion(Quaternion rotation)
         {
             return new Matrix3x3 { Value = Matrix.CreateFromQuaternion(rotation) };
+        }
+    }
+
+    /// <summary>
+    /// Where a ray hit, and how far along it (in units of the ray's direction).
+    /// </summary>
+    public struct RayHit
+    {
+        public Vector3 Location;
+        public float T;
+    }
+
+    /// <summary>
+    /// The engine's own ray and plane types, which the XNA build leaves to XNA's.
+    /// </summary>
+    public struct Ray
+    {
+    }
+
+    public struct Plane
+    {
+    }
+}
+
+namespace BEPUutilities.Threading
+{
+    /// <summary>
+    /// The engine's thread pool for its loops; the stand-in runs none.
+    /// </summary>
+    public class ParallelLooper
+    {
+        public void AddThread()
+        {
         }
     }
 }

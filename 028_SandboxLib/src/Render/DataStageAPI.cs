@@ -130,6 +130,10 @@ namespace SandboxLib.Render
 
         // The model core's (011) names: coloured points, and coloured lines.
         _PositionColor = Vertex_Colour,
-        RenderType2 = Vertex_Colour_LineBias
+        RenderType2 = Vertex_Colour_LineBias,
+
+        // The editor view's (012) names: coloured lines, and a textured skinned model.
+        BASIC_DEFAULT = Vertex_Colour,
+        SKINNED_DEFAULT_ALPHA_WITHOUT_IMPOSTER_LIGHTING = Vertex_Skinned | Vertex_TexCoords | Colour_FromTexture
     }
 }

@@ -239,7 +239,7 @@ namespace CodeModel.Blockly
         /// after (treeIndex, blockIndex), that entry and every later one are removed. A tree-level
         /// entry (BlockIndex -1) in the same tree counts as at or after, so it goes too.
         /// </summary>
-        public void DispatchRemoveErrorsStartingFrom(int treeIndex, int blockIndex)
+        public void DispatchRemoveErrorsStartingFrom(int treeIndex = 0, int blockIndex = 0)
         {
             UIDispatchAction?.Invoke(() =>
             {

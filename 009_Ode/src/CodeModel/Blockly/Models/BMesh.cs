@@ -907,7 +907,7 @@ namespace CodeModel.Blockly.Models
 
 
         /// <summary>
-        /// Convert a mesh to its triangle faces, splitting quads into two triangles.
+        /// Convert a mesh to triangle and quad faces, splitting faces of more corners into triangles.
         /// </summary>
         /// <returns></returns>
         public BMesh ToQuads(SandboxLib.Cache.IGCFreeOwner owner)
@@ -931,8 +931,7 @@ namespace CodeModel.Blockly.Models
                 }
                 else if (loops.Count == 4)
                 {
-                    quadMesh.AddFace(loops[0].Vertex, loops[normal ? 1 : 3].Vertex, loops[normal ? 3 : 1].Vertex, Faces[j].Material);
-                    quadMesh.AddFace(loops[1].Vertex, loops[normal ? 2 : 3].Vertex, loops[normal ? 3 : 2].Vertex, Faces[j].Material);
+                    quadMesh.AddFace(new List<CodeModel._2_0.VertexPoint> { loops[0].Vertex, loops[normal ? 1 : 3].Vertex, loops[2].Vertex, loops[normal ? 3 : 1].Vertex }, Faces[j].Material);
                 }
                 else
                 {
@@ -952,8 +951,8 @@ namespace CodeModel.Blockly.Models
         }
 
         /// <summary>
-        /// Unlike ToQuads, quads here are sent through the ear clipping triangulator as well, so
-        /// their diagonal may differ.
+        /// Unlike ToQuads, quads here are split into triangles as well, by the ear clipping
+        /// triangulator.
         /// </summary>
         public BMesh ToTriangles(SandboxLib.Cache.IGCFreeOwner owner)
         {

@@ -1,16 +1,13 @@
-using BrisaLia.Blockly;
-using BrisaLia.Blockly.Models;
-using BrisaLia.Blockly.Models._3d;
-using BrisaLia.Blockly.Models.Blocks;
-using BrisaLia.Editor.Desktop.Licencing;
-using Eto.BrisaLia;
+using CodeModel.Blockly;
+using CodeModel.Blockly.Models;
+using CodeModel.Blockly.Models._3d;
+using CodeModel.Blockly.Models.Blocks;
+using CodeModel.Editor.Desktop.Licencing;
+using Eto.CodeModel;
 using Eto.Drawing;
 using Eto.Forms;
 using FileFolderTreeview.Models;
-using Ode.Microstructures.Functionals;
-using Ode.Microstructures.Interfaces;
 using Ode.Model;
-using Ode.Model.BlockProcesses;
 using SandboxLib;
 using SandboxLib.Foundations;
 using SandboxLib.GUI;
@@ -24,7 +21,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 
-namespace BrisaLia.Editor.Desktop.Forms
+namespace CodeModel.Editor.Desktop.Forms
 {
     public partial class MainForm : Form
     {
@@ -293,6 +290,11 @@ namespace BrisaLia.Editor.Desktop.Forms
         {
             BProject.saveSession.CloseSession();
             project = BProject.Load(filepath);
+            if (project == null)
+            {
+                MessageBox.Show(this, "Unable to open the project " + filepath, "Waveform", MessageBoxType.Error);
+                return;
+            }
             BProject.saveSession.StartNewSession(project.project.SolutionDir, project.project.ProjectDir);
             Title = filepath;
             OnProjectLoad(filepath, addToRecentFiles);
@@ -804,7 +806,7 @@ namespace BrisaLia.Editor.Desktop.Forms
                 using (var stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("BrisaLia.Editor.Desktop.Resources.ExtrudeProcessXmlFormat.txt"))
                 {
                     string text = new StreamReader(stream).ReadToEnd();
-                    return AddNewWorkspaceItem(name, TimelineTabItemType.Extrude_Pattern, text);
+                    return AddNewWorkspaceItem(name, TimelineTabItemType.Pattern, text);
                 }
             });
         }
@@ -829,7 +831,7 @@ namespace BrisaLia.Editor.Desktop.Forms
                 using (var stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("BrisaLia.Editor.Desktop.Resources.UVLayoutXmlFormat.txt"))
                 {
                     string text = new StreamReader(stream).ReadToEnd();
-                    return AddNewWorkspaceItem(name, TimelineTabItemType.UV_Layout, text);
+                    return AddNewWorkspaceItem(name, TimelineTabItemType.UV, text);
                 }
             });
         }
@@ -842,7 +844,7 @@ namespace BrisaLia.Editor.Desktop.Forms
                 using (var stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("BrisaLia.Editor.Desktop.Resources.AnimationPoseXmlFormat.txt"))
                 {
                     string text = new StreamReader(stream).ReadToEnd();
-                    return AddNewWorkspaceItem(name, TimelineTabItemType.Anim_Pose, text);
+                    return AddNewWorkspaceItem(name, TimelineTabItemType.AnimPose, text);
                 }
             });
         }
@@ -854,7 +856,7 @@ namespace BrisaLia.Editor.Desktop.Forms
                 using (var stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("BrisaLia.Editor.Desktop.Resources.AnimationClipXmlFormat.txt"))
                 {
                     string text = new StreamReader(stream).ReadToEnd();
-                    return AddNewWorkspaceItem(name, TimelineTabItemType.Anim_Clip, text);
+                    return AddNewWorkspaceItem(name, TimelineTabItemType.AnimClip, text);
                 }
             });
         }
@@ -886,9 +888,8 @@ namespace BrisaLia.Editor.Desktop.Forms
                 exportItem.Save(true);
                 BProject.Instance.Save(true);
 
-                // An export item has no TimelineItem, so null is passed where AddTimelineItem
-                // passes its item.
-                exportItem.GetOrCreateTree().AddToMasterTree(BProject.Instance.Master, null, selectedIndex);
+                // The master records the export item with its tree, so renames reach its settings.
+                exportItem.GetOrCreateTree().AddToMasterTree(BProject.Instance.Master, exportItem, selectedIndex);
 
                 var wsli = new WorkspaceListItem(null, exportItem);
                 workspaceRootItems.Insert(selectedIndex, wsli);
@@ -914,7 +915,7 @@ namespace BrisaLia.Editor.Desktop.Forms
                             // Only .item files are imported, and only their first tab's XML.
                             // .export and other files are skipped without a message.
                             var timelineItem = XmlFile.Load<List<TimelineTabItem>>(filepath);
-                            AddTimelineItem(Path.GetFileNameWithoutExtension(filepath), timelineItem[0].Xml, TimelineTabItemType.ImportedCode, true);
+                            AddTimelineItem(Path.GetFileNameWithoutExtension(filepath), timelineItem[0].Xml, TimelineTabItemType.Export, true);
                             break;
                         case (".export"):
                             break;
@@ -1595,12 +1596,8 @@ namespace BrisaLia.Editor.Desktop.Forms
 
 
             var point = control.Location;
-            menu.Show(control);
-
-            // The offsets cancel the mouse position inside the control. The menu then opens at the
-            // control's left edge, just below its bottom.
-            menu.HorizontalOffset = -localPoint.X;
-            menu.VerticalOffset = control.Size.Height - localPoint.Y;
+            // The menu opens at the control's left edge, just below its bottom.
+            menu.Show(control, new PointF(0, control.Size.Height));
 
         }
 
@@ -1907,18 +1904,18 @@ namespace BrisaLia.Editor.Desktop.Forms
         Image GetWorkspaceIcon(WorkspaceListItem r) {
             switch (r.Type)
             {
-                case TimelineTabItemType.Extrude_Pattern:
+                case TimelineTabItemType.Pattern:
                     return patternIcon;
                 case TimelineTabItemType.Compose:
                     return composeIcon;
-                case TimelineTabItemType.UV_Layout:
+                case TimelineTabItemType.UV:
                     return uvIcon;
-                case TimelineTabItemType.Anim_Pose:
+                case TimelineTabItemType.AnimPose:
                     return poseIcon;
-                case TimelineTabItemType.Anim_Clip:
+                case TimelineTabItemType.AnimClip:
                     return clipIcon;
                 // Imported code and unknown types use the export icon.
-                case TimelineTabItemType.ImportedCode:
+                case TimelineTabItemType.Export:
                 default:
                     return exportIcon;
             }

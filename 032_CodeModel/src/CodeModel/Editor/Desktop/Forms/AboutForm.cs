@@ -132,7 +132,7 @@ namespace CodeModel.Editor.Desktop.Forms
 
         private void Link_Click(object sender, EventArgs e)
         {
-            System.Diagnostics.Process.Start("http://www.product-site.example");
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("http://www.product-site.example") { UseShellExecute = true });
         }
 
         private void BuyLicenceLink_Click(object sender, EventArgs e)
@@ -161,32 +161,24 @@ namespace CodeModel.Editor.Desktop.Forms
         public AwaitLicenceActivationDialog(string email, string transactionId, Action<bool> callback)
         {
             InitializeComponent();
-            // Runs on a worker thread after the activation task finishes; reading Result rethrows
-            // any fault from the task as an AggregateException.
-            LicenceManager.ActivateFullLicence(email, transactionId).ContinueWith(a =>
+            // The result is shown and reported on the UI thread once the activation task finishes;
+            // reading Result rethrows any fault from the task as an AggregateException.
+            LicenceManager.ActivateFullLicence(email, transactionId).ContinueWith(a => Application.Instance.Invoke(() =>
             {
                 var b = a.Result;
                 if (b.success)
                 {
                     MessageBox.Show("Licence successfully activated.", "Licensing", MessageBoxType.Information);
-                    // Closing the dialog touches UI, so it is marshalled to the UI thread; the
-                    // callback itself still runs on the worker thread.
-                    Application.Instance.Invoke(() =>
-                    {
-                        this.Close();
-                    });
                     callback?.Invoke(true);
                 }
                 else
                 {
                     MessageBox.Show(string.IsNullOrWhiteSpace(b.message) ? "Failed to validate licence. Please try again." : b.message, "Licensing", MessageBoxType.Information);
-                    Application.Instance.Invoke(() =>
-                    {
-                        this.Close();
-                    });
                     callback?.Invoke(false);
                 }
-            });
+                // Closed after the callback, so the result is set before ShowModal returns.
+                this.Close();
+            }));
         }
 
         private void InitializeComponent()

@@ -80,26 +80,26 @@ namespace CodeModel.Editor.Desktop.Forms
 
                 switch (item.ExportInfo.PolyFormat)
                 {
-                case ExportPolyFormat.ngon:
+                case ExportPolyFormat.NGons:
                     ngonButton.Checked = true;
                     break;
-                case ExportPolyFormat.quad:
+                case ExportPolyFormat.Quads:
                     quadButton.Checked = true;
                     break;
-                case ExportPolyFormat.tri:
+                case ExportPolyFormat.Triangles:
                     triButton.Checked = true;
                     break;
                 }
 
                 switch (item.ExportInfo.Format)
                 {
-                case ExportItemFormat.obj:
+                case ExportItemFormat.OBJ:
                     objButton.Checked = true;
                     break;
-                case ExportItemFormat.fbxBinary:
+                case ExportItemFormat.FBX:
                     fbxButton.Checked = true;
                     break;
-                case ExportItemFormat.fbxAscii:
+                case ExportItemFormat.FBX_ASCII:
                     fbxAsciiButton.Checked = true;
                     break;
                 }
@@ -162,7 +162,7 @@ namespace CodeModel.Editor.Desktop.Forms
         void chooseFilepathBtn_onClick(object sender, EventArgs e)
         {
             SaveFileDialog dialog = new SaveFileDialog();
-            dialog.Filters.Add(currentItem.ExportInfo.Format == ExportItemFormat.obj ? "*.obj (Object Model Files)|*.obj" : "*.fbx (FBX Model Files)|*.fbx");
+            dialog.Filters.Add(currentItem.ExportInfo.Format == ExportItemFormat.OBJ ? "*.obj (Object Model Files)|*.obj" : "*.fbx (FBX Model Files)|*.fbx");
             dialog.Directory = new Uri(BProject.Instance.project.ProjectDir);
             if (dialog.ShowDialog(this) != Eto.Forms.DialogResult.Ok)
                 return;
@@ -195,7 +195,7 @@ namespace CodeModel.Editor.Desktop.Forms
             string dir = System.IO.Path.GetDirectoryName(currentItem.ExportInfo.GetFullFilepath());
             if (System.IO.Directory.Exists(dir))
             {
-                System.Diagnostics.Process.Start(dir);
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(dir) { UseShellExecute = true });
             }
         }
 
@@ -256,54 +256,54 @@ namespace CodeModel.Editor.Desktop.Forms
 
         void ObjButton_CheckedChanged(object sender, EventArgs e)
         {
-            if (currentItem != null)
+            if (currentItem != null && objButton.Checked)
             {
-                currentItem.ExportInfo.Format = ExportItemFormat.obj;
+                currentItem.ExportInfo.Format = ExportItemFormat.OBJ;
                 currentItem.Save(true);
             }
         }
 
         void FbxButton_CheckedChanged(object sender, EventArgs e)
         {
-            if (currentItem != null)
+            if (currentItem != null && fbxButton.Checked)
             {
-                currentItem.ExportInfo.Format = ExportItemFormat.fbxBinary;
+                currentItem.ExportInfo.Format = ExportItemFormat.FBX;
                 currentItem.Save(true);
             }
         }
 
         void FbxAsciiButton_CheckedChanged(object sender, EventArgs e)
         {
-            if (currentItem != null)
+            if (currentItem != null && fbxAsciiButton.Checked)
             {
-                currentItem.ExportInfo.Format = ExportItemFormat.fbxAscii;
+                currentItem.ExportInfo.Format = ExportItemFormat.FBX_ASCII;
                 currentItem.Save(true);
             }
         }
 
         void ngonButton_CheckedChanged(object sender, EventArgs e)
         {
-            if (currentItem != null)
+            if (currentItem != null && ngonButton.Checked)
             {
-                currentItem.ExportInfo.PolyFormat = ExportPolyFormat.ngon;
+                currentItem.ExportInfo.PolyFormat = ExportPolyFormat.NGons;
                 currentItem.Save(true);
             }
         }
 
         void quadButton_CheckedChanged(object sender, EventArgs e)
         {
-            if (currentItem != null)
+            if (currentItem != null && quadButton.Checked)
             {
-                currentItem.ExportInfo.PolyFormat = ExportPolyFormat.quad;
+                currentItem.ExportInfo.PolyFormat = ExportPolyFormat.Quads;
                 currentItem.Save(true);
             }
         }
 
         void triButton_CheckedChanged(object sender, EventArgs e)
         {
-            if (currentItem != null)
+            if (currentItem != null && triButton.Checked)
             {
-                currentItem.ExportInfo.PolyFormat = ExportPolyFormat.tri;
+                currentItem.ExportInfo.PolyFormat = ExportPolyFormat.Triangles;
                 currentItem.Save(true);
             }
         }
@@ -349,8 +349,8 @@ namespace CodeModel.Editor.Desktop.Forms
                 string saveFilepath = exportItem.ExportInfo.GetFullFilepath();
                 string dir = System.IO.Path.GetDirectoryName(saveFilepath);
                 string filename = namePrefix + System.IO.Path.GetFileNameWithoutExtension(saveFilepath);
-                // The texture name is relative to the Textures folder. The same string is passed
-                // to the exporters so the model refers to that file.
+                // The texture name is relative to the Textures folder. The OBJ's material file
+                // names it with that folder, since its paths are relative to the OBJ.
                 string diffuseRelativePath = filename + "_diffuse.png";
                 string materialsDir = System.IO.Path.Combine(dir, "Textures");
                 DirectoryExt.Create(dir);
@@ -374,13 +374,13 @@ namespace CodeModel.Editor.Desktop.Forms
                     bool success = false;
                     switch (exportItem.ExportInfo.Format)
                     {
-                        case ExportItemFormat.obj:
-                            success = OdeOBJExporter.Export(exportModels, objTransform, saveFilepath + ".obj", diffuseRelativePath);
+                        case ExportItemFormat.OBJ:
+                            success = OdeOBJExporter.Export(exportModels, objTransform, saveFilepath + ".obj", Path.Combine("Textures", diffuseRelativePath));
                             break;
-                        case ExportItemFormat.fbxBinary:
+                        case ExportItemFormat.FBX:
                             success = OdeFBXExporter.Export(exportModels, saveFilepath, diffuseRelativePath, true);
                             break;
-                        case ExportItemFormat.fbxAscii:
+                        case ExportItemFormat.FBX_ASCII:
                             success = OdeFBXExporter.Export(exportModels, saveFilepath, diffuseRelativePath, false);
                             break;
                     }
@@ -433,8 +433,8 @@ namespace CodeModel.Editor.Desktop.Forms
             //Build physics objects
             if (composeLayer != null)
             {
-                composeLayer.CreateBModel(SRTMatrix.Identity, new ComposeOptions());
-                composeLayer.CreateUVMeshes();
+                composeLayer.CreateBModel(SRTMatrix.Identity, new ComposeOptions(), BProject.EnableCSG, true, null);
+                composeLayer.CreateUVMeshes(true, null);
                 composeLayer.CreateRenderMeshes();
             }
             LinkedModelContext modelContext = composeLayer?.CreateLinkedModelContext();
@@ -617,7 +617,7 @@ namespace CodeModel.Editor.Desktop.Forms
             // owner.
             switch (ExportInfo.PolyFormat)
             {
-                case ExportPolyFormat.quad:
+                case ExportPolyFormat.Quads:
                     BProject.Instance.DispatchStatus($"({s}/{n}) Exporting... Calculating Quads...");
                     for (int i = 0; i < exportModels.Count; i++)
                     {
@@ -625,7 +625,7 @@ namespace CodeModel.Editor.Desktop.Forms
                         exportModels[i].Model = quadMesh;
                     }
                     break;
-                case ExportPolyFormat.tri:
+                case ExportPolyFormat.Triangles:
                     BProject.Instance.DispatchStatus($"({s}/{n}) Exporting... Triangulating...");
                     for (int i = 0; i < exportModels.Count; i++)
                     {

@@ -62,7 +62,7 @@ namespace CodeModel.Editor.Desktop.Forms
                 Spacing = 5,
                 Items =
                 {
-                    description = new Label{ Text = "description" },
+                    (description = new Label{ Text = "description" }),
                     new StackLayoutItem(textbox = new TextBox(), HorizontalAlignment.Stretch, true),
                     new StackLayoutItem(buttons, HorizontalAlignment.Right),
                 }

@@ -18,18 +18,21 @@ namespace CodeModel.Editor.Desktop.Forms
 
         void TrialRadioBtn_CheckedChanged(object sender, EventArgs e)
         {
+            if (!trialRadioBtn.Checked) return;
             buyPanel.Enabled = false;
             activatePanel.Enabled = false;
         }
 
         void BuyRadioBtn_CheckedChanged(object sender, EventArgs e)
         {
+            if (!buyRadioBtn.Checked) return;
             buyPanel.Enabled = true;
             activatePanel.Enabled = false;
         }
 
         void ActivateRadioBtn_CheckedChanged(object sender, EventArgs e)
         {
+            if (!activateRadioBtn.Checked) return;
             buyPanel.Enabled = false;
             activatePanel.Enabled = true;
         }
@@ -40,7 +43,7 @@ namespace CodeModel.Editor.Desktop.Forms
                 return;
             // The checkout page is a local HTML file under Resources beside the executable, opened
             // by the system's default handler.
-            System.Diagnostics.Process.Start(System.IO.Path.Combine(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "Resources"), "BuyLicence.html"));
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(System.IO.Path.Combine(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "Resources"), "BuyLicence.html")) { UseShellExecute = true });
             MessageBox.Show("When you recieve your licence key, please enter it along with your email on this form, to activate your product.", "Waveform", MessageBoxType.Information);
             // Switching to Activate also fires its CheckedChanged handler, enabling the key
             // fields.

@@ -1,4 +1,3 @@
-using CodeModel.EditorDesktop;
 using Eto.Drawing;
 using Eto.Forms;
 using CodeModel.Editor.Desktop.Licencing;

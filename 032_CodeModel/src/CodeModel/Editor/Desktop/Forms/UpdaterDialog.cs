@@ -1,4 +1,3 @@
-using CodeModel.EditorDesktop;
 using Eto.Drawing;
 using Eto.Forms;
 using CodeModel.Editor.Desktop.Licencing;
@@ -60,7 +59,7 @@ namespace CodeModel.Editor.Desktop.Forms
                 // Choosing No leaves the dialog open and the application running.
                 if (MessageBox.Show("Updater not found. Proceed to the website to install this update manually?", MessageBoxButtons.YesNo, MessageBoxType.Question) == DialogResult.Yes)
                 {
-                    Process.Start(string.Format("{0}/download.html", "http://downloads.example"));
+                    Process.Start(new ProcessStartInfo(string.Format("{0}/download.html", "http://downloads.example")) { UseShellExecute = true });
                     Application.Instance.Quit();
                 }
             }

@@ -34,7 +34,7 @@ namespace CodeModel.Editor.Desktop.Forms
 
         public TimelineTabItemType Type
         {
-            get { return item?.TabItems.FirstOrDefault()?.Type ?? TimelineTabItemType.text; }
+            get { return item?.TabItems.FirstOrDefault()?.Type ?? TimelineTabItemType.Export; }
         }
 
         public FileFolderTreeviewItem FileItem
