@@ -1,5 +1,5 @@
-using BrisaLia.Editor.Desktop.Licencing;
-using BrisaLia.Updater.Diff;
+using CodeModel.Editor.Desktop.Licencing;
+using CodeModel.Updater.Diff;
 using Portable.Licensing;
 using System;
 using System.Collections.Generic;
@@ -28,7 +28,8 @@ namespace BrisaLia.Updater
         static void Main(string[] args)
         {
             Console.WriteLine(string.Format("v{0}", 1.12m));
-            if (!CheckLicenceIsValid().Result) { LicenceDoesNotExist(); return; }
+            // An expired licence has had its message and menu; only a missing one is reported here.
+            if (!CheckLicenceIsValid().Result) { if (LicenceManager.Type == null) LicenceDoesNotExist(); return; }
             List<decimal> downloadList = GetFilesToDownload().Result;
             
             if(downloadList != null && downloadList.Count > 0)
@@ -146,7 +147,16 @@ namespace BrisaLia.Updater
             Console.WriteLine("Downloading Patch List...");
             using (HttpClient client = new HttpClient())
             {
-                var byteArray = await client.GetByteArrayAsync(Constants.GetReleasePathsXmlURI()).ConfigureAwait(false);
+                byte[] byteArray;
+                try
+                {
+                    byteArray = await client.GetByteArrayAsync(Constants.GetReleasePathsXmlURI()).ConfigureAwait(false);
+                }
+                catch (Exception)
+                {
+                    // A failed download reports as no patch list.
+                    byteArray = null;
+                }
 
                 if (byteArray == null)
                 {
@@ -183,6 +193,8 @@ namespace BrisaLia.Updater
             try
             {
                 downloadPath = Path.GetTempFileName() + ".zip";
+                // Each patch waits for its own download, one after another.
+                downloadEvent.Reset();
 
                 var client = new WebClient();
                 client.DownloadProgressChanged += client_DownloadProgressChanged;
