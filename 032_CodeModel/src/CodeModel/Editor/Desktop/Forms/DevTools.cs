@@ -7,7 +7,7 @@ namespace CodeModel.Editor.Desktop.Forms
 {
     /// <summary>
     /// The developer's view of the model: each workspace's root blocks as the master tree holds
-    /// them, refreshed on demand.
+    /// them when the window opens.
     /// </summary>
     public class DevTools : Form
     {
@@ -16,14 +16,7 @@ namespace CodeModel.Editor.Desktop.Forms
         public DevTools()
         {
             Title = "Dev Tools";
-            var refresh = new Button { Text = "Refresh" };
-            refresh.Click += (sender, e) => Refresh();
-            Content = new StackLayout { Padding = new Padding(10), Spacing = 5, Items = { refresh, new StackLayoutItem(blocks, true) } };
-            Refresh();
-        }
-
-        void Refresh()
-        {
+            Content = new StackLayout { Padding = new Padding(10), Items = { new StackLayoutItem(blocks, true) } };
             var master = BProject.Instance?.Master;
             blocks.Text = master == null ? "" : string.Join("\n", master.Trees.Select((tree, i) => $"Workspace {i}:\n" + string.Join("\n", tree.RootBlocks.Select(b => "  " + b))));
         }
