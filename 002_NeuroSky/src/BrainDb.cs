@@ -152,7 +152,7 @@ namespace NeuroSky
             {
                 if (this.state == State.recording)
                 {
-                    return "{\"status\":\"recording already\"}";
+                    return "{\"status\":\"recording already\"}\r";
                 }
 
                 // The config and the command are imported separately because the config arrives

@@ -3,6 +3,7 @@
 // its data rows are those handed to Device.Receive by whoever plays the headset.
 using System;
 using System.IO.Ports;
+using System.Threading;
 
 namespace NeuroSky.ThinkGear
 {
@@ -73,23 +74,39 @@ namespace NeuroSky.ThinkGear
 
         public bool IsScanning { get; private set; }
 
+        // How long a scan takes before it reports, as a driver probing its ports does.
+        private const int ScanMilliseconds = 500;
+
+        // Bumped by Close, so that a scan still under way then reports nothing.
+        private volatile int scans;
+
+        /// <summary>Starts a scan that reports later, from its own thread.</summary>
         public void ConnectScan()
         {
             IsScanning = true;
-            var headset = AttachedHeadset;
-            if (headset != null)
-                DeviceValidating?.Invoke(this, new ConnectionEventArgs(new SerialPort(headset.PortName)));
-            IsScanning = false;
-            if (headset != null)
-                DeviceConnected?.Invoke(this, new DeviceEventArgs(headset));
-            else
-                DeviceConnectFail?.Invoke(this, EventArgs.Empty);
+            var scan = scans;
+            new Thread(() =>
+            {
+                Thread.Sleep(ScanMilliseconds);
+                if (scan != scans)
+                    return;
+                var headset = AttachedHeadset;
+                if (headset != null)
+                    DeviceValidating?.Invoke(this, new ConnectionEventArgs(new SerialPort(headset.PortName)));
+                IsScanning = false;
+                if (headset != null)
+                    DeviceConnected?.Invoke(this, new DeviceEventArgs(headset));
+                else
+                    DeviceConnectFail?.Invoke(this, EventArgs.Empty);
+            }) { IsBackground = true }.Start();
         }
 
         public void Disconnect(Device device) => DeviceDisconnected?.Invoke(this, new DeviceEventArgs(device));
 
         public void Close()
         {
+            scans++;
+            IsScanning = false;
         }
     }
 }

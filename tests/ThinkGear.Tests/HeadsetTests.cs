@@ -43,6 +43,7 @@ namespace ThinkGear.Tests
             Assert.Equal("\r", db.handleCommand("{\"stopRecording\":true}"));
 
             db.handleCommand("{\"startRecording\":{\"eSense\":true,\"poorSignalLevel\":true,\"blinkStrength\":true},\"applicationName\":\"focus\"}");
+            Assert.Equal("{\"status\":\"recording already\"}\r", db.handleCommand("{\"startRecording\":{\"rawEeg\":true},\"applicationName\":\"focus\"}"));
             db.recordData(Rows);
             Assert.StartsWith("{\"timeStamp\":", db.handleCommand("{\"eventType\":\"start\"}"));
             var stopped = db.handleCommand("{\"stopRecording\":true}");
@@ -61,10 +62,7 @@ namespace ThinkGear.Tests
         [Fact]
         public void BridgeClientGetsTheHeadsetRowsAsJsonThenAsBinary()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            var port = FreePort();
             var headset = new Device("/dev/ttyUSB0");
             Connector.AttachedHeadset = headset;
             var bridge = new Bridge();
@@ -90,6 +88,43 @@ namespace ThinkGear.Tests
                 bridge.Stop();
                 Connector.AttachedHeadset = null;
             }
+        }
+
+        [Fact]
+        public void BridgeWithoutHeadsetKeepsItsClientAliveWhileScanningAndStops()
+        {
+            var port = FreePort();
+            var bridge = new Bridge();
+            var scanErrors = 0;
+            bridge.HeadsetConnectionError += (sender, e) => Interlocked.Increment(ref scanErrors);
+            bridge.Start(Bridge.DEFAULT_HOST, port);
+            using (var client = new TcpClient(Bridge.DEFAULT_HOST, port))
+            {
+                var stream = client.GetStream();
+                stream.ReadTimeout = 5000;
+                var keepAlive = new byte[4];
+                for (var read = 0; read < keepAlive.Length; )
+                    read += stream.Read(keepAlive, read, keepAlive.Length - read);
+                Assert.Equal(new byte[] { 0xaa, 0xaa, 0x02, 200 }, keepAlive);
+                for (var waited = 0; waited < 50 && Volatile.Read(ref scanErrors) == 0; waited++)
+                    Thread.Sleep(100);
+                Assert.True(Volatile.Read(ref scanErrors) > 0);
+
+                Assert.True(System.Threading.Tasks.Task.Run(bridge.Stop).Wait(5000));
+                Assert.False(bridge.IsStarted);
+                var errorsAtStop = Volatile.Read(ref scanErrors);
+                Thread.Sleep(1500);
+                Assert.Equal(errorsAtStop, Volatile.Read(ref scanErrors));
+            }
+        }
+
+        static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         static void Send(Stream stream, string message)
