@@ -11,6 +11,7 @@ using CodeModel.Editor.Desktop;
 using CodeModel.Editor.Desktop.Forms;
 using CodeModel.Editor.Desktop.Licencing;
 using Ode.Model;
+using SandboxLib.Utils;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -96,6 +97,16 @@ namespace CodeModel.Editor.Tests
 
             Assert.True(File.Exists(Path.Combine(solutionDir, "_unsavedSessions_", "Session", "shapes", "box.item")));
             UserConfigFile.Instance.SetBackupUnsavedSessions(false);
+        }
+
+        [Fact]
+        public void ARecentFileIsKeptForTheNextStart()
+        {
+            UserConfigFile.Instance.AddRecentFile("/projects/a.bproj");
+            UserConfigFile.Instance.AddRecentFile("/projects/b.bproj");
+
+            var next = XmlFile.Load<UserConfigFile>(Path.Combine(UserConfigFile.Folder, "config.xml"));
+            Assert.Equal(new[] { "/projects/b.bproj", "/projects/a.bproj" }, next.RecentFiles);
         }
 
         [Fact]

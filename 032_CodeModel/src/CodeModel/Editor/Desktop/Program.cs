@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using CodeModel.Blockly;
 using CodeModel.Editor.Desktop.Forms;
 using CodeModel.Editor.Desktop.Licencing;
 using CodeModel.Editor.Desktop.Updater;
@@ -31,10 +33,16 @@ namespace CodeModel.Editor.Desktop
                 return;
             }
 
-            if (UserConfigFile.Instance.CheckForUpdatesOnStartup && UpdateManager.CheckForUpdate())
+            // The editor does not open while the updater replaces its files.
+            if (UserConfigFile.Instance.CheckForUpdatesOnStartup && UpdateManager.CheckForUpdate() && new UpdaterDialog().ShowModal())
             {
-                new UpdaterDialog().ShowModal();
+                return;
             }
+
+            // Failed boolean operations are logged in the user's CodeModel folder; unsaved sessions
+            // are backed up when the editor closes.
+            BProject.ErrorLogFile = Path.Combine(Directory.CreateDirectory(UserConfigFile.Folder).FullName, "errors.log");
+            application.Terminating += BProject.saveSession.Instance_Terminating;
             application.Run(new MainForm());
         }
     }

@@ -16,7 +16,12 @@ namespace CodeModel.Editor.Desktop
 
         static UserConfigFile instance;
 
-        static string Filepath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "CodeModel", "config.xml");
+        /// <summary>
+        /// The user's CodeModel folder, which holds the settings and the error log.
+        /// </summary>
+        public static string Folder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "CodeModel");
+
+        static string Filepath => Path.Combine(Folder, "config.xml");
 
         /// <summary>
         /// Read on first use; the backup setting goes to the save session that does the backups.
@@ -55,6 +60,9 @@ namespace CodeModel.Editor.Desktop
             BProject.saveSession.BackupUnsavedSessions = backup;
         }
 
+        /// <summary>
+        /// Saved at once, as the settings that the menu changes are.
+        /// </summary>
         public void AddRecentFile(string filepath)
         {
             RecentFiles.Remove(filepath);
@@ -63,6 +71,7 @@ namespace CodeModel.Editor.Desktop
             {
                 RecentFiles.RemoveRange(MaxRecentFiles, RecentFiles.Count - MaxRecentFiles);
             }
+            Save();
         }
 
         public void Save()

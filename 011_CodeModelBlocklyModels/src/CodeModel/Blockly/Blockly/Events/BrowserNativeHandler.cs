@@ -203,7 +203,7 @@ namespace CodeModel.Blockly.Blockly.Events
 				return;
 			}
 
-			System.Diagnostics.Process.Start(uri.AbsoluteUri);
+			System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
 		}
 
 		private void BlocklyBrowser_ProcessCommand(object sender, WebViewLoadingEventArgs e)

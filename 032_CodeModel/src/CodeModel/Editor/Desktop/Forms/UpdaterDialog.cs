@@ -8,7 +8,10 @@ using System.IO;
 
 namespace CodeModel.Editor.Desktop.Forms
 {
-    public class UpdaterDialog : Dialog
+    /// <summary>
+    /// Its result is true when the editor quits for the update.
+    /// </summary>
+    public class UpdaterDialog : Dialog<bool>
     {
         public UpdaterDialog()
         {
@@ -60,6 +63,7 @@ namespace CodeModel.Editor.Desktop.Forms
                 if (MessageBox.Show("Updater not found. Proceed to the website to install this update manually?", MessageBoxButtons.YesNo, MessageBoxType.Question) == DialogResult.Yes)
                 {
                     Process.Start(new ProcessStartInfo(string.Format("{0}/download.html", "http://downloads.example")) { UseShellExecute = true });
+                    Result = true;
                     Application.Instance.Quit();
                 }
             }
@@ -67,6 +71,7 @@ namespace CodeModel.Editor.Desktop.Forms
             {
                 // The application quits right after starting the updater, without waiting for it.
                 Process.Start(updaterFilepath);
+                Result = true;
                 Application.Instance.Quit();
             }
         }
