@@ -120,9 +120,10 @@ namespace FlexiSpoolerService.Tests
         public void UpdateFromTheManagementServerIsAppliedAtRunTime()
         {
             var package = Path.Combine(Path.GetDirectoryName(service), "spooler.zip");
+            var built = Path.Combine(service, "Spooler " + Version);
             using (var zip = ZipFile.Open(package, ZipArchiveMode.Create))
-                foreach (var file in Directory.GetFiles(Path.Combine(service, "Spooler " + Version)))
-                    zip.CreateEntryFromFile(file, "Service/Spooler 6.0.16.2/" + Path.GetFileName(file));
+                foreach (var file in Directory.GetFiles(built, "*", SearchOption.AllDirectories))
+                    zip.CreateEntryFromFile(file, "Service/Spooler 6.0.16.2/" + file.Substring(built.Length + 1).Replace('\\', '/'));
             var managementPort = FreePort();
             Configure(new JObject { ["automaticUpdatesEnabled"] = true, ["imsCommunicationPort"] = managementPort });
 
@@ -144,6 +145,11 @@ namespace FlexiSpoolerService.Tests
             Assert.Contains("POST /system/v1/register", Output);
             Assert.Contains("[Spooler 6.0.16.2] Unloaded.", Output);
             Assert.Contains(controller.Recorded, r => r.Key == "IMSService.authorizeFsp");
+
+            // The desktop client that the new spooler restarts, reading the service's configuration.
+            var client = Path.Combine(service, "Spooler 6.0.16.2", "DesktopInterface");
+            Assert.Equal((true, false, false), (File.Exists(Path.Combine(client, "DesktopInterface.exe")),
+                File.Exists(Path.Combine(client, "spooler.config")), File.Exists(Path.Combine(client, "locations.config"))));
         }
 
         public void Dispose()
