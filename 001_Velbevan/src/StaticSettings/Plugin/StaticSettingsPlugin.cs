@@ -60,9 +60,8 @@ namespace Velbevan.StaticSettings.Plugin
 
         public IEnumerator<string> GetEnumerator()
         {
-            // Returns null rather than an empty enumerator, so callers that iterate must check for
-            // null first.
-            return null;
+            // Returns an empty enumerator, as this plugin reports no settings.
+            return new List<string>().GetEnumerator();
         }
 
         public int Count
