@@ -92,7 +92,7 @@ namespace Configuration
                 LoadPersistedConfiguration();
             }
 
-			var updateInterval = TimeSpan.Parse(Configuration.ContainsKey(updateIntervalKey) ? (string)Configuration[updateIntervalKey].Local : defaultUpdateInterval);
+			var updateInterval = TimeSpan.Parse(Configuration.ContainsKey(updateIntervalKey) ? (string)(Configuration[updateIntervalKey].Local ?? Configuration[updateIntervalKey].Remote) ?? defaultUpdateInterval : defaultUpdateInterval);
 			configurationUpdater = new Timer(async _ => { await UpdateConfiguration().ConfigureAwait(false); }, null, (int)updateInterval.TotalMilliseconds, (int)updateInterval.TotalMilliseconds);
 		}
 
