@@ -34,15 +34,15 @@ namespace Configuration
         bool Secure { get; }
 
         /// <summary>
-        /// Defines list of security protocols used in communication. Default to SSL 3.0, TLS 1.0, TLS 1.1, TLS 1.2.
+        /// Defines list of security protocols used in communication. Default to TLS 1.2.
         /// </summary>
-        [ConfigurationKey(Key = SecurityProtocolsHelper.HttpsSecurityProtocolsKeyName, DefaultValue = "Ssl3, Tls, Tls11, Tls12", IsOverridable = true)]
+        [ConfigurationKey(Key = SecurityProtocolsHelper.HttpsSecurityProtocolsKeyName, DefaultValue = "Tls12", IsOverridable = true)]
         SecurityProtocolType HttpSecurityProtocols { get; }
 
         /// <summary>
-        /// Controls the https certificate chain validity callback. Default to true.
+        /// Controls the https certificate chain validity callback. Default to false.
         /// </summary>
-        [ConfigurationKey(DefaultValue = true, IsOverridable = true)]
+        [ConfigurationKey(DefaultValue = false, IsOverridable = true)]
         bool IgnoreCertificateChainError { get; }
     }
 }
