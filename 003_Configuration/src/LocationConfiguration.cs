@@ -63,9 +63,10 @@ namespace Configuration
             }
 
             var current = networkEntries.FirstOrDefault(l => l.Attributes.ContainsKey("current"));
-            if (current != null && current.Id != CurrentLocationId)
+            var currentId = current == null ? null : Location.FromNetworkEntry(current).Id;
+            if (currentId != null && currentId != CurrentLocationId)
             {
-                CurrentLocationId = current.Id;
+                CurrentLocationId = currentId;
                 Locations.Remove("");
             }
 
