@@ -31,11 +31,11 @@ namespace Configuration
             }
 
             var lowerCaseEnumValues = Enum.GetNames(typeof(SecurityProtocolType)).Select(e => e.ToLowerInvariant());
-            var protocolStrings = value.Split(new[] { ',' }).Select(s => s.Trim().ToLowerInvariant())
+            var protocolStrings = (value ?? string.Empty).Split(new[] { ',' }).Select(s => s.Trim().ToLowerInvariant())
                 .Where(s => lowerCaseEnumValues.Contains(s));
             if (!protocolStrings.Any())
             {
-                defaultBehavior = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                defaultBehavior = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 logger.Warn($"Security protocols value [{value}] not match any of security protocols, using [{defaultBehavior}].");
                 return defaultBehavior;
             }
