@@ -263,7 +263,7 @@ namespace DesktopInterface.Windows
 			e.CanExecute = (UserNameControl.Visibility == Visibility.Collapsed || !String.IsNullOrEmpty(UserNameTextBox.Text))
 			               && (PasswordTextBox.Visibility == Visibility.Collapsed || !String.IsNullOrEmpty(PasswordTextBox.Password))
 			               && (PinTextBox.Visibility == Visibility.Collapsed || !String.IsNullOrEmpty(PinTextBox.Password))
-			               && (CardTextBox.Height == 0 || !String.IsNullOrEmpty(CardTextBox.Text));
+			               && (CardVisibility == Visibility.Collapsed || !String.IsNullOrEmpty(CardTextBox.Text));
 		}
 	}
 }
