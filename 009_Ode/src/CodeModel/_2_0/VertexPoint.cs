@@ -172,6 +172,7 @@ namespace CodeModel._2_0
             var first = points.First();
             // Seeds with zero so the loop can accumulate; an empty sequence throws at First.
             var _out = VertexPoint.Create(first.Vertex.Owner, first.Vertex.Position.Zero, Vector2.Zero);
+            _out.Normal = Vector3.Zero;
             int count = 0;
             foreach (var loop in points)
             {
