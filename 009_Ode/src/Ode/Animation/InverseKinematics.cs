@@ -82,6 +82,9 @@ namespace Ode.Animation
             var v1 = Vector3.Normalize(endEffectorVect);
             var v2 = Vector3.Normalize(curToGoal);
             var axis = Vector3.Cross(v1, v2);
+            // Aligned (or undefined) directions give no rotation axis, so the bone is left as it is.
+            if (!(axis.LengthSquared() > 0f))
+                return;
             axis = axis.TransformNormalise(localTransforms[curBone]);
             VisArrowLine(vis, curMat.Translation + axis * 100, curMat.Translation + axis * -100, Color.Green);
             var normAxis = Vector3.Normalize(axis);
