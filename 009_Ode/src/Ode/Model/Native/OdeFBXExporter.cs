@@ -104,7 +104,7 @@ namespace Ode.Model.Native
 
         public unsafe NativeOdeBone(ODEBone bone, bool isRoot)
         {
-            // Allocated with StringToHGlobalAnsi and not released by any Dispose shown here.
+            // Allocated with StringToHGlobalAnsi and released by NativeOdeModel.Dispose.
             Name = (char*)Marshal.StringToHGlobalAnsi(bone.Name);
             ParentBoneIndex = bone.ParentFlattenIndex;
 
@@ -189,8 +189,10 @@ namespace Ode.Model.Native
 
         public unsafe void Dispose()
         {
-            // Frees the name and pose array only; the per-pose bone blocks are not freed here.
+            // Frees the name, the per-pose bone blocks and the pose array.
             Marshal.FreeHGlobal((IntPtr)Name);
+            for (int i = 0; i < PoseCount; i++)
+                Poses[i].Dispose();
             Marshal.FreeHGlobal((IntPtr)Poses);
         }
     }
@@ -358,16 +360,24 @@ namespace Ode.Model.Native
         }
 
         /// <summary>
-        /// Frees the top-level blocks only; names, index arrays and pose data owned by the nested
-        /// structs are not released here.
+        /// Frees the top-level blocks along with the names, index arrays and pose data owned by
+        /// the nested structs.
         /// </summary>
         public unsafe void Dispose()
         {
             Marshal.FreeHGlobal((IntPtr)Name);
             Marshal.FreeHGlobal((IntPtr)Vertices);
+            for (int i = 0; i < FaceCount; i++)
+                Faces[i].Dispose();
             Marshal.FreeHGlobal((IntPtr)Faces);
+            for (int i = 0; i < MaterialCount; i++)
+                Materials[i].Dispose();
             Marshal.FreeHGlobal((IntPtr)Materials);
+            for (int i = 0; i < BoneCount; i++)
+                Marshal.FreeHGlobal((IntPtr)Bones[i].Name);
             Marshal.FreeHGlobal((IntPtr)Bones);
+            for (int i = 0; i < AnimationCount; i++)
+                Animations[i].Dispose();
             Marshal.FreeHGlobal((IntPtr)Animations);
             Marshal.FreeHGlobal((IntPtr)DiffusePath);
         }
