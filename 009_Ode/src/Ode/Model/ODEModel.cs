@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
@@ -358,9 +359,9 @@ namespace Ode.Model
                     {
                         var vertex = mesh.vertices[j];
                         Vector3 transformed = Vector3.Transform(vertex.Position, matTransform);
-                        strBuilder.AppendFormat("v {0} {1} {2}", transformed.X, transformed.Y, transformed.Z).AppendLine();
-                        strBuilderNormals.AppendFormat("vn {0} {1} {2}", vertex.Normal.X, vertex.Normal.Y, vertex.Normal.Z).AppendLine();
-                        strBuilderTexture.AppendFormat("vt {0} {1}", vertex.TexCoords.X, vertex.TexCoords.Y).AppendLine();
+                        strBuilder.AppendFormat(CultureInfo.InvariantCulture, "v {0} {1} {2}", transformed.X, transformed.Y, transformed.Z).AppendLine();
+                        strBuilderNormals.AppendFormat(CultureInfo.InvariantCulture, "vn {0} {1} {2}", vertex.Normal.X, vertex.Normal.Y, vertex.Normal.Z).AppendLine();
+                        strBuilderTexture.AppendFormat(CultureInfo.InvariantCulture, "vt {0} {1}", vertex.TexCoords.X, vertex.TexCoords.Y).AppendLine();
                     }
 
                     if (mesh.indicies != null)
@@ -469,7 +470,7 @@ namespace Ode.Model
                             continue;
                         }
 
-                        var linePieces = strLine.Split(' ');
+                        var linePieces = strLine.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                         var firstPiece = linePieces[0];
                         switch (firstPiece)
                         {
@@ -477,7 +478,7 @@ namespace Ode.Model
                             Vector3 position;
                             if (!ParseObjVector3(linePieces, out position))
                             {
-                                return vertices;
+                                throw new InvalidDataException("Invalid OBJ line: " + strLine);
                             }
                             vertices.Add(new VertexPositionNormalTexture()
                             {
@@ -489,7 +490,7 @@ namespace Ode.Model
                             Vector3 normal;
                             if (!ParseObjVector3(linePieces, out normal))
                             {
-                                return vertices;
+                                throw new InvalidDataException("Invalid OBJ line: " + strLine);
                             }
                             if (normalIndex < vertices.Count)
                             {
@@ -504,7 +505,7 @@ namespace Ode.Model
                             Vector2 texCoord;
                             if (!ParseObjVector2(linePieces, out texCoord))
                             {
-                                return vertices;
+                                throw new InvalidDataException("Invalid OBJ line: " + strLine);
                             }
                             if (textureIndex < vertices.Count)
                             {
@@ -518,7 +519,7 @@ namespace Ode.Model
                         case "f":
                             if (!ParseObjFace(linePieces, ref indicies))
                             {
-                                return vertices;
+                                throw new InvalidDataException("Invalid OBJ line: " + strLine);
                             }
 
                             VisModelBuffers(vertices, indicies, h);
@@ -551,17 +552,17 @@ namespace Ode.Model
         {
             result = new Vector3();
 
-            if (!float.TryParse(linePieces[1], out result.X))
+            if (!float.TryParse(linePieces[1], NumberStyles.Float, CultureInfo.InvariantCulture, out result.X))
             {
                 result = Vector3.Zero;
                 return false;
             }
-            if (!float.TryParse(linePieces[2], out result.Y))
+            if (!float.TryParse(linePieces[2], NumberStyles.Float, CultureInfo.InvariantCulture, out result.Y))
             {
                 result = Vector3.Zero;
                 return false;
             }
-            if (!float.TryParse(linePieces[3], out result.Z))
+            if (!float.TryParse(linePieces[3], NumberStyles.Float, CultureInfo.InvariantCulture, out result.Z))
             {
                 result = Vector3.Zero;
                 return false;
@@ -574,12 +575,12 @@ namespace Ode.Model
         {
             result = new Vector2();
 
-            if (!float.TryParse(linePieces[1], out result.X))
+            if (!float.TryParse(linePieces[1], NumberStyles.Float, CultureInfo.InvariantCulture, out result.X))
             {
                 result = Vector2.Zero;
                 return false;
             }
-            if (!float.TryParse(linePieces[2], out result.Y))
+            if (!float.TryParse(linePieces[2], NumberStyles.Float, CultureInfo.InvariantCulture, out result.Y))
             {
                 result = Vector2.Zero;
                 return false;
