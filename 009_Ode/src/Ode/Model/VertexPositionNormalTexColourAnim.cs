@@ -57,10 +57,10 @@ namespace Ode.Model
         }
 
         /// <summary>
-        /// 68 bytes is the sum 12 + 12 + 8 + 16 + 16 = 64 only if BlendIndices is 16 bytes; keep
+        /// 64 bytes is the sum 12 + 12 + 8 + 16 + 16, with BlendIndices taking 16 bytes; keep
         /// this value in step with the declaration's total stride.
         /// </summary>
-        public const int SizeInBytes = 68;
+        public const int SizeInBytes = 64;
 
         /// <summary>
         /// Field order here must match Read exactly, since the stream carries no tags or lengths.
