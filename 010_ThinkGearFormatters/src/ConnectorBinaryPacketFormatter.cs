@@ -77,8 +77,12 @@ namespace ThinkGear.Formatters
 
                     //The internal values are just straight dumps of values, so we don't prefix these
                     case Code.ASIC_EEG:
-                        // No sync header is written here, so band power joins the current frame or
-                        // follows directly after the previous one.
+                        // A sync header is written here only when no frame is open; otherwise band
+                        // power joins the current frame.
+                        if (needHeader == false)
+                        {
+                            packet.AddRange(this.header);
+                        }
                         packet.Add((byte)PayloadCodes.EEGValues);
 
                         e.delta     = (uint)(((dr.Data[0] << 16) + (dr.Data[1] << 8) + (dr.Data[2])));
