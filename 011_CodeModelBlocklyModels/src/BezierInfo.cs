@@ -6,6 +6,7 @@ using Microsoft.Xna.Framework;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace CodeModel.Blockly.Models
@@ -100,7 +101,7 @@ namespace CodeModel.Blockly.Models
       {
         // some floats dont get converted because they are null.. oopsie...
         float result;
-        if (float.TryParse((string)dict[name], out result))
+        if (float.TryParse((string)dict[name], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
           return result;
 
         return 0;
@@ -210,6 +211,7 @@ namespace CodeModel.Blockly.Models
     public SplineDefinition ToSpline(IGCFreeOwner owner)
     {
       var spline = new List<SplinePoint>();
+      var origin = this.origin ?? new Vec3(0, 0, 0);
 
       for (int i = 0; i < points.Count; i++)
       {
