@@ -307,9 +307,8 @@ namespace CodeModel.Blockly.Models
             //Inform UI we are manually triggering this
             BProject.Instance.UIDispatchAction(() =>
             {
-                // Id is put inside a script string unescaped, so a quote in it would end the
-                // string.
-                BProject.OnChangeObj.browser.ExecuteScript($"selectBlockById(\"{Id}\")");
+                // Id is passed as an escaped script string literal.
+                BProject.OnChangeObj.browser.ExecuteScript($"selectBlockById({JsonConvert.ToString(Id ?? "")})");
             });
         }
 
