@@ -142,14 +142,14 @@ namespace CodeModel.Blockly.Models
                         Trees[i].Update(out treeUpdated);
                     }
 
-                    BProject.UserSelection.ProcessDirtyFlags(processBlocklyThreadCancelToken.Token);
+                    BProject.UserSelection?.ProcessDirtyFlags(processBlocklyThreadCancelToken.Token);
                 }
                 catch (Exception ex)
                 {
                     // A cancelled pass leaves the dirty state as it is. Any other failure clears
                     // the pending flag and all dirty flags before rethrowing, so the same failing
                     // pass is not restarted on every update.
-                    if (!(ex is TaskCanceledException))
+                    if (!(ex is OperationCanceledException))
                     {
                         newBlocklyUserChangesNeedProcessing = false;
                         BProject.UserSelection?.SetDirtyAllToFalse();
