@@ -65,9 +65,9 @@ namespace CodeModel.Blockly.Models
     public BlocklyValue(BlocklyTree tree, BlocklyBase parent, XmlNode node) : base(tree, parent, 0)
     {
       Name = node.Attribute("name")?.Value;
-      // SingleOrDefault throws on more than one child element. With none, a null node is passed
+      // A block element is preferred over a shadow; otherwise the first child element is used. With none, a null node is passed
       // on.
-      XmlNode blockNode = node.Elements().SingleOrDefault();
+      XmlNode blockNode = node.Elements().FirstOrDefault(e => e.Name == "block") ?? node.Elements().FirstOrDefault();
       ActiveBlock = BlocklyTree.CreateBlockFrom(blockNode, this, null, Tree);
     }
 
