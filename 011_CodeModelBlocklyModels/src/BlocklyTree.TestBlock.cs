@@ -14,7 +14,8 @@ namespace CodeModel.Blockly.Models
     public BlocklyTestBlock(BlocklyTree tree, BlocklyBase parent, BlocklyBlock prevSibling, XmlNode node) : base(tree, parent, prevSibling, node, 0)
     {
       // Pauses an attached debugger every time one of these blocks is built.
-      System.Diagnostics.Debugger.Break();
+      if (System.Diagnostics.Debugger.IsAttached)
+        System.Diagnostics.Debugger.Break();
     }
 
     public override bool TryCalculateValues(object prevData)
