@@ -360,8 +360,17 @@ namespace CodeModel.Blockly.Models
     {
       if (Master != null)
       {
+        int oldIndex = Master.Trees.IndexOf(this);
         Master.Trees.Remove(this);
         Master.TreeItems.Remove(this);
+        // Trees after the removed one shift left, so their cached indices are decremented.
+        if (oldIndex >= 0)
+        {
+          for (int i = oldIndex; i < Master.Trees.Count; i++)
+          {
+            Master.Trees[i].currentMasterIndex--;
+          }
+        }
         Master = null;
         currentMasterIndex = -1;
       }
