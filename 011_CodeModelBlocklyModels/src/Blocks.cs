@@ -315,6 +315,7 @@ namespace CodeModel.Blockly.Models
     public class CombinePosesBlock : BlocklyBlock, IPoseComponent
     {
         AnimPoseBlock PoseBlock;
+        private bool isBuilding;
 
         public CombinePosesBlock(BlocklyTree tree, BlocklyBase parent, BlocklyBlock prevSibling, XmlNode node)
             : base(tree, parent, prevSibling, node, 1)
@@ -345,8 +346,8 @@ namespace CodeModel.Blockly.Models
                 }
             }
 
-            // Slot 0 holds the referenced pose; a pose that names itself here would recurse in
-            // CreatePose without end.
+            // Slot 0 holds the referenced pose; a pose that names itself here is skipped while it
+            // is already being built.
             this.PoseBlock = AddOrUpdateVariable<AnimPoseBlock>(0, poseName);
             if (this.PoseBlock == null)
                 return WarningPoint("Pose not found", "Check pose block actually exists");
@@ -366,13 +367,21 @@ namespace CodeModel.Blockly.Models
 
         public void AddPoseTransform(PoseBuilder mut_pose, List<Ode.Model.ODEBone> bones)
         {
-            if (PoseBlock == null)
+            if (PoseBlock == null || isBuilding)
                 return;
 
             // Builds the referenced pose from its current transforms against the same bones, then
             // merges it at this point in the order.
-            var pose = PoseBlock.CreatePose(bones);
-            mut_pose.AddPose(pose);
+            isBuilding = true;
+            try
+            {
+                var pose = PoseBlock.CreatePose(bones);
+                mut_pose.AddPose(pose);
+            }
+            finally
+            {
+                isBuilding = false;
+            }
         }
     }
 }
