@@ -156,7 +156,7 @@ namespace CodeModel.Blockly.Models {
 			if ((fullSeekRotationCurve == null || changingSideOfMarker) && ActualRotationCurve != null) {
 				fullSeekRotationCurve = ActualRotationCurve.GetPoints(this, GetMod("rotation"), prevMarker, endMarker);
 				seekRotationPosition = 0;
-				if (endMarker != null)
+				if (endMarker != null && fullSeekRotationCurve != null && fullSeekRotationCurve.Count > 0)
 					SortOutLastPointWithEndMarker(fullSeekRotationCurve);
 			}
 
@@ -331,7 +331,7 @@ namespace CodeModel.Blockly.Models {
 				uvRanges: point.UVRanges,
 				faceDir: faceDir,
 				scale: scalePoint != null ? (ActualScaleCurve ?? ActualPositionCurve).command.Process(scalePoint.Position, true) : (Vector3?)null,
-				rotation: rotPoint != null ? ActualPositionCurve.command.Process(rotPoint.Position, false) : (Vector3?)null
+				rotation: rotPoint != null ? (ActualRotationCurve ?? ActualPositionCurve).command.Process(rotPoint.Position, false) : (Vector3?)null
 			);
 
 			currentPosCurve_LastPosUsed = position;
