@@ -732,7 +732,11 @@ namespace CodeModel.Blockly
             lock (this)
             {
                 MakeAutosaveChangesPermanent(SolutionDir, ProjectDir, ActiveSolDir, ActiveProjDir);
-                IsDirty = false;
+                IsDirty = Directory.Exists(ActiveSolDir) &&
+                    (Directory.GetFiles(ActiveSolDir).Length != 0 ||
+                    (Directory.Exists(ActiveProjDir) && Directory.GetFiles(ActiveProjDir).Length != 0));
+                if (IsDirty)
+                    BProject.Instance?.DispatchStatus("Some files could not be saved");
             }
         }
 
