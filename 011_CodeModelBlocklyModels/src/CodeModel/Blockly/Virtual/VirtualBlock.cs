@@ -122,7 +122,11 @@ namespace CodeModel.Blockly.Virtual {
             // The block linked list and the runtime layers are updated after the workspace edit so
             // both follow the new position.
             newPrevSibling.Block_AddNextBlock(this);
-            this.Runtime_ChangeParentLayer(newPrevSibling.parentLayer, newPrevSibling.LayerIndexPlusOne);
+            int insertIndex = newPrevSibling.LayerIndexPlusOne;
+            if (layer != null && newPrevSibling.parentLayer == parentLayer && insertIndex > 0 && LayerIndex != -1 && LayerIndex < insertIndex) {
+                insertIndex--;
+            }
+            this.Runtime_ChangeParentLayer(newPrevSibling.parentLayer, insertIndex);
             // The move can place a variable use in a workspace ordered before its definition, so
             // the workspaces are reordered afterwards.
             workspace.manager.MoveWorkspacesIfNeededSoVariablesExistInCorrectOrder(block);
@@ -246,7 +250,9 @@ namespace CodeModel.Blockly.Virtual {
                 if (layer != null && parentLayer != null) {
                     // Inserts the new layer right after the previous sibling's layer, keeping
                     // layer order in step with block order.
-                    parentLayer.AddLayer(layer, PrevSibling.LayerIndexPlusOne);
+                    var prevLayer = parentLayer.Layers.FirstOrDefault(l => l.Block == block.PrevSibling);
+                    int prevIndex = prevLayer == null ? -1 : parentLayer.Layers.IndexOf(prevLayer);
+                    parentLayer.AddLayer(layer, prevIndex == -1 ? -1 : prevIndex + 1);
                 }
             }
         }
