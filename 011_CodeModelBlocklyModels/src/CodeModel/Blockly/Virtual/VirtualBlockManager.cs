@@ -36,13 +36,19 @@ namespace CodeModel.Blockly.Virtual {
             }
             // Blockly events are suppressed so the edits made here are not echoed back as user
             // changes.
-            BProject.OnChangeObj.BlocklyEventsDisableWhile(() => {
-                transactionAction.Invoke();
-            });
-            if (wasFirst) {
-                CurrentTransaction = null;
-                SaveOpenWorkspaces();
-                Workspaces.Clear();
+            try {
+                BProject.OnChangeObj.BlocklyEventsDisableWhile(() => {
+                    transactionAction.Invoke();
+                });
+            } finally {
+                if (wasFirst) {
+                    CurrentTransaction = null;
+                    try {
+                        SaveOpenWorkspaces();
+                    } finally {
+                        Workspaces.Clear();
+                    }
+                }
             }
         }
         public void UndoLastTransaction() {
