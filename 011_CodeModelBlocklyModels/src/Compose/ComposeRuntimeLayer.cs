@@ -424,9 +424,9 @@ namespace CodeModel.Blockly.Models.Compose
             //Parent exists and this is base layer of parent, remod all within parent
             if (this == Parent?.BasePatternLayer)
             {
-                // Skip(1) assumes the base is the first layer. A composition with a tag-selected
-                // base can place it elsewhere.
-                foreach (var l in Parent.Layers.Skip(1))
+                // Every sibling other than the base is re-placed, wherever the base sits in the
+                // list. A composition with a tag-selected base can place it anywhere.
+                foreach (var l in Parent.Layers.Where(x => x != this))
                 {
                     l.SetModelWorld(scaleMod, transMod);
                 }
