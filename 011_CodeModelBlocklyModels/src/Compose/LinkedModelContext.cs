@@ -71,13 +71,21 @@ namespace CodeModel.Blockly.Models.Compose
 
         public void AppendToActiveBaseAndRestOf(LinkedModel nestedBaseLayer, LinkedModelContext nestedContext, string bonePrefix)
         {
-            // Merges into the first active model only, and nestedContext is not read. Other models
-            // in the nested context are dropped.
+            // Merges the nested base into the first active model. Other models in the nested
+            // context are added to RestOfModels.
             var activeModel = BaseLayer;
             activeModel.renderMeshes.AddRange(nestedBaseLayer.renderMeshes);
             activeModel.Rig.AddRig(nestedBaseLayer.Rig, bonePrefix);
             activeModel.PhysicsBodies.AddRange(nestedBaseLayer.PhysicsBodies);
             activeModel.PhysicsEntities.AddRange(nestedBaseLayer.PhysicsEntities);
+            foreach (var m in nestedContext.AllModels)
+            {
+                if (m != nestedBaseLayer)
+                {
+                    m.Rig.SetBonePrefix(bonePrefix);
+                    RestOfModels.Add(m);
+                }
+            }
         }
 
         /// <summary>
