@@ -1144,8 +1144,8 @@ namespace CodeModel.Blockly.Models
                 lineEndsList.Add(fullLines[i].pointsList.Last());
             }
 
-            foreach (ClockwisePoint mPoint in out_clockwisePoints)
-                mPoint.Point.CopyBoneInfoFrom(lineEndsList[0].Point);
+            foreach (ClockwisePoint mPoint in lineEndsList)
+                mPoint.Point.CopyBoneInfoFrom(out_clockwisePoints[0].Point);
 
             //Traverse the whole points set, and insert the mini-set inbetween the intersection points if there's any points from the mini-set there
             for (int i = 0; i < out_clockwisePoints.Count; i++)
