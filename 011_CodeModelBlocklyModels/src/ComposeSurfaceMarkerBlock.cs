@@ -87,7 +87,7 @@ namespace CodeModel.Blockly.Models
             if (layerInstance == null)
                 return;
 
-            if (this.lineIndex < layerInstance.SurfaceGroups.Count)
+            if (this.lineIndex >= 0 && this.lineIndex < layerInstance.SurfaceGroups.Count)
             {
                 var group = layerInstance.SurfaceGroups[this.lineIndex];
                 if (group.Surfaces.Count > 0)
