@@ -268,8 +268,13 @@ namespace CodeModel.Blockly.Models
                 if (otherPoint == null)
                 {
                     // Once the other list runs out, the remaining cur user points cannot match, so
-                    // the pairs found so far are kept.
-                    return joined;
+                    // the rest of the cur list is counted into the tail span.
+                    for (; curPoint.Next != null; curPoint = curPoint.Next)
+                    {
+                        curInterSegmentLength += Vector3.Distance(curPoint.Value.Point.Position, curPoint.Next.Value.Point.Position);
+                        VisLine(vis, curPoint.Value.Point.Position, curPoint.Next.Value.Point.Position, col);
+                    }
+                    break;
                 }
                 if (!curPoint.Value.Point.IsUserPoint)
                 {
@@ -761,7 +766,7 @@ namespace CodeModel.Blockly.Models
                         if (pointBeforeStop == pointAfterStop)
                         { 
                             var curP = prePoint;
-                            for (var otherP = prePoint.Next; otherP != null && otherP != scanPoint; otherP = otherP.Next)
+                            for (var otherP = prePoint.Next ?? prePoint.List.First; otherP != null && otherP != scanPoint; otherP = otherP.Next ?? otherP.List.First)
                             {
                                 ExtrudeSurfacesGroup.LinkSegmentPoints(otherP, pointAfterStop, linkForward, curP, vis);
                                 curP = otherP;
