@@ -286,8 +286,8 @@ namespace CodeModel.Blockly.Models
 				}
 			}
 
-			// The axis is normalised once here, after all components are read. An all-zero axis is
-			// not guarded, unlike the named-axis rotation block.
+			// The axis is normalised once here, after all components are read. An all-zero axis
+			// means no rotation, like the named-axis rotation block.
 			axis.Normalize();
 			if (NextSibling != null) NextSibling.TryCalculateValues(prevData);
 			return true;
@@ -301,12 +301,13 @@ namespace CodeModel.Blockly.Models
 
 		public Quaternion GetTransform()
 		{
+			if (axis.IsZeroOrNaN()) return Quaternion.Identity;
 			return Quaternion.CreateFromAxisAngle(axis, MathHelper.ToRadians(angleDegrees));
 		}
 
 		public void SetTransform( SRTContainer transform, PatternLayer currentLayer )
 		{
-			Quaternion q = Quaternion.CreateFromAxisAngle(axis, MathHelper.ToRadians(angleDegrees));
+			Quaternion q = GetTransform();
 			transform.Transform.rotation *= q;
 			if (rhs != null) rhs.SetTransform(transform, currentLayer);
 		}
