@@ -109,7 +109,7 @@ namespace CodeModel.Blockly.Models
 
 			// Calculate Next
 			if (NextSibling != null)
-				NextSibling.TryCalculateValues (prevData);
+				if (NextSibling.TryCalculateValues (prevData) == false) return FailurePoint_NoMsg ();
 
 			return true;
 		}
@@ -164,7 +164,7 @@ namespace CodeModel.Blockly.Models
 
             // Calculate Next
             if (NextSibling != null)
-                NextSibling.TryCalculateValues(prevData);
+                if (NextSibling.TryCalculateValues(prevData) == false) return FailurePoint_NoMsg();
 
 			return true;
 		}
