@@ -156,6 +156,11 @@ namespace CodeModel.Blockly.Models
                                 foundMarker = true;
                             break;
 
+                        case MarkerType.Index:
+                            if (addedPointsCount == index)
+                                foundMarker = true;
+                            break;
+
                         case MarkerType.End:
                             // We handle this outside of the whole sections loop
                             break;
@@ -276,10 +281,10 @@ namespace CodeModel.Blockly.Models
                     var thisSectionPoints = context.sections[sectionIndex].GetDistinctLists(lastSection ? null : context.sections[sectionIndex + 1]);
                     var thisSectionPointsStripped = thisSectionPoints.ToList();
 
-                    int stripSeekPointStart = sectionIndex == 0 ? seekPosition : 0;
+                    int stripSeekPointStart = sectionIndex == 0 ? context.seekPosition : 0;
                     // Only the last section is cut down to its sampled count; the earlier ones
                     // keep the whole length of the first list.
-                    int stripSeekPointCount = (sectionIndex == sectionsSampleCounts.Count - 1) ? sampleCount : thisSectionPoints[0].Count;
+                    int stripSeekPointCount = (sectionIndex == sectionsSampleCounts.Count - 1) ? sampleCount : thisSectionPoints[0].Count - stripSeekPointStart;
 
                     // We need to adjust this to the point previous to the lastFirstPoint not stomp on it
 
