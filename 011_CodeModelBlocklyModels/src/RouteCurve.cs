@@ -83,6 +83,7 @@ namespace CodeModel.Blockly.Models
         public List<SplinePoint> GetPoints(IGCFreeOwner owner, ModValue mod, float minAngleRadians, bool isJoinedUpCurve, string startMarker = null, string endMarker = null, SampleType? overrideType = null, int? overrideUniformSamplesToTake = null)
         {
             SplineDefinition splineDef = Spline;
+            int userOffset = 0;
             if (startMarker != null || endMarker != null)
             {
                 int start = 0, end = splineDef.Points.Length;
@@ -105,6 +106,7 @@ namespace CodeModel.Blockly.Models
                         end = b + 1;
                 }
 
+                userOffset = splineDef.Points.Take(start).Count(q => q.IsUserPoint == true);
                 splineDef = splineDef.With(splineDef.Points.Skip(start).Take(end - start), null);
             }
 
@@ -134,7 +136,7 @@ namespace CodeModel.Blockly.Models
                             break;
 
                         case MarkerType.Index:
-                            if (i == index)
+                            if (p.IsUserPoint == true && userOffset + splineDef.Points.Take(i).Count(q => q.IsUserPoint == true) == index)
                                 return p.Transform(owner, ref transform);
                             break;
 
