@@ -122,13 +122,11 @@ namespace CodeModel.Blockly.Models.Splines {
 
         public override void Render(IMessageRenderer renderer, ref Matrix world, Color brush, bool alsoRenderUntransformed = false) {
             if  (renderer == null) renderer = DI.Import<ForwardRenderer>();
-            using (var owner = new GCFreeOwner()) {
-                var pts = GetPointsInOrder(owner);
-                for (int i = 0; i < pts.Count - 1; i++) {
-                    LineArrowVis.RenderWithArrowHead(renderer, pts[i].Position, pts[i + 1].Position, brush, world);
-                    if (alsoRenderUntransformed) {
-                        LineArrowVis.RenderWithArrowHead(renderer, pts[i].Position, pts[i + 1].Position, brush, Microsoft.Xna.Framework.Matrix.Identity);
-                    }
+            var pts = _pointsInOrder ?? GetPointsInOrder(new GCFreeOwner());
+            for (int i = 0; i < pts.Count - 1; i++) {
+                LineArrowVis.RenderWithArrowHead(renderer, pts[i].Position, pts[i + 1].Position, brush, world);
+                if (alsoRenderUntransformed) {
+                    LineArrowVis.RenderWithArrowHead(renderer, pts[i].Position, pts[i + 1].Position, brush, Microsoft.Xna.Framework.Matrix.Identity);
                 }
             }
         }
