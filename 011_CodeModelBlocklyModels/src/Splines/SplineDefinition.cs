@@ -57,7 +57,11 @@ namespace CodeModel.Blockly.Models.Splines {
             // Overwrites the last slot so the closing segment runs from the final point back to
             // the first.
             if (isClosed) {
-                segments[segments.Length - 1] = new CubicCurve(points[points.Length - 1] as SplineBezierPoint, points[0] as SplineBezierPoint);
+                if (IsSinglePoint(points[points.Length - 1]) && IsSinglePoint(points[0])) {
+                    segments[segments.Length - 1] = new Line(points[points.Length - 1], points[0]);
+                } else {
+                    segments[segments.Length - 1] = new CubicCurve(points[points.Length - 1] as SplineBezierPoint, points[0] as SplineBezierPoint);
+                }
             }
             return segments.ToImmutableArray();
         }
