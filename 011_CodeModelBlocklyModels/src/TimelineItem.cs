@@ -60,11 +60,11 @@ namespace CodeModel.Blockly.Models {
             // Validity is tested against the old tree before it is replaced. The rebuilt tree has
             // new block objects, so each selection belonging to this tree is looked up again by
             // Id.
-            bool selectedValid = BProject.UserSelection.SelectedBlock != null && oldTree.TryFindBlock(BProject.UserSelection.SelectedBlock);
-            bool selectedModelValid = BProject.UserSelection.SelectedModelBlock != null && oldTree.TryFindBlock(BProject.UserSelection.SelectedModelBlock);
-            var selectedUVMeshBlockValid = BProject.UserSelection.SelectedUVBlock != null && oldTree.TryFindBlock(BProject.UserSelection.SelectedUVBlock);
-            var selectedAnimPoseBlockValid = BProject.UserSelection.SelectedPoseBlock != null && oldTree.TryFindBlock(BProject.UserSelection.SelectedPoseBlock);
-            var selectedAnimClipBlockValid = BProject.UserSelection.SelectedClipBlock != null && oldTree.TryFindBlock(BProject.UserSelection.SelectedClipBlock);
+            bool selectedValid = oldTree != null && BProject.UserSelection.SelectedBlock != null && oldTree.TryFindBlock(BProject.UserSelection.SelectedBlock);
+            bool selectedModelValid = oldTree != null && BProject.UserSelection.SelectedModelBlock != null && oldTree.TryFindBlock(BProject.UserSelection.SelectedModelBlock);
+            var selectedUVMeshBlockValid = oldTree != null && BProject.UserSelection.SelectedUVBlock != null && oldTree.TryFindBlock(BProject.UserSelection.SelectedUVBlock);
+            var selectedAnimPoseBlockValid = oldTree != null && BProject.UserSelection.SelectedPoseBlock != null && oldTree.TryFindBlock(BProject.UserSelection.SelectedPoseBlock);
+            var selectedAnimClipBlockValid = oldTree != null && BProject.UserSelection.SelectedClipBlock != null && oldTree.TryFindBlock(BProject.UserSelection.SelectedClipBlock);
             if (TabItems.Count > 0)
             {
                 Tree = new BlocklyTree(TabItems[0].Xml);
