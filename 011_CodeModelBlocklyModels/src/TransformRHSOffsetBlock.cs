@@ -68,8 +68,8 @@ namespace CodeModel.Blockly.Models
         {
             Vector3 offset = Vector3.Zero;
 
-            // Requires dirCommand to be non-null; it is null until a dir field has been parsed.
-            string dirLower = dirCommand.ToLower();
+            // dirCommand is null until a dir field has been parsed; that gives no offset.
+            string dirLower = (dirCommand ?? string.Empty).ToLower();
             for (int i = 0; i < dirLower.Length; i++)
             {
                 switch (dirLower[i])
