@@ -384,13 +384,13 @@ namespace CodeModel.Blockly.Models
 			// takes items 3 and 4, and a reversed range takes none.
 			foreach( object mesh in currentMeshes.Skip( range.start ).Take( range.singleIndex ? 1 : range.Count ) )
 			{
-				// At the last range, a picked layer contributes only its own UV meshes and not
-				// those of nested layers.
+				// At the last range, a picked layer contributes its own UV meshes and those of
+				// nested layers.
 				if ( uvRangeIndex == this.uvRanges.Count - 1 )
 				{
 					// Grab all the remaining UVMeshes
 					if ( mesh is Compose.PatternLayer )
-						mut_affectedMeshes.AddRange( (mesh as Compose.PatternLayer).UVMeshes );
+						AddAllUVMeshes( (mesh as Compose.PatternLayer), mut_affectedMeshes );
 					else if ( mesh is UVMesh )
 						mut_affectedMeshes.Add( (mesh as UVMesh) );
 					continue;
