@@ -295,11 +295,11 @@ namespace CodeModel.Blockly.Models
             }
 
             // only ajust scale in this one case.
-            var mult = new Vector2(builder.AABB.Value.Transform(mesh.World.Transform.TransformMat).GetSize().MaxComponent()) / uvMax;
+            var mult = new Vector2(builder.AABB.Value.Transform(mesh.World.Transform.TransformMat).GetSize().MaxComponent() / Math.Max(uvMax.X, uvMax.Y));
             // Scales the layout so its largest extent equals the longest side of the mesh's
-            // world-space bounding box. Each axis gets its own factor, so X and Y may be stretched
-            // differently; for example a 4-unit box over a 2 by 8 layout gives factors of 2 and
-            // 0.5. A zero factor or a factor of exactly one leaves the positions untouched.
+            // world-space bounding box. Both axes share one factor, so the aspect ratio is kept;
+            // for example a 4-unit box over a 2 by 8 layout gives a factor of 0.5 on both axes.
+            // A zero factor or a factor of exactly one leaves the positions untouched.
             if (mult != Vector2.Zero && mult != Vector2.One)
             {
                 for (var i = 0; i < result.TexCoordPositions.Count; ++i)
