@@ -78,6 +78,7 @@ namespace CodeModel.Blockly.Models {
         public void AddOrUpdate(BlocklyBlock token, Matrix matrix)
         {
             isDirty = true;
+            UpdateTokenStackRef(token);
             for (int i = 0; i < items.Count; i++)
             {
                 // An existing Id keeps its list slot and only has its block and matrix replaced.
