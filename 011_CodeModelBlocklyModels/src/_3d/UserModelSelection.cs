@@ -476,7 +476,7 @@ namespace CodeModel.Blockly.Models._3d
                 {
 					// When the models are the existing list they are already installed, and
 					// SetRenderables would dispose them.
-					if (modelsToUse != RenderModels)
+					if (modelDirty != ModelDirtyState.UseExistingModel)
 					{
 						this.SetRenderables(rootLayerToUse, modelsToUse, uv);
 					}
