@@ -19,6 +19,10 @@ namespace JobStores
         private Func<Task> triggerAction;
         private Timer cronTimer;
         private CronExpression cron;
+        private DateTime nextScheduledTime;
+
+        // Largest due time that Timer.Change accepts.
+        private static readonly TimeSpan MaxTimerDueTime = TimeSpan.FromMilliseconds((double)(uint.MaxValue - 1));
 
         internal void Initialize(string cronRule, Func<Task> action, string triggerName)
         {
@@ -64,13 +68,28 @@ namespace JobStores
         }
 
         /// <summary>
-        /// Runs on a timer thread as async void, so an exception from the action is not caught
-        /// here; the time is then never persisted and no next run is scheduled.
+        /// Runs on a timer thread as async void, so an exception from the action is caught and
+        /// logged here; the time is still persisted and the next run is scheduled.
         /// </summary>
         private async void TriggerInvoked(object state)
         {
+            // A due time longer than the timer allows is split; wait again until the scheduled time.
+            var remaining = this.nextScheduledTime - DateTime.UtcNow;
+            if (remaining > TimeSpan.Zero)
+            {
+                this.cronTimer?.Change(remaining > MaxTimerDueTime ? MaxTimerDueTime : remaining, Timeout.InfiniteTimeSpan);
+                return;
+            }
+
             logger.Debug($"Running trigger [{this.triggerName}].");
-            await this.triggerAction().ConfigureAwait(false);
+            try
+            {
+                await this.triggerAction().ConfigureAwait(false);
+            }
+            catch (Exception exception)
+            {
+                logger.Error(exception, $"Trigger [{this.triggerName}] failed.");
+            }
 
             // The time is taken after the action finishes, so the next run is computed from
             // completion, not from the scheduled start.
@@ -107,17 +126,19 @@ namespace JobStores
                 return;
             }
 
-            // A next time at or before the last run fires immediately, so a run missed while
+            // A next time at or before now fires immediately, so a run missed while
             // stopped happens right after restart.
-            var timeSpan = nextTriggerTime <= lastTriggerTime
+            this.nextScheduledTime = nextTriggerTime;
+            var now = DateTime.UtcNow;
+            var timeSpan = nextTriggerTime <= now
                 ? TimeSpan.Zero
-                : nextTriggerTime - lastTriggerTime;
+                : nextTriggerTime - now;
 
             logger.Debug($"Next trigger will run in [{timeSpan}].");
 
             // Due time only, no period: every run reschedules itself. Null after Dispose, so a
             // late callback cannot restart the timer.
-            this.cronTimer?.Change(timeSpan, Timeout.InfiniteTimeSpan);
+            this.cronTimer?.Change(timeSpan > MaxTimerDueTime ? MaxTimerDueTime : timeSpan, Timeout.InfiniteTimeSpan);
 		}
 
         private DateTime GetNextTriggerTime(DateTime lastTriggerTime)
