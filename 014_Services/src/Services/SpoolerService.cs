@@ -356,11 +356,20 @@ namespace Services
                 requestHandling.Add(handling);
             }
 
-            await handling.ConfigureAwait(false);
-
-            lock (requestHandling)
+            try
             {
-                requestHandling.Remove(handling);
+                await handling.ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                logger.Error(ex, "An error occured when handling a request.");
+            }
+            finally
+            {
+                lock (requestHandling)
+                {
+                    requestHandling.Remove(handling);
+                }
             }
         }
 
