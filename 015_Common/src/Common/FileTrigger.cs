@@ -43,9 +43,16 @@ namespace Common
         private void OnCreated(object source, FileSystemEventArgs e)
         {
             logger.Debug($@"Trigger [{triggerId}] has been fired for folder [{watcher.Path}] and file [{watcher.Filter}]");
-            // If the delete throws, the callback is not invoked.
-            File.Delete(e.FullPath);
-            logger.Debug($@"Deleted file [{watcher.Filter}] used to trigger [{triggerId}].");
+            // If the delete fails, the failure is logged and the callback is still invoked.
+            try
+            {
+                File.Delete(e.FullPath);
+                logger.Debug($@"Deleted file [{watcher.Filter}] used to trigger [{triggerId}].");
+            }
+            catch (IOException ex)
+            {
+                logger.Warn(ex, $@"Could not delete file [{e.FullPath}] used to trigger [{triggerId}].");
+            }
             // The callback always receives null.
             triggered(null);
         }
