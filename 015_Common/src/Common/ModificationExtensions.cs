@@ -64,12 +64,12 @@ namespace Common
             int ep = buffer.LocateFirst(Encoding.UTF8.GetBytes(XcptConstants.EndTag)) + XcptConstants.EndTag.Length;
 
             //PJL XCPT ends with empty line that should not be part of it
-            if (buffer[ep] == PjlConstants.CarriageReturnByte)
+            if (ep < buffer.Length && buffer[ep] == PjlConstants.CarriageReturnByte)
             {
                 ep++;
             }
             // The CR is optional, so both CRLF and a bare LF are consumed.
-            if (buffer[ep] == PjlConstants.LineFeedByte)
+            if (ep < buffer.Length && buffer[ep] == PjlConstants.LineFeedByte)
             {
                 ep++;
             }
