@@ -89,13 +89,14 @@ namespace HttpServer.Certificates
 
         private bool InstallCertificate(string path, out string thumbprint)
         {
-            // Loaded with an empty password; the key is stored in the machine key set and
-            // persisted so the service account can use it after restart.
-            var certificate = new X509Certificate2(path, string.Empty, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
+            X509Certificate2 certificate;
             var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
 
             try
             {
+                // Loaded with an empty password; the key is stored in the machine key set and
+                // persisted so the service account can use it after restart.
+                certificate = new X509Certificate2(path, string.Empty, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
                 store.Open(OpenFlags.ReadWrite);
                 // Adding only when absent keeps repeated starts from duplicating the certificate.
                 if (store.Certificates.Find(X509FindType.FindByThumbprint, certificate.Thumbprint, false).Count == 0)
