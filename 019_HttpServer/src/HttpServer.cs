@@ -100,7 +100,15 @@ namespace HttpServer
             {
                 // The certificate must be bound to the endpoint before the listener starts on
                 // https.
-                BindCertificate();
+                try
+                {
+                    BindCertificate();
+                }
+                catch (System.Exception exception)
+                {
+                    logger.Error(exception, "Could not bind certificate for HTTP server.");
+                    return false;
+                }
                 scheme = "https";
             }
 
@@ -128,7 +136,10 @@ namespace HttpServer
         private void BindCertificate()
         {
             string thumbprint;
-            this.certificateInstaller.TryInstallCertificate(out thumbprint);
+            if (!this.certificateInstaller.TryInstallCertificate(out thumbprint))
+            {
+                throw new InvalidOperationException("Certificate could not be installed.");
+            }
 
             var ip = new IPEndPoint(IPAddress.Parse(httpConfiguration.ListeningOnAddress), httpConfiguration.SpoolerPort);
             // Application id passed with the SSL binding.
