@@ -48,7 +48,9 @@ namespace JobListener
                     return;
 
                 int index = 0;
-                var jobTitleWithOutUserName = Regex.Replace(JobTitle.Replace(UserName, ""),
+                var userNameMatch = configuration.UserNameIndexInJobTitle == 0 ? null : Regex.Matches(JobTitle, configuration.UserNameDelimiterInJobTitle)[configuration.UserNameIndexInJobTitle - 1];
+                var userNameStart = userNameMatch == null ? 0 : userNameMatch.Index + userNameMatch.Length;
+                var jobTitleWithOutUserName = Regex.Replace(JobTitle.Remove(userNameStart, UserName.Length),
                     configuration.UserNameDelimiterInJobTitle, delimiter => ++index != configuration.UserNameIndexInJobTitle ? delimiter.ToString() : "");
 
                 logger.Debug($"Username [{UserName}] is removed from job title [{JobTitle}]. New job title is [{jobTitleWithOutUserName}]");
