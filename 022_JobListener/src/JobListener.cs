@@ -148,8 +148,14 @@ namespace JobListener
                     processJob(jobProcessing);
                     AddTaskToPending(jobProcessing.Receiving, jobId, protocol);
 
-                    await jobProcessing.Receiving.ConfigureAwait(false);
-                    RemoveTaskFromPending(jobProcessing.Receiving, jobId, protocol);
+                    try
+                    {
+                        await jobProcessing.Receiving.ConfigureAwait(false);
+                    }
+                    finally
+                    {
+                        RemoveTaskFromPending(jobProcessing.Receiving, jobId, protocol);
+                    }
                 }
             }
             catch (Exception e)
@@ -225,7 +231,10 @@ namespace JobListener
                 logger.ErrorWithDump(e, "Failed to stop listening on port", receiveConfiguration.DumpMemoryOnCrash);
             }
 
-            return Task.WhenAll(saving);
+            lock (savingLock)
+            {
+                return Task.WhenAll(saving.ToArray());
+            }
         }
     }
 }
