@@ -14,7 +14,7 @@ namespace JobModifier
             Modifications = new List<HeaderModification>();
 
             string username = request.User.UserName;
-            string jobTitle = request.PrintJob.JobTitle;
+            string jobTitle = request.PrintJob.JobTitle?.Replace("\"", "'");
 
             Modifications.Replace(
                 @"@PJL\s+JOB\s+NAME",
