@@ -62,9 +62,15 @@ namespace RemoteProxies
             // until the reconnect finishes. Connect().Wait() blocks the event thread for the whole
             // reconnect.
             switchingLocation = new TaskCompletionSource<bool>();
-            Disconnect();
-            Connect().Wait();
-            switchingLocation.SetResult(true);
+            try
+            {
+                Disconnect();
+                Connect().Wait();
+            }
+            finally
+            {
+                switchingLocation.SetResult(true);
+            }
         }
 
         public async Task<bool> Connect()
