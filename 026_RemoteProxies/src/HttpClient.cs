@@ -83,11 +83,17 @@ namespace RemoteProxies
     {
       using (var httpClient = new System.Net.Http.HttpClient { Timeout = httpConfiguration.Timeout })
       {
+        var stream = requestData as Stream;
+        var startPosition = stream != null && stream.CanSeek ? stream.Position : -1L;
         var request = await CreateRequest(service, requestData, headers).ConfigureAwait(false);
         var response = await httpClient.SendAsync(request).ConfigureAwait(false);
         if (response.StatusCode == HttpStatusCode.Unauthorized && handleUnauthorized)
         {
           httpAuthenticationConfiguration = GetAuthenticationConfiguration(response);
+          if (startPosition >= 0)
+          {
+            stream.Position = startPosition;
+          }
           response = await GetResponse(service, requestData, headers, false).ConfigureAwait(false);
         }
         return response;
