@@ -45,7 +45,7 @@ namespace RemoteProxies
                 request.AddJsonBody(data);
             var response = await ExecuteRequest(request).ConfigureAwait(false);
             var data2 = default(TReply);
-            if (response.StatusCode == HttpStatusCode.OK || response.ResponseStatus != RestSharp.ResponseStatus.Error)
+            if ((int)response.StatusCode >= 200 && (int)response.StatusCode < 300)
                 data2 = typeof(TReply) == typeof(string)
                              ? (TReply)(object)response.Content
                              : JsonConvert.DeserializeObject<TReply>(response.Content);
@@ -107,6 +107,8 @@ namespace RemoteProxies
             if (headers != null)
                 foreach (var header in headers)
                     request.AddHeader(header.Key, header.Value);
+            if (client == null)
+                client = CreateRestClient(locationConfiguration.Current.Addresses.First());
             using (var fileStream = new System.IO.FileStream(path, System.IO.FileMode.Create))
             {
                 request.ResponseWriter = responseStream => responseStream.CopyTo(fileStream);
