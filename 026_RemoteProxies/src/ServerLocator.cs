@@ -181,11 +181,13 @@ namespace RemoteProxies
         /// </summary>
         private async Task<List<NetworkEntry>> FindServerAddresses(List<string> discoveryServiceAddresses)
         {
+            TaskCompletionSource<bool> stop;
             lock (connectionLock)
             {
                 // Created under the lock so LocationChanged, Stop and UpdateServerAddresses can
                 // cancel this attempt.
                 stopDiscovery = new TaskCompletionSource<bool>();
+                stop = stopDiscovery;
             }
             //Create temporary connection to discovery service
             var addresses = discoveryServiceAddresses.Select(ip => ymq.FormatServerAddress(ip, configuration.ControllerPort, Protocol.Tcp)).ToArray();
@@ -195,13 +197,13 @@ namespace RemoteProxies
             {
                 // Before returns false if stopDiscovery completes first, so a location change
                 // abandons the connect.
-                var connected = await client.Connect().Before(stopDiscovery.Task).ConfigureAwait(false);
+                var connected = await client.Connect().Before(stop.Task).ConfigureAwait(false);
                 if (connected)
                 {
                     var networkEntriesResponse = client.TryRequest<List<NetworkEntryType>, List<NetworkEntry>>(
                     "DiscoveryService.getDiscoveredNetworkEntries", discoveryEntries, configuration.ConnectionLostTimeout);
 
-                    var gotEntries = await networkEntriesResponse.Before(stopDiscovery.Task).ConfigureAwait(false);
+                    var gotEntries = await networkEntriesResponse.Before(stop.Task).ConfigureAwait(false);
                     if (gotEntries && networkEntriesResponse.Result.Result == RequestResult.Success)
                     {
                         return networkEntriesResponse.Result.Reply;
@@ -216,8 +218,15 @@ namespace RemoteProxies
             finally
             {
                 client?.Disconnect();
-                // Cleared without the lock; a cancel after this point finds null and does nothing.
-                stopDiscovery = null;
+                // Cleared under the lock, only if no newer attempt has replaced it; a cancel after
+                // this point finds null and does nothing.
+                lock (connectionLock)
+                {
+                    if (stopDiscovery == stop)
+                    {
+                        stopDiscovery = null;
+                    }
+                }
             }
 
             return new List<NetworkEntry>();
