@@ -173,7 +173,7 @@ namespace Sandbox.Visualisation
         public static void AskToContinue(Action clearVisAction, bool canAutoContinue = true)
         {
             // Auto continue is off for some visualisatons - such as going off lots of visualisation points?.
-            if (canAutoContinue && model.ActivePoint.AlwaysContinue)
+            if (canAutoContinue && (model.ActivePoint?.AlwaysContinue ?? true))
             {
                 if (!model.KeepVisOnScreen && clearVisAction != null) clearVisAction.Invoke();
                 return;
