@@ -188,8 +188,8 @@ namespace SandboxLib.Animation
                     }
                     else
                     {
-                        // The choice comes from mesh 0 only. If it is skinned, every mesh draws
-                        // with the skinned variant; otherwise none does.
+                        // The initial choice comes from mesh 0; each mesh then selects its own
+                        // variant in the loop below.
                         if (meshesSkinInfos != null && meshesSkinInfos.Length > 0 && meshesSkinInfos[0] != null)
                         {
                             renderer.SetShaderVariant(ShaderVariants.Vertex_Normal | ShaderVariants.Vertex_TexCoords | ShaderVariants.Vertex_Skinned | ShaderVariants.Colour_FromTexture);
@@ -208,6 +208,13 @@ namespace SandboxLib.Animation
                         // Assumes every mesh has at least one part. An empty MeshParts collection
                         // throws on index 0.
                         GraphicsDevice device = currentMesh.MeshParts[0].VertexBuffer.GraphicsDevice;
+
+                        if (variantOverride == null)
+                        {
+                            renderer.SetShaderVariant(meshesSkinInfos[meshNumber] != null
+                                ? ShaderVariants.Vertex_Normal | ShaderVariants.Vertex_TexCoords | ShaderVariants.Vertex_Skinned | ShaderVariants.Colour_FromTexture
+                                : ShaderVariants.Vertex_Normal | ShaderVariants.Vertex_TexCoords | ShaderVariants.Colour_FromTexture);
+                        }
 
                         if (meshesSkinInfos[meshNumber] != null)
                         {
