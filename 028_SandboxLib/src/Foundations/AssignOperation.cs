@@ -47,10 +47,18 @@ namespace SandboxLib.Foundations
             // overwritten by the animation.
             T _lhs = lhsExpr.Compile().Invoke();
             var incomingParam = Expression.Parameter(typeof(float), "input");
-            var deltaFunc = Expression.Multiply(
-                Expression.Subtract(Expression.Constant(target), Expression.Constant(_lhs)),
-                incomingParam
-                );
+            var difference = Expression.Subtract(Expression.Constant(target), Expression.Constant(_lhs));
+            var deltaFunc = typeof(T).IsPrimitive
+                ? (Expression)Expression.Convert(
+                    Expression.Multiply(
+                        Expression.Convert(difference, typeof(double)),
+                        Expression.Convert(incomingParam, typeof(double))
+                        ),
+                    typeof(T))
+                : Expression.Multiply(
+                    difference,
+                    incomingParam
+                    );
             // Linear interpolation lhs + (target - lhs) * p. For example, with lhs 10, AddAssign 6
             // and p 0.5, the target is 16 and the value written is 13.
             var slopeFunc = Expression.Add(Expression.Constant(_lhs), deltaFunc);
