@@ -449,25 +449,28 @@ namespace SandboxLib.GameMath
         {
             get
             {
-                int chainCount = InsertedTransforms.Count + 1;
+                var chains = new List<DebugTransform>();
+                CollectChains(this, chains, new HashSet<DebugTransform>());
 
-                var insertedTransformIndices = new Dictionary<DebugTransform, int>(InsertedTransforms.Count);
+                int chainCount = chains.Count + 1;
 
-                for (int i = 0; i < InsertedTransforms.Count; i++)
+                var insertedTransformIndices = new Dictionary<DebugTransform, int>(chains.Count);
+
+                for (int i = 0; i < chains.Count; i++)
                 {
                     yield return new DebugTransformItem($"> Chain {i + 1}/{chainCount}");
 
-                    foreach(DebugTransformItem item in GetItems(InsertedTransforms[i], insertedTransformIndices))
+                    foreach(DebugTransformItem item in GetItems(chains[i], insertedTransformIndices))
                     {
                         yield return item;
                     }
 
                     // A chain's index is registered only after its items are listed, so an item
                     // can only refer to chains listed earlier.
-                    insertedTransformIndices.Add(InsertedTransforms[i], i + 1);
+                    insertedTransformIndices.Add(chains[i], i + 1);
                 }
 
-                if(InsertedTransforms.Count > 0)
+                if(chains.Count > 0)
                 {
                     yield return new DebugTransformItem($"> Final Chain {chainCount}/{chainCount}");
                 }
@@ -475,6 +478,18 @@ namespace SandboxLib.GameMath
                 foreach(DebugTransformItem item in GetItems(this, insertedTransformIndices))
                 {
                     yield return item;
+                }
+            }
+        }
+
+        private static void CollectChains(DebugTransform transform, List<DebugTransform> chains, HashSet<DebugTransform> visited)
+        {
+            foreach (DebugTransform t in transform.InsertedTransforms)
+            {
+                if (visited.Add(t))
+                {
+                    CollectChains(t, chains, visited);
+                    chains.Add(t);
                 }
             }
         }
