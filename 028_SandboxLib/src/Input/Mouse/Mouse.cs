@@ -31,11 +31,12 @@ namespace SandboxLib.Input.Mouse
             switch (button)
             {
                 case MouseButton.Left:
-                    // Only Left and Right are handled here. Any binding that uses Middle throws
-                    // during GetDownActions.
+                    // Only Left, Right and Middle are handled here.
                     return curState.LeftButton == ButtonState.Pressed;
                 case MouseButton.Right:
                     return curState.RightButton == ButtonState.Pressed;
+                case MouseButton.Middle:
+                    return curState.MiddleButton == ButtonState.Pressed;
                 default:
                     throw new Exception(); 
             }
