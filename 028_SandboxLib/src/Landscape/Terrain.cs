@@ -147,7 +147,7 @@ namespace SandboxLib.Landscape
             // Integer division centres the unscaled grid at the origin, then the scale of 5 in
             // World stretches it on X and Y.
             Position = new Vector3(width * quad_size / -2, height * quad_size / -2, 100);
-            World = Matrix.CreateScale(5, 5, 1) * Matrix.CreateTranslation(Position);
+            World = Matrix.CreateTranslation(Position) * Matrix.CreateScale(5, 5, 1);
         }
 
         public void Render(IMessageRenderer renderer)
