@@ -51,22 +51,30 @@ namespace SandboxLib
 
         public static void Sort<T>(this ObservableCollection<T> collection, IComparer<T> comparer)
         {
-            // Moves each item into its sorted slot in turn. IndexOf finds the first equal item, so
+            // Moves each item into its sorted slot in turn. The search starts at the current slot, so
             // duplicates keep working because earlier slots are already final.
             var nList = collection.OrderBy(x => x, comparer).ToList();
 
             for (int x = 0; x < nList.Count; x++)
-                collection.Move(collection.IndexOf(nList[x]), x);
+                collection.Move(IndexOfFrom(collection, nList[x], x), x);
         }
 
         public static void Sort<T>(this ObservableCollection<T> collection, int startIndex, int count, IComparer<T> comparer)
         {
-            // Only the range from startIndex is sorted, but IndexOf searches the whole collection,
-            // so an equal item earlier than startIndex can be moved instead.
+            // Only the range from startIndex is sorted; the search starts at the current slot,
+            // so only unplaced items of the range are moved.
             var nList = collection.Skip(startIndex).Take(count).OrderBy(x => x, comparer).ToList();
 
             for (int x = 0; x < nList.Count; x++)
-                collection.Move(collection.IndexOf(nList[x]), startIndex + x);
+                collection.Move(IndexOfFrom(collection, nList[x], startIndex + x), startIndex + x);
+        }
+
+        private static int IndexOfFrom<T>(ObservableCollection<T> collection, T item, int start)
+        {
+            var eq = EqualityComparer<T>.Default;
+            for (int i = start; i < collection.Count; i++)
+                if (eq.Equals(collection[i], item)) return i;
+            return -1;
         }
 
         /// <summary>
