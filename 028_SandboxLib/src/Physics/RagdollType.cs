@@ -82,9 +82,9 @@ namespace SandboxLib.Physics
 				// First throws when the child name is unknown, so a bad joint fails here as well
 				// as in BuildRagdoll.
 				var childRigidBodyInfo = info.RigidBodies.First(rb => rb.Name == info.RigidBodyJoints[i].ChildRigidBodyName);
-				// The joint translation is used directly as the world anchor, so it must already
-				// be in model space without additionalScale applied.
-				this.rigidbodyJointDefaultWorlds[i] = info.RigidBodyJoints[i].Translation;
+				// The joint translation is in the child body's local space; it is scaled by
+				// additionalScale and placed by the child body's default world.
+				this.rigidbodyJointDefaultWorlds[i] = Vector3.Transform(info.RigidBodyJoints[i].Translation * additionalScale, childRigidBodyInfo.GetWorld(additionalScale));
 			}
 		}
 	}
