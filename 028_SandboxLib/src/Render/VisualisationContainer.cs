@@ -89,14 +89,14 @@ namespace SandboxLib.Render
 					LineArrowVis.RenderWithArrowHead(r, Vector3.Zero, Vector3.UnitY * 20000, Color.Green);
 					LineArrowVis.RenderWithArrowHead(r, Vector3.Zero, Vector3.UnitZ * 20000, Color.Blue);
 
-					// Sized from the last item, so the current item must hold at least as many
-					// transforms, or indexing it throws.
-					Matrix[] transforms = new Matrix[lastItem.transforms.Length];
+					// Sized from the current item. Transforms the last item lacks start from the
+					// current pose.
+					Matrix[] transforms = new Matrix[currentItem.transforms.Length];
 
 					for (int i = 0; i < transforms.Length; i++)
 					{
-						Matrix last = lastItem.transforms[i].Transform.Value;
 						Matrix current = currentItem.transforms[i].Transform.Value;
+						Matrix last = i < lastItem.transforms.Length ? lastItem.transforms[i].Transform.Value : current;
 						MatrixExt.SlerpMatrix(ref last, ref current, this.deltaTime, out Matrix target);
 						transforms[i] = target;
 
