@@ -62,7 +62,7 @@ namespace SandboxLib.Render._2D
 		public readonly BlankTexture BlankTexture;
 
 		/// <summary>
-		/// Each section pushes its state if it began a batch, or null if it joined the batch
+		/// Each section pushes its state, whether it began a batch or joined the batch
 		/// already open.
 		/// </summary>
 		Stack<SpriteEffectState?> activeStates;
@@ -96,7 +96,7 @@ namespace SandboxLib.Render._2D
 				this.activeStates.Push(state);
 			}
 			else
-				this.activeStates.Push(null);
+				this.activeStates.Push(state);
 
 			this.drawSectionsOpen++;
 		}
@@ -133,10 +133,13 @@ namespace SandboxLib.Render._2D
 
 		void Begin(SpriteEffectState state)
 		{
-			this.prevBlend = this.Batch.GraphicsDevice.BlendState;
-			this.prevDepth = this.Batch.GraphicsDevice.DepthStencilState;
-			this.prevRaster = this.Batch.GraphicsDevice.RasterizerState;
-			this.prevSampler = this.Batch.GraphicsDevice.SamplerStates[0];
+			if (this.drawSectionsOpen == 0)
+			{
+				this.prevBlend = this.Batch.GraphicsDevice.BlendState;
+				this.prevDepth = this.Batch.GraphicsDevice.DepthStencilState;
+				this.prevRaster = this.Batch.GraphicsDevice.RasterizerState;
+				this.prevSampler = this.Batch.GraphicsDevice.SamplerStates[0];
+			}
 			this.Batch.Begin(state.SpriteSortMode, state.BlendState, state.SamplerState, state.DepthStencilState, state.RasterizerState, state.Effect, state.Transform);
 		}
 
