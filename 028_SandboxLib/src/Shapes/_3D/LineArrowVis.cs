@@ -101,9 +101,8 @@ namespace SandboxLib.Shapes._3D
                 }
 
                 p2.Normalize();
-                // The head here is the full line length, capped at 5, unlike the 0.2 ratio used
-                // elsewhere: a 3-unit line gets 3-unit barbs that reach back past the origin.
-                var arrowLen = Math.Min(len * 1f, 5);
+                // The head here is a fifth of the line length, capped at 5.
+                var arrowLen = Math.Min(len * 0.2f, 5);
 
                 // Arrow Head
                 var p = arrow - (n * arrowLen) + p2 * arrowLen;
