@@ -39,6 +39,9 @@ namespace SandboxLib.Structures
         [XmlIgnore]
         public Func<System.Collections.Generic.IEnumerable<TreeNode>> PrevSiblings { get; private set; }
 
+        // Children as last seen by the handler, so a Reset can release the ones that were removed.
+        private readonly System.Collections.Generic.List<TreeNode> knownNodes = new System.Collections.Generic.List<TreeNode>();
+
         public TreeNode()
         {
             this.Nodes = new ObservableCollection<TreeNode>();
@@ -59,6 +62,15 @@ namespace SandboxLib.Structures
 
         private void Nodes_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         {
+            var current = (System.Collections.Generic.IEnumerable<TreeNode>)sender;
+            if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Reset)
+            {
+                foreach (var item in knownNodes)
+                {
+                    if (item.ParentNode == this && !current.Contains(item))
+                        item.ParentNode = null;
+                }
+            }
             if (e.OldItems != null)
             {
                 foreach (var item in e.OldItems)
@@ -76,6 +88,8 @@ namespace SandboxLib.Structures
                     (item as TreeNode).ParentNode = this;
                 }
             }
+            knownNodes.Clear();
+            knownNodes.AddRange(current);
         }
     }
 }
