@@ -34,8 +34,8 @@ namespace SandboxLib.Structures
 
             spriteRenderer.DrawSection(SandboxLib.Render._2D.SpriteEffectState.Default, () =>
             {
-                // blankTex is never assigned in this class, so it is whatever the field holds when
-                // the draw runs.
+                // blankTex is the renderer's white pixel, stretched and tinted.
+                blankTex = spriteRenderer.BlankTexture;
                 spriteRenderer.Batch.Draw(blankTex, ActualRenderArea.ToRect(), tint);
             });
         }
