@@ -79,16 +79,15 @@ namespace SandboxLib.Utils
         {
             //Assumed that Filled Data is at the start of the array
             System.Array.Copy(InternalArray, dest.InternalArray, FilledLength);
-            // Only ever raises dest.FilledLength, so a longer destination keeps its old tail after
-            // the copied items.
-            if (dest.FilledLength < FilledLength)
-            { dest.FilledLength = FilledLength; }
+            // Sets dest.FilledLength to this list's count, so any old tail in a longer destination
+            // is no longer live.
+            dest.FilledLength = FilledLength;
         }
 
         public OpenList<T> MakeCopy(IGCFreeOwner owner)
         {
-            // A pooled list may come back with an old FilledLength; CopyFilledArrayTo only raises
-            // it, so the copy can report more items than this list.
+            // A pooled list may come back with an old FilledLength; CopyFilledArrayTo resets it
+            // to this list's count.
             OpenList<T> copy = OpenList<T>.Create(owner, FilledLength, true);
             CopyFilledArrayTo(copy);
             return copy;
