@@ -65,6 +65,8 @@ namespace SandboxLib
                 if (angle < 0 & makePositive) angle += MathHelper.TwoPi;
                 else if (isNegative && !makePositive && angle > MathHelper.Pi) 
                     angle -= MathHelper.TwoPi;
+                else if (!makePositive && angle < -MathHelper.Pi)
+                    angle += MathHelper.TwoPi;
 
             }
             else if(makePositive && angle < 0)
