@@ -124,7 +124,7 @@ namespace SandboxLib
         public static bool IsClockwise(Vector3 v1,Vector3 v2,Vector3 v3)
         {
             var angle = Cross(v1, v2, v3);
-            return angle.Length() < 0;
+            return angle.Z < 0;
         }
 
         public static Vector3 Abs(this Vector3 vec)
