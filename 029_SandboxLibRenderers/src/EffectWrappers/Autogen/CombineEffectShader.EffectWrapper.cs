@@ -90,7 +90,7 @@ namespace SandboxLib.Renderers.EffectWrappers.Autogen
         /// </summary>
         public void SetShaderVariant(ShaderVariants variantsFlags)
         {
-            if (variantsFlags == (ShaderVariants)4)
+            if (variantsFlags == (ShaderVariants)0)
             {
                 Effect.CurrentTechnique = Effect.Techniques["Standard"];
                 return;
