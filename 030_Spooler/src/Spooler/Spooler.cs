@@ -144,8 +144,15 @@ namespace Spooler
             Task.Run(async () =>
             {
                 //Print notifier instance needs to be present until all prints are processed
-                await stoppingService.ConfigureAwait(false);
-                logger.Debug("Remaining job printing and deleting finished.");
+                try
+                {
+                    await stoppingService.ConfigureAwait(false);
+                    logger.Debug("Remaining job printing and deleting finished.");
+                }
+                catch (Exception ex)
+                {
+                    logger.Error("[" + this.version + "] Stopping spooler service failed: " + ex);
+                }
                 finishingRequestHandling.SetCompleted();
             });
             return cp;
@@ -159,7 +166,14 @@ namespace Spooler
             {
                 //Remoting lifetime lease can result in AppDomain being unloaded while still in Stop method
                 //That's why we need to wait for all async operations to finish before performing dispose
-                await remainingJobSaving.ConfigureAwait(false);
+                try
+                {
+                    await remainingJobSaving.ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    logger.Error("[" + this.version + "] Saving remaining jobs failed: " + ex);
+                }
                 // Dispose must wait for job saving; disposing the container earlier would tear
                 // down components still saving jobs.
                 Dispose();
