@@ -133,7 +133,7 @@ namespace Spooler
             {
                 // Reading Result here never blocks, because it is only read after IsCompleted is
                 // true.
-                if (registration == null || (registration.IsCompleted && registration.Result == false))
+                if (registration == null || (registration.IsCompleted && (registration.Status != TaskStatus.RanToCompletion || registration.Result == false)))
                 {
                     logger.Debug("Spooler updater not registered ... registering.");
                     registration = Task.Run(async () =>
@@ -158,7 +158,7 @@ namespace Spooler
         {
             lock (authorizationLock)
             {
-                if (authorization == null || (authorization.IsCompleted && authorization.Result == false))
+                if (authorization == null || (authorization.IsCompleted && (authorization.Status != TaskStatus.RanToCompletion || authorization.Result == false)))
                 {
                     logger.Debug("Spooler updater not authorized ... authorizing.");
                     authorization = serverProxy.AuthorizeInIms();
@@ -170,17 +170,24 @@ namespace Spooler
 
         /// <summary>
         /// async void because a timer callback cannot return a Task; an exception thrown here is
-        /// not caught in this method and skips re-arming the timer.
+        /// logged and the timer is still re-armed.
         /// </summary>
         private async void HeartBeat(object state)
         {
             logger.Debug($"Starting update verification.");
-            // While Updating, no new check or download happens, but the timer still re-arms below.
-            if (updateManifest.UpdateStatus != UpdateStatus.Updating
-                && await CheckForUpdate().ConfigureAwait(false)
-                && await GetUpdate().ConfigureAwait(false))
+            try
             {
-                Update();
+                // While Updating, no new check or download happens, but the timer still re-arms below.
+                if (updateManifest.UpdateStatus != UpdateStatus.Updating
+                    && await CheckForUpdate().ConfigureAwait(false)
+                    && await GetUpdate().ConfigureAwait(false))
+                {
+                    Update();
+                }
+            }
+            catch (Exception exception)
+            {
+                logger.Error(exception, "Update verification failed.");
             }
 
             // Null after Dispose, which stops further ticks.
@@ -245,6 +252,7 @@ namespace Spooler
                 // The manifest is replaced only after a successful download, so a failed download
                 // is retried on the next heartbeat.
                 updateManifest = updateManifest.WithUpdate(newManifest);
+                updateManifest.UpdateStatus = UpdateStatus.Pending;
                 return true;
             }
 
@@ -281,7 +289,7 @@ namespace Spooler
         }
 
         /// <summary>
-        /// Normally waits one heartbeat interval. If an Available update's transition falls within
+        /// Normally waits one heartbeat interval. If a Pending update's transition falls within
         /// that interval, it waits exactly until the transition. Example: with a 10 min interval
         /// and a transition in 4 min, the next tick comes in 4 min.
         /// </summary>
