@@ -73,6 +73,9 @@ namespace CodeModel.Editor.Desktop.Forms
         bool showErrors = true;
         bool showWarnings = true;
 
+        // True when the last save was meant to ask for a new location and no location was saved.
+        bool saveAsCancelled = false;
+
         public DevTools devTools;
 
         bool errorListIsShiftedLeft = true;
@@ -160,8 +163,8 @@ namespace CodeModel.Editor.Desktop.Forms
             if (BProject.IsTestMode)
                 return;
 
-            // Closing is cancelled only on Cancel. No leaves without saving; Yes saves and then
-            // closes.
+            // Closing is cancelled on Cancel. No leaves without saving; Yes saves and then
+            // closes, unless the save is cancelled.
             if (BProject.saveSession.ShouldShowSaveDialog)
             {
                 var result = MessageBox.Show(this, "This project has been modified. Do you want to save your changes?", "Waveform", MessageBoxButtons.YesNoCancel, MessageBoxType.Question, MessageBoxDefaultButton.Default);
@@ -172,6 +175,8 @@ namespace CodeModel.Editor.Desktop.Forms
                 } else if(result == DialogResult.Yes)
                 {
                     SaveProjectCommand_Executed(null, null);
+                    if (saveAsCancelled)
+                        e.Cancel = true;
                 }
             }
         }
@@ -542,6 +547,7 @@ namespace CodeModel.Editor.Desktop.Forms
 
         private void SaveProjectCommand_Executed(object sender, EventArgs e)
         {
+            saveAsCancelled = false;
             if (BProject.Instance == null)
                 return;
 
@@ -550,6 +556,7 @@ namespace CodeModel.Editor.Desktop.Forms
                 if (activeTimelineItem != null)
                     GetWorkspaceXmlAndSave(activeTimelineItem, true);
 
+                saveAsCancelled = true;
 
                 var dlg = new SaveFileDialog();
                 dlg.Filters.Add("*.wfxml (Waveform Projects)|*.wfxml");
@@ -576,6 +583,7 @@ namespace CodeModel.Editor.Desktop.Forms
                     Title = filepath;
 
                     BProject.saveSession.SaveDefaultProjectTo(solutionDirWithoutExt);
+                    saveAsCancelled = false;
                                         
                     AddRecentFile(filepath);
                 }
