@@ -58,6 +58,7 @@ namespace CodeModel.Editor.Desktop.Forms
 
             // The model name carries the ".item" extension, while the tab name set below holds the
             // bare name.
+            string oldName = this.item.Name;
             this.item.Name = newName + ".item";
 
             string oldFilepath = this.item.Filepath;
@@ -68,9 +69,12 @@ namespace CodeModel.Editor.Desktop.Forms
             {
                 if (File.Exists(oldFilepath)) //Make sure the file we are editing exists.
                 {
-                    // An existing file at the target path is deleted and replaced without asking.
+                    // An existing file at the target path is kept and the rename is abandoned.
                     if (File.Exists(newFilepath)) //Detect Problem; if file already exists.
-                        File.Delete(newFilepath); //Solution: We override and replace it.
+                    {
+                        this.item.Name = oldName; //Solution: We keep the other file and the old name.
+                        return;
+                    }
                     File.Move(oldFilepath, newFilepath);
                 }
             }
