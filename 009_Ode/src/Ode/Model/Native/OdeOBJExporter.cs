@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Collections.Generic;
+using System.Globalization;
 using CodeModel._2_0;
 using CodeModel.Blockly.Models;
 using Microsoft.Xna.Framework;
@@ -65,9 +66,9 @@ namespace Ode.Model.Native
                                 var vert = loop.Vertex;
                                 var pos = Vector3.Transform(vert.Position.Value, posTransform);
                                 var uv = vert.TexCoords ?? Vector2.Zero;
-                                sbVerts.AppendFormat("v {0} {1} {2}", pos.X, pos.Y, pos.Z).AppendLine();
-                                sbNorms.AppendFormat("vn {0} {1} {2}", vert.Normal.X, vert.Normal.Y, vert.Normal.Z).AppendLine();
-                                sbUvs.AppendFormat("vt {0} {1}", uv.X, uv.Y).AppendLine();
+                                sbVerts.AppendFormat(CultureInfo.InvariantCulture, "v {0} {1} {2}", pos.X, pos.Y, pos.Z).AppendLine();
+                                sbNorms.AppendFormat(CultureInfo.InvariantCulture, "vn {0} {1} {2}", vert.Normal.X, vert.Normal.Y, vert.Normal.Z).AppendLine();
+                                sbUvs.AppendFormat(CultureInfo.InvariantCulture, "vt {0} {1}", uv.X, uv.Y).AppendLine();
                             }
                             refs.Add(offset + i);
                         }
@@ -105,12 +106,12 @@ namespace Ode.Model.Native
                             var specular = material.Specular.ToVector3();
                             var emissive = material.Emissive.ToVector3();
                             sw.WriteLine(String.Format("newmtl {0}", material.Name));
-                            sw.WriteLine(String.Format("Kd {0} {1} {2}", diffuse.X, diffuse.Y, diffuse.Z));
-                            sw.WriteLine(String.Format("Ks {0} {1} {2}", specular.X, specular.Y, specular.Z));
-                            sw.WriteLine(String.Format("Ke {0} {1} {2}", emissive.X, emissive.Y, emissive.Z));
+                            sw.WriteLine(String.Format(CultureInfo.InvariantCulture, "Kd {0} {1} {2}", diffuse.X, diffuse.Y, diffuse.Z));
+                            sw.WriteLine(String.Format(CultureInfo.InvariantCulture, "Ks {0} {1} {2}", specular.X, specular.Y, specular.Z));
+                            sw.WriteLine(String.Format(CultureInfo.InvariantCulture, "Ke {0} {1} {2}", emissive.X, emissive.Y, emissive.Z));
                             sw.WriteLine("illum 0");
-                            sw.WriteLine(String.Format("d {0}", diffuse.W));
-                            sw.WriteLine(String.Format("Ns {0}", material.SpecularIntensity));
+                            sw.WriteLine(String.Format(CultureInfo.InvariantCulture, "d {0}", diffuse.W));
+                            sw.WriteLine(String.Format(CultureInfo.InvariantCulture, "Ns {0}", material.SpecularIntensity));
                             // Every material points at the same texture: the diffuse file, whose
                             // path is relative to the OBJ.
                             sw.WriteLine(String.Format("map_Kd {0}", diffusePath.Replace('\\', '/')));
