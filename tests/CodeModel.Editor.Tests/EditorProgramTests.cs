@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -52,19 +53,29 @@ namespace CodeModel.Editor.Tests
             export.ExportInfo.Format = ExportItemFormat.OBJ;
             export.ExportInfo.PolyFormat = ExportPolyFormat.Quads;
 
-            ExportModelPanel.AsyncExport(export);
+            // Written and read on a system with a decimal comma.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                ExportModelPanel.AsyncExport(export);
 
-            var obj = export.ExportInfo.GetFullFilepath() + ".obj";
-            var faces = File.ReadAllLines(obj).Where(l => l.StartsWith("f ")).ToList();
-            Assert.Equal(4, faces.Count);
-            Assert.All(faces, f => Assert.Equal(5, f.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length));
+                var obj = export.ExportInfo.GetFullFilepath() + ".obj";
+                var faces = File.ReadAllLines(obj).Where(l => l.StartsWith("f ")).ToList();
+                Assert.Equal(4, faces.Count);
+                Assert.All(faces, f => Assert.Equal(5, f.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length));
 
-            // Read back: the box's 8 corners at a hundredth of the size, 4 of them to a face.
-            var vertices = ODEModel.ImportObj(obj, out var indices, out _);
-            Assert.Equal(8, vertices.Count);
-            Assert.Equal(16, indices.Count);
-            Assert.All(indices, i => Assert.InRange(i, 0, 7));
-            Assert.Equal(-0.2f, vertices.Min(v => v.Position.Y), 4);
+                // Read back: the box's 8 corners at a hundredth of the size, 4 of them to a face.
+                var vertices = ODEModel.ImportObj(obj, out var indices, out _);
+                Assert.Equal(8, vertices.Count);
+                Assert.Equal(16, indices.Count);
+                Assert.All(indices, i => Assert.InRange(i, 0, 7));
+                Assert.Equal(-0.2f, vertices.Min(v => v.Position.Y), 4);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

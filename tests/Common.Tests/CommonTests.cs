@@ -72,6 +72,10 @@ namespace Common.Tests
             var bareXcpt = bare.GetXcptFromBuffer(bare.FindXcpt());
             Assert.False(bareXcpt.Wrapped);
             Assert.Equal("<?xml version=\"1.0\"?><xpif></xpif>\n", bareXcpt.Xcpt);
+
+            // A buffer that ends right after the closing tag.
+            var ending = Encoding.UTF8.GetBytes("<?xml version=\"1.0\"?><xpif></xpif>");
+            Assert.Equal(ending.Length, ending.FindXcpt().EndPosition);
         }
 
         [Fact]

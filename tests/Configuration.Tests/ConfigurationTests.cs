@@ -61,6 +61,7 @@ namespace Configuration.Tests
             controller.Values["replicationSharedFolderCredentials"] = "printer|secret";
             controller.Values["jobStorePath"] = "remote/store";
             controller.Values["SQLPRPrt"] = "2525";
+            controller.Values["configurationUpdateInterval"] = "0:30:0";  // set by the controller only
             var container = Install(controller);
 
             var jobStore = container.Resolve<IJobStoreConfiguration>();
@@ -99,6 +100,12 @@ namespace Configuration.Tests
             Assert.Equal("office", locations.CurrentLocationId);
             Assert.True(locations.Current.Spooling);
             Assert.Equal(new[] { "127.0.0.1" }, locations.Current.Addresses);
+
+            // A subnet entry is kept under the empty GUID, and so is the current id it sets.
+            var current = new Dictionary<string, string> { ["current"] = "true", ["spooling"] = "false" };
+            locations.Update(new List<Contracts.NetworkEntry> { new Contracts.NetworkEntry("10.1.0.0/16", "Branch", new[] { "10.1.0.5" }, Contracts.NetworkEntryType.Subnet, current) });
+            Assert.Equal(Guid.Empty.ToString(), locations.CurrentLocationId);
+            Assert.Equal("Branch", locations.Current.Name);
         }
 
         [Fact]

@@ -194,5 +194,28 @@ namespace JobStores.Tests
             Assert.True(jobStore.Contains(recent));
             Assert.True(File.Exists("cleaner.time"));
         }
+
+        [Fact]
+        public async Task CleanerRunMissedWhileStoppedHappensRightAfterStart()
+        {
+            controller.Values["spoolerCleanerSchedule"] = "0 0 * * * ?";
+            File.WriteAllText("cleaner.time", DateTime.UtcNow.AddHours(-2).ToString("G"));
+            var container = Container();
+            var jobStore = container.Resolve<IJobStore>();
+            Assert.True(jobStore.Initialize());
+            var dropped = Guid.NewGuid();
+            await Store(jobStore, dropped, "b", "spoc");
+            foreach (var file in Directory.GetFiles(store))
+                File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddMinutes(-6));
+
+            using (var cleaner = container.Resolve<IJobCleaner>())
+            {
+                Assert.True(await cleaner.Initialize());
+                for (var waited = 0; waited < 100 && jobStore.Contains(dropped); waited++)
+                    Thread.Sleep(100);
+            }
+
+            Assert.False(jobStore.Contains(dropped));
+        }
     }
 }
