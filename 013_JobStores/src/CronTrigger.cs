@@ -22,7 +22,7 @@ namespace JobStores
         private DateTime nextScheduledTime;
 
         // Largest due time that Timer.Change accepts.
-        private static readonly TimeSpan MaxTimerDueTime = TimeSpan.FromMilliseconds((double)(uint.MaxValue - 1));
+        private static readonly TimeSpan MaxTimerDueTime = TimeSpan.FromMilliseconds(uint.MaxValue - 1);
 
         internal void Initialize(string cronRule, Func<Task> action, string triggerName)
         {
