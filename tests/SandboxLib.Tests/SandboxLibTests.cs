@@ -23,6 +23,8 @@ namespace SandboxLib.Tests
         public string Label { get; set; }
         public int Height { get; set; }
         public List<Book> Books { get; } = new List<Book>();
+        public Vector2 Size;
+        public Book Favourite { get; set; }
     }
 
     public class Book
@@ -59,18 +61,23 @@ namespace SandboxLib.Tests
         }
 
         [Fact]
-        public void SegmentPlaneHitNearTheFarEndSnapsToIt()
+        public void ASegmentSnapsAHitNearItsEndAndHoldsNoPointBeyondIt()
         {
             var plane = new Plane(Vector3.UnitZ, -95);
             Assert.True(MathUtils.LineSegmentIntersectsPlane(plane, Vector3.Zero, new Vector3(0, 0, 100), out var point, out var type, 10));
             Assert.Equal(MathUtils.ClosestPointType.Point2, type);
             Assert.Equal(new Vector3(0, 0, 100), point);
+
+            // The origin lies on the segment's line, one short of its start.
+            Assert.False(MathUtils.PointIsOnLineSegment(Vector3.UnitX, new Vector3(2, 0, 0), Vector3.Zero));
+            Assert.Equal(1, MathUtils.ClosestDistanceToLineSegment(Vector3.UnitX, new Vector3(2, 0, 0), Vector3.Zero));
         }
 
         [Fact]
         public void AnObjectGraphWithAListAndStringsIsReadBackEqual()
         {
-            var shelf = new Shelf { Label = "Fiction", Height = 180 };
+            // Favourite stays null.
+            var shelf = new Shelf { Label = "Fiction", Height = 180, Size = new Vector2(90, 30) };
             shelf.Books.Add(new Book { Title = "Dune", Weight = 0.5f });
             shelf.Books.Add(new Book { Title = "Emma", Weight = 0.25f });
             var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
@@ -81,6 +88,8 @@ namespace SandboxLib.Tests
 
                 Assert.Equal("Fiction", loaded.Label);
                 Assert.Equal(180, loaded.Height);
+                Assert.Equal(new Vector2(90, 30), loaded.Size);
+                Assert.Null(loaded.Favourite);
                 Assert.Equal(new[] { "Dune:0.5", "Emma:0.25" }, loaded.Books.Select(b => $"{b.Title}:{b.Weight}"));
             }
             finally

@@ -9,8 +9,8 @@ namespace SandboxLib.Structures
     {
         /// <summary>
         /// Called SafeLookup because it is meant to take coordinates even when they lie outside the
-        /// grid.
+        /// grid. Takes (row, column), as FixedGrid does.
         /// </summary>
-        TGridCell SafeLookup(int x, int y);
+        TGridCell SafeLookup(int y, int x);
     }
 }

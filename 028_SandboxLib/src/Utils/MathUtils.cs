@@ -53,7 +53,10 @@ namespace SandboxLib.Utils
         /// </summary>
         public static float ClosestDistanceToLineSegment(Vector3 linePoint1, Vector3 linePoint2, Vector3 point)
         {
-            return Vector3.Distance(ClosestPointOnLineSegmentFromPoint(linePoint1, linePoint2, point), point);
+            var closestPoint = ClosestPointOnLineSegmentFromPoint(linePoint1, linePoint2, point, out var type, out var percent);
+            // Off the segment the placeholder is no point of it: the nearer end is.
+            if (type == ClosestPointType.None) closestPoint = percent < 0 ? linePoint1 : linePoint2;
+            return Vector3.Distance(closestPoint, point);
         }
 
         /// <summary>

@@ -106,6 +106,11 @@ namespace SandboxLib.Utils {
         }
 
         public static IEnumerable<XObject> ToElement(INonGenericTwoWaySerialiser serialiser, UsefulMemberInfo usefulMemberInfo) {
+            // A null value, an event among them, is left out as ToAttribute leaves it out; on
+            // load the missing element leaves the member untouched.
+            if (usefulMemberInfo.Value == null) {
+                yield break;
+            }
             if (usefulMemberInfo.Type.IsEnum) {
                 // Enums and primitives are written as their ToString text, read back by Enum.Parse
                 // and Convert.ChangeType, so both sides use the current culture's formatting.
@@ -239,9 +244,8 @@ namespace SandboxLib.Utils {
                 return false;
             }
             var type = usefulMember.Type;
-            // Returns false when an existing instance was populated in place so the caller does
-            // not assign it again; for get-only collection properties this is what makes loading
-            // work.
+            // Returns false when an existing object was populated in place so the caller does not
+            // assign it again; for get-only collection properties this is what makes loading work.
             var doWeNeedInstanceSetting = true;
             if (type.IsEnum) {
                 var instance = Enum.Parse(type, element.Value, true);
@@ -278,7 +282,8 @@ namespace SandboxLib.Utils {
             } else {
                 var instance = usefulMember.Value;
                 if (instance != null) {
-                    doWeNeedInstanceSetting = false;
+                    // A struct member's value is a boxed copy, so once filled it must be assigned.
+                    doWeNeedInstanceSetting = type.IsValueType;
                 } else {
                     // Needs a public parameterless constructor when the member holds no instance
                     // yet.
@@ -383,7 +388,7 @@ namespace SandboxLib.Utils {
             } else {
                 var instance = usefulMember.Value;
                 if (instance != null) {
-                    doWeNeedInstanceSetting = false;
+                    doWeNeedInstanceSetting = type.IsValueType;
                 } else {
                     instance = Activator.CreateInstance(type);
                 }
@@ -513,8 +518,8 @@ namespace SandboxLib.Utils {
                 usefulMember.Value = (member as PropertyInfo).GetValue(instance);
             } else if (member is EventInfo) {
                 usefulMember.Name = (member as EventInfo).Name;
-                // Events carry no Value, so they are written as empty structures and the delegate
-                // itself is never read or stored.
+                // Events carry no Value, so they are left out when saving and the delegate itself
+                // is never read or stored.
                 usefulMember.Type = (member as EventInfo).EventHandlerType;
             } else {
                 throw new NotSupportedException();
