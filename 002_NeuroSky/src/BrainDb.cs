@@ -270,12 +270,17 @@ namespace NeuroSky
                     {
                         sessionIdInfos[i] = new SessionIdInfo();
                         sessionIdInfos[i].sessionId = Convert.ToInt32(Path.GetFileNameWithoutExtension(files[i].Name));
-                        StreamReader sesReader = new StreamReader(files[i].FullName);
+                        // The session being recorded is open for writing, so the reader shares it.
+                        StreamReader sesReader = new StreamReader(new FileStream(files[i].FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
                         // Only the first line is read; its timeStamp marks when the session
-                        // started. An empty file gives a null line and the import or lookup fails.
-                        Jayrock.Json.JsonObject sesJson = (Jayrock.Json.JsonObject)Jayrock.Json.Conversion.JsonConvert.Import(sesReader.ReadLine());
+                        // started. A session just started has no line yet, and so no timeStamp.
+                        string firstLine = sesReader.ReadLine();
                         sesReader.Close();
-                        sessionIdInfos[i].timeStamp = (sesJson["timeStamp"]).ToString();
+                        if (firstLine != null)
+                        {
+                            Jayrock.Json.JsonObject sesJson = (Jayrock.Json.JsonObject)Jayrock.Json.Conversion.JsonConvert.Import(firstLine);
+                            sessionIdInfos[i].timeStamp = (sesJson["timeStamp"]).ToString();
+                        }
                     }
 
                     // sessionIds is never filled but has the same length as files, so this yields
@@ -301,18 +306,28 @@ namespace NeuroSky
                 if (IsWithinFolder(this.path, fileToReadInfo.FullName) && fileToReadInfo.Exists)
                 {
                     response = "{\"sessionId\":" + j["getSessionId"] + ",\"data\":[";
-                    string[] fileLines = File.ReadAllLines(fileToRead);
+                    // The session being recorded is open for writing, so the reader shares it.
+                    List<string> lines = new List<string>();
+                    using (StreamReader sesReader = new StreamReader(new FileStream(fileToRead, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    {
+                        for (string line = sesReader.ReadLine(); line != null; line = sesReader.ReadLine())
+                            lines.Add(line);
+                    }
+                    string[] fileLines = lines.ToArray();
 
                     // The last line is dropped if it is not valid JSON, so a session that is still
                     // being written can be returned as a valid array.
                     try
                     {
-                        Jayrock.Json.JsonObject lastData = (Jayrock.Json.JsonObject)Jayrock.Json.Conversion.JsonConvert.Import(typeof(Jayrock.Json.JsonObject), fileLines[fileLines.Length - 1]);
+                        // An empty file, a session just started, has no last line to check.
+                        if (fileLines.Length > 0)
+                        {
+                            Jayrock.Json.JsonObject lastData = (Jayrock.Json.JsonObject)Jayrock.Json.Conversion.JsonConvert.Import(typeof(Jayrock.Json.JsonObject), fileLines[fileLines.Length - 1]);
+                        }
                     }
                     catch (Jayrock.Json.JsonException)
                     {
-                        // On a file of one line this leaves an empty array; on an empty file the
-                        // index above is -1 and throws before this point.
+                        // On a file of one line this leaves an empty array.
                         string[] newFile = new string[(fileLines.Length - 1)];
                         Array.Copy(fileLines, newFile, fileLines.Length - 1);
                         fileLines = newFile;

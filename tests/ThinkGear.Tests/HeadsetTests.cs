@@ -57,6 +57,12 @@ namespace ThinkGear.Tests
             Assert.Contains("\"blinkStrength\":90}", session);
             Assert.Contains("\"event\":{\"eventType\":\"start\"}", session);
             Assert.False(File.Exists(Path.Combine(folder, "Sessions", "1", "other", "1.json")));
+
+            // A session just started is listed, and read back, with nothing in it yet.
+            db.handleCommand("{\"startRecording\":{\"rawEeg\":true},\"applicationName\":\"focus\"}");
+            Assert.Contains("{\"sessionId\":2,\"timeStamp\":null}", db.handleCommand("{\"getSessionIds\":\"focus\"}"));
+            Assert.StartsWith("{\"sessionId\":2,\"data\":[]}", db.handleCommand("{\"getSessionId\":2,\"applicationName\":\"focus\"}"));
+            db.handleCommand("{\"stopRecording\":true}");
         }
 
         [Fact]
