@@ -61,8 +61,8 @@ namespace CodeModel.Blockly.Models
 		public override Err<object> GetValue(  )
 		{
 			// Values are recalculated on every read, so the block handed to a parent always
-			// reflects the current field contents.
-			TryCalculateValues(null);
+			// reflects the current field contents; a field that fails gives the parent a failure.
+			if (!TryCalculateValues(null)) return new Err<object>(null, false);
 			return new Err<object>(this);
 		}
 
@@ -141,7 +141,8 @@ namespace CodeModel.Blockly.Models
 
 		public override Err<object> GetValue(  )
 		{
-			TryCalculateValues(null);
+			// A field that fails leaves the block unusable, so the parent gets a failure.
+			if (!TryCalculateValues(null)) return new Err<object>(null, false);
 			return new Err<object>(this);
 		}
 
@@ -230,7 +231,8 @@ namespace CodeModel.Blockly.Models
 
 		public override Err<object> GetValue(  )
 		{
-			TryCalculateValues(null);
+			// A field that fails leaves the block unusable, so the parent gets a failure.
+			if (!TryCalculateValues(null)) return new Err<object>(null, false);
 			return new Err<object>(this);
 		}
 
@@ -295,7 +297,8 @@ namespace CodeModel.Blockly.Models
 
 		public override Err<object> GetValue(  )
 		{
-			TryCalculateValues(null);
+			// A field that fails leaves the block unusable, so the parent gets a failure.
+			if (!TryCalculateValues(null)) return new Err<object>(null, false);
 			return new Err<object>(this);
 		}
 

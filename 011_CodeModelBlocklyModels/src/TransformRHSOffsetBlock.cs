@@ -55,7 +55,9 @@ namespace CodeModel.Blockly.Models
 
         public override SandboxLib.Foundations.Err<object> GetValue()
         {
-            TryCalculateValues(null);
+            // A field that fails leaves the block unusable, so the parent gets a failure.
+            if (!TryCalculateValues(null))
+                return new SandboxLib.Foundations.Err<object>(null, false);
 
             return new SandboxLib.Foundations.Err<object>(this);
         }

@@ -191,7 +191,7 @@ namespace CodeModel.Blockly.Tests
         {
             editor.CreateProject("shapes");
             editor.AddItem("gem", Workspaces.Xml(Workspaces.Pattern("gem", "p1", 20, shape: Shape.Diamond)), TimelineTabItemType.Pattern);
-            var item = editor.AddItem("pair", Workspaces.Xml(Workspaces.Compose("side", "c1", "gem", "none", "xz"), Workspaces.Compose("merged", "c2", "gem", "add", "xz", y: 200)), TimelineTabItemType.Compose);
+            var item = editor.AddItem("pair", Workspaces.Xml(Workspaces.Compose("side", "c1", "gem", "none", "xz"), Workspaces.Compose("merged", "c2", "gem", "add", "xz", y: 200), Workspaces.Compose("scaled", "c3", "gem", "none", "xz", y: 400, scaleFactor: "abc")), TimelineTabItemType.Compose);
             editor.Open(item);
             editor.Select("c1");
             editor.Update();
@@ -210,6 +210,33 @@ namespace CodeModel.Blockly.Tests
             Assert.False(Uses(meshes[0], new Vector3(5, -10, 5)));
             Assert.False(Uses(meshes[1], new Vector3(0, -10, 0)));
             Assert.True(Uses(meshes[0], new Vector3(-5, -10, -5)));
+
+            // A scale that is no number is listed as an error, and its layer is left unscaled.
+            editor.Select("c3");
+            editor.Update();
+            Assert.Equal("c3_s1", Assert.Single(editor.Project.BlockErrors, e => e.Type == BlockErrorType.Error).Block.Id);
+            meshes = Model.renderMeshes.Select(Faces).ToList();
+            Assert.Equal(new[] { 8, 8 }, meshes.Select(m => m.Count));
+            Assert.True(Uses(meshes[1], new Vector3(5, 0, 5)));
+        }
+
+        [Fact]
+        public void AValueBlockMovedToAnotherInputLeavesItsOldParent()
+        {
+            editor.CreateProject("shapes");
+            editor.AddItem("gem", Workspaces.Xml(Workspaces.Pattern("gem", "p1", 20, shape: Shape.Diamond)), TimelineTabItemType.Pattern);
+            var item = editor.AddItem("pair", Workspaces.Xml(Workspaces.Compose("side", "c1", "gem", "none", "xz")), TimelineTabItemType.Compose);
+            editor.Update();
+
+            // As the view moves a layer's placement inputs onto a new layer block.
+            var manager = new CodeModel.Blockly.Virtual.VirtualBlockManager();
+            var workspace = manager.GetWorkspace(item.GetOrCreateTree());
+            var offset = new CodeModel.Blockly.Virtual.VirtualBlock(workspace, Block<ComposeLayerBlock>("c1_l1"), null).GetInput("target");
+            manager.CommitTransaction(() => offset.ReAttachToInput(new CodeModel.Blockly.Virtual.VirtualBlock(workspace, Block<ComposeLayerBlock>("c1_l0"), null), "source"));
+
+            Assert.Null(Block<ComposeLayerBlock>("c1_l1").Child("target"));
+            Assert.Same(offset.block, ((BlocklyValue)Block<ComposeLayerBlock>("c1_l0").Child("source")).ActiveBlock);
+            Assert.Contains("<value name=\"source\"><block type=\"transform_offset\" id=\"c1_t1\"", item.TabItems[0].Xml);
         }
 
         [Fact]

@@ -78,14 +78,17 @@ namespace CodeModel.Blockly.Tests
 
         /// <summary>
         /// A composition of two layers of one pattern, the second moved along the axes by 2 + 3
-        /// and joined to the first with the given boolean operation.
+        /// (and scaled along all three by the factor, if one is given) and joined to the first
+        /// with the given boolean operation.
         /// </summary>
-        public static string Compose(string name, string id, string pattern, string booleanOp, string axes, int x = 0, int y = 0)
+        public static string Compose(string name, string id, string pattern, string booleanOp, string axes, int x = 0, int y = 0, string scaleFactor = null)
         {
             string Layer(int i, string op, string target) => $"<block type=\"compose2_layer\" id=\"{id}_l{i}\"><value name=\"layer\"><block type=\"compose2_layer_var\" id=\"{id}_v{i}\"><field name=\"layerName\">{pattern}</field><field name=\"booleanOp\">{op}</field></block></value>{target}";
             string Number(string numberId, float value) => $"<block type=\"math_number\" id=\"{numberId}\"><field name=\"NUM\">{F(value)}</field></block>";
             var sum = $"<block type=\"math_arithmetic\" id=\"{id}_sum\"><field name=\"OP\">ADD</field><value name=\"A\">{Number(id + "_a", 2)}</value><value name=\"B\">{Number(id + "_b", 3)}</value></block>";
             var target = $"<value name=\"target\"><block type=\"transform_offset\" id=\"{id}_t1\"><field name=\"dir\">{axes}</field><value name=\"length\">{sum}</value></block></value>";
+            if (scaleFactor != null)
+                target += $"<value name=\"scale\"><block type=\"transform_scale\" id=\"{id}_s1\"><field name=\"scaleFactor\">{scaleFactor}</field><field name=\"axis\">xyz</field></block></value>";
             return Chain($"<block type=\"compose_var\" id=\"{id}\" x=\"{x}\" y=\"{y}\"><field name=\"composeName\">{name}</field>", Layer(0, "none", ""), Layer(1, booleanOp, target));
         }
 

@@ -158,7 +158,7 @@ namespace CodeModel.Blockly.Virtual {
         /// </summary>
         public void ReAttachToInput(VirtualBlock newParent, string jsInputName) {
             var masterWorkspace = this.workspace;
-            block.Parent.BlockSelfOrParent.RemoveValueChild(jsInputName);
+            block.Parent.BlockSelfOrParent.RemoveValueChild(((BlocklyValue)block.Parent).Name);
             if (workspace.IsActiveWorkspace) {
                 if (newParent.workspace.IsActiveWorkspace) {
                     masterWorkspace.JS_ReAttachInputBlock(this, newParent, jsInputName);
