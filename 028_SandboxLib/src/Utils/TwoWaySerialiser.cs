@@ -244,8 +244,9 @@ namespace SandboxLib.Utils {
                 return false;
             }
             var type = usefulMember.Type;
-            // Returns false when an existing object was populated in place so the caller does not
-            // assign it again; for get-only collection properties this is what makes loading work.
+            // Returns false when an existing instance (not a struct's boxed copy) was populated in
+            // place so the caller does not assign it again; for get-only collection properties this
+            // is what makes loading work.
             var doWeNeedInstanceSetting = true;
             if (type.IsEnum) {
                 var instance = Enum.Parse(type, element.Value, true);
