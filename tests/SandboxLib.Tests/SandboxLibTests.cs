@@ -7,6 +7,7 @@ using Microsoft.Xna.Framework.Input;
 using SandboxLib;
 using SandboxLib.AI;
 using SandboxLib.Cache;
+using SandboxLib.Foundations;
 using SandboxLib.GameMath;
 using SandboxLib.Input.Mouse;
 using SandboxLib.Utilities;
@@ -18,8 +19,16 @@ using Xunit;
 
 namespace SandboxLib.Tests
 {
-    public class Shelf
+    public class Shelf : ICustomisedTwoWaySerialiser
     {
+        public static Table<string, ToXmlMethod, FromXmlMethod> GetCustomTwoWaySerialiserTable()
+        {
+            var table = new Table<string, ToXmlMethod, FromXmlMethod>();
+            table.Add("Label", TwoWaySerialiser<Shelf>.ToAttribute, TwoWaySerialiser<Shelf>.FromAttribute);
+            return table;
+        }
+
+        public event EventHandler Moved;
         public string Label { get; set; }
         public int Height { get; set; }
         public List<Book> Books { get; } = new List<Book>();
@@ -76,7 +85,7 @@ namespace SandboxLib.Tests
         [Fact]
         public void AnObjectGraphWithAListAndStringsIsReadBackEqual()
         {
-            // Favourite stays null.
+            // Favourite stays null; Label is written as an attribute.
             var shelf = new Shelf { Label = "Fiction", Height = 180, Size = new Vector2(90, 30) };
             shelf.Books.Add(new Book { Title = "Dune", Weight = 0.5f });
             shelf.Books.Add(new Book { Title = "Emma", Weight = 0.25f });
@@ -96,6 +105,9 @@ namespace SandboxLib.Tests
             {
                 File.Delete(file);
             }
+
+            var unnamed = new Color(1, 2, 3, 4);
+            Assert.Equal(unnamed, TwoWaySerialiser<Shelf>.FromColourText(TwoWaySerialiser<Shelf>.ToColourText(unnamed).Value));
         }
 
         [Fact]

@@ -164,7 +164,7 @@ namespace SandboxLib.Utils {
             if (usefulMemberInfo.Type.IsEnum) {
                 var attribute = new XAttribute(XName.Get(usefulMemberInfo.Name.ToLower()), usefulMemberInfo.Value.ToString());
                 yield return attribute;
-            } else if (usefulMemberInfo.Type.IsPrimitive) {
+            } else if (usefulMemberInfo.Type.IsPrimitive || usefulMemberInfo.Type == typeof(string)) {
                 var attribute = new XAttribute(XName.Get(usefulMemberInfo.Name.ToLower()), usefulMemberInfo.Value.ToString());
                 yield return attribute;
             } else if (usefulMemberInfo.Type.IsArray) {
@@ -228,10 +228,8 @@ namespace SandboxLib.Utils {
             if (colorName != null) {
                 return new XText(colorName);
             } else {
-                // Unnamed colours are written as the hex of the packed value, which holds the
-                // channels in ABGR order from the high byte, while FromColourText reads RRGGBBAA,
-                // so such colours do not round-trip unchanged.
-                return new XText("#" + color.PackedValue.ToString("X"));
+                // Unnamed colours are written as RRGGBBAA hex, the order FromColourText reads.
+                return new XText("#" + color.R.ToString("X2") + color.G.ToString("X2") + color.B.ToString("X2") + color.A.ToString("X2"));
             }
         }
 
